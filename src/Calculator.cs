@@ -970,8 +970,8 @@ namespace wellavel {
       // allows wildcards.
       int position = FindMatch(key, keys, Truth(Arg(args, 3, true)) ? -1 : key is string ? 2 : 0, 1);
       if (position < 0) throw Error("#N/A");
-      object result = horizontal ? table[index_number - 1, position] : table[position, index_number - 1];
-      return result ?? 0d;
+      object match = horizontal ? table[index_number - 1, position] : table[position, index_number - 1];
+      return match ?? 0d;
     }
     /// <summary>
     /// Modes: -1 exact or next smaller, 0 exact, 1 exact or next larger, 2 wildcard. Search: 1

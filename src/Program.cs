@@ -465,8 +465,8 @@ namespace wellavel {
     /// </summary>
     static string EncodeCellFormat(Cell cell) {
       int format = Array.IndexOf<string>(Files.Formats, cell.Format);
-      return (uint)(cell.Fill | (format << 24) | (cell.Bold ? 1 << 28 : 0) | (cell.Wrap ? 1 << 29 : 0) |
-        (cell.Italic ? 1 << 27 : 0) | (cell.Underline ? 1 << 30 : 0) | (cell.Strike ? 1 << 31 : 0))
+      return ((uint)(cell.Fill | (format << 24) | (cell.Bold ? 1 << 28 : 0) | (cell.Wrap ? 1 << 29 : 0) |
+        (cell.Italic ? 1 << 27 : 0) | (cell.Underline ? 1 << 30 : 0) | (cell.Strike ? 1 << 31 : 0)))
         .ToString("X8", CultureInfo.InvariantCulture) + cell.LayoutStyle.ToString("X2", CultureInfo.InvariantCulture);
     }
     static string ReadClipboardFormat(IDataObject data) {

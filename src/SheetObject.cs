@@ -17,7 +17,7 @@ namespace wellavel{
   /// This is an inclusive rectangle test on row key/200 and column key%200.
   /// </summary>
   internal bool Contains(int key){return key/200>=Start/200&&key/200<=End/200&&key%200>=Start%200&&key%200<=End%200;}
-  internal bool HasFormulaName{get{return Kind==SheetObjectKind.Formula||Kind==SheetObjectKind.Table;}}
+  internal bool HasFormulaName{get{return Kind==SheetObjectKind.NamedRange||Kind==SheetObjectKind.Table;}}
   internal string[] Choices{get{return Settings.Split('\n');}}
   internal static bool ValidFormulaName(string name){
    // Names shaped like cell references (A1, ab12) and TRUE, FALSE, R and C are rejected in any

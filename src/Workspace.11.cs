@@ -289,9 +289,9 @@ internal sealed partial class Workspace : Form {
             // Hidden rows are skipped. Empty cells are skipped below, and errors count as occupied
             // but are not numbers.
             for (int r = target.Top; r <= target.Bottom; r++) if (!hiddenRows.Contains(r)) for (int c = target.Left; c <= target.Right; c++) {
-                object value = calculator.Value(sheet, Book.Key(r, c));
-                if (value == null || "".Equals(value)) continue;
-                count++; if (value is FormulaError) errors++; double number; if (ChartNumber(value, out number)) values.Add(number);
+                object content = calculator.Value(sheet, Book.Key(r, c));
+                if (content == null || "".Equals(content)) continue;
+                count++; if (content is FormulaError) errors++; double number; if (ChartNumber(content, out number)) values.Add(number);
             }
             return target + " · Belegt: " + count + " · Zahlen: " + values.Count + " · Fehler: " + errors + (values.Count == 0 ? "" : Environment.NewLine +
                 "Summe: " + Calculator.ScalarText(values.Sum()) + " · Mittelwert: " + Calculator.ScalarText(values.Average()) + " · Minimum: " + Calculator.ScalarText(values.Min()) + " · Maximum: " + Calculator.ScalarText(values.Max()));

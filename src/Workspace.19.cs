@@ -138,7 +138,7 @@ namespace wellavel
             status.TextChanged += (sender, e) => {
                 // German is the source language of every status string, so it passes through
                 // unchanged.
-                if (UiLanguage.Current == GuiLanguage.German) return;
+                if (UiLanguage.Current == UiLanguage.German) return;
                 string translated = UiLanguage.Text(status.Text);
                 // Setting Text raises TextChanged again. The inequality check stops the loop once
                 // the translated text no longer changes.
@@ -154,7 +154,7 @@ namespace wellavel
                 if (!ConfirmClose()) { e.Cancel = true; return; }
                 EndRecovery();
             };
-            SetBook(new Book()); ApplyInterfaceLanguage();
+            SetBook(new Book(), null, false); ApplyInterfaceLanguage();
         }
         private ToolStrip BuildToolbar()
         {   var bar = new ToolStrip { Dock = DockStyle.Fill, GripStyle = ToolStripGripStyle.Hidden,

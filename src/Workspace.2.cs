@@ -141,6 +141,14 @@ internal sealed partial class Workspace : Form {
         }
         InsertSheet(page); status.Text = "Daten ab Zeile 2 einfügen. Pro → Dashboard anzeigen.";
     }
+    /// <summary>
+    /// The column of the first row whose displayed text equals the heading, trimmed and ignoring
+    /// case. A missing heading throws.
+    /// </summary>
+    private int FindHeadingColumn(Sheet page, string heading) {
+        for (int column = 0; column < Book.Columns; column++) if (string.Equals(calculator.Display(page, column).Trim(), heading, StringComparison.OrdinalIgnoreCase)) return column;
+        throw new InvalidOperationException("Überschrift fehlt: " + heading);
+    }
     private BusinessRow[] ReadBusinessRows(Sheet page, BusinessTemplate template, out int rejected) {
         rejected = 0; int[] columns = template.Headings.Select(heading => FindHeadingColumn(page, heading)).ToArray(); var active = new HashSet<int>(columns);
         var result = new List<BusinessRow>(); var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

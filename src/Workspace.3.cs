@@ -98,7 +98,7 @@ namespace wellavel
 				chart.Series.Clear();
 				// When no month has a value, the series stay cleared and the chart is empty.
 				if (System.Linq.Enumerable.Any(values, n => n != null))
-					RenderChart(chart, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(months, m => m.Key.ToString("MM/yy"))), new List<Tuple<string, double?[]>> { Tuple.Create(kpi.Name, values) }, months.Length != 1);
+					RenderChart(chart, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(months, m => m.Key.ToString("MM/yy"))), new List<Tuple<string, double?[]>> { Tuple.Create(kpi.Name, values) }, months.Length > 1 ? 1 : 0);
 				chart.ChartAreas[0].AxisY.LabelStyle.Format = kpi.Format;
 				foreach (var serie in chart.Series) serie.ToolTip = "#AXISLABEL: #VALY{" + kpi.Format + "}";
 				footer.Text = (filtered.Length == 0 ? "Keine gültigen Datensätze im gewählten Zeitraum." : filtered.Length.ToString() + " Datensätze bis " + latest.ToString("MM/yyyy")) + (rejected == 0 ? "" : " · " + rejected.ToString() + " ungültige oder doppelte Zeilen ausgeschlossen");

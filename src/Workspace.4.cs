@@ -17,7 +17,7 @@ namespace wellavel {
       // This value survives only when a command before RunDataCommand answers. RunDataCommand
       // resets it and sets it true only for a range replace with the preview marker.
       preview=ShortWorkbookFill.Match(prompt).Groups["preview"].Success;
-      if(Regex.IsMatch(prompt,@"^(?:help|hilfe|ayuda|सहायता|βοήθεια|functions|funktionen|befehle|was\s+kann\s+ich\s+tun\??)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant))return UiLanguage.Current==Language.German
+      if(Regex.IsMatch(prompt,@"^(?:help|hilfe|ayuda|सहायता|βοήθεια|functions|funktionen|befehle|was\s+kann\s+ich\s+tun\??)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant))return UiLanguage.Current==UiLanguage.German
         ? "Links findest du die Befehlsbibliothek. Suche nach einer Funktion oder einer Aufgabe und übernimm das Beispiel in die Eingabe.\r\nBerechnen: =SUM(B2:B20)\r\nFormel speichern: D2 = SUM(B2:B20)\r\nZelle füllen: Schreibe 1 in A1\r\nSammelbefehl: alle: Prüfer=G.A.; Datum=7.1.2027\r\nVorschau: alle?: Prüfer=G.A.\r\nZeilen filtern: filter B=Offen · filter Betrag > 100\r\nVorhandene Zeilen sortieren: sortiere A1:D200 nach Betrag absteigend\r\nBlattobjekte: blattobjekte · benenne B2:B20 als Umsatz\r\nTab übernimmt den Vorschlag. Enter führt den Befehl aus.\r\nBlatt wechseln: blatt Auswertung · Zelle markieren: zu B12\r\nStrg+F öffnet die Suche. ↑ und ↓ blättern durch deine Befehle."
         : string.Join(Environment.NewLine,CommandExamples.All().Where(item=>!item.IsFormula).Take(12).Select(item=>item.Name+" · "+item.Prompt));
       // Handlers run in this order, so the first one that answers wins when patterns overlap.
@@ -67,7 +67,7 @@ namespace wellavel {
         FinishEdit();var column=ResolveFilterColumn(directFilter.Groups["column"].Value);var value=Unquote(directFilter.Groups["value"].Value);
         // A quoted empty value such as B="" becomes a Blank filter, since the pattern itself needs
         // at least one character.
-        var kind=directFilter.Groups["blank"].Success?(Regex.IsMatch(directFilter.Groups["blank"].Value,@"^nicht",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant)?FilterKind.NotBlank:FilterKind.Blank):value.Length==0?FilterKind.Blank:FilterKind.Equals;
+        var kind=directFilter.Groups["blank"].Success?(Regex.IsMatch(directFilter.Groups["blank"].Value,@"^nicht",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant)?FilterKind.NotBlank:FilterKind.Blank):value.Length==0?FilterKind.Blank:FilterKind.Equal;
         SetFilter(column,new RowFilter{Kind=kind,Text=value});return "Filter in Spalte "+Book.Column(column)+" gesetzt · "+hiddenRows.Count.ToString("N0")+(hiddenRows.Count==1?" Zeile ausgeblendet.":" Zeilen ausgeblendet.");
       }
       var emptyFilter=Regex.Match(prompt,@"^filtere?\s+(?:nur\s+)?(?<neg>nicht\s+)?leere\s+zellen(?:\s+in\s+spalte\s+(?<column>.+))?$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
@@ -158,7 +158,7 @@ namespace wellavel {
           case ">=":rule.Kind=FilterKind.GreaterEqual;break;
           case "<":rule.Kind=FilterKind.Less;break;
           case "<=":rule.Kind=FilterKind.LessEqual;break;
-          case "=":rule.Kind=FilterKind.Equals;break;
+          case "=":rule.Kind=FilterKind.Equal;break;
           // Any operator other than the five listed maps to NotEqual.
           default:rule.Kind=FilterKind.NotEqual;break;
         }
@@ -180,7 +180,7 @@ namespace wellavel {
         // Value membership is case-insensitive.
         if(labeled.Groups["values"].Success)return ApplyConsoleFilter(column,new RowFilter{Kind=FilterKind.Values,Values=new HashSet<string>(ConsoleValues(labeled.Groups["values"].Value),StringComparer.OrdinalIgnoreCase)});
         var operation=labeled.Groups["text"].Value.ToLowerInvariant();var text=Unquote(labeled.Groups["value"].Value);if(text.Length==0)throw new InvalidOperationException("Gib einen Suchtext für den Filter ein.");
-        return ApplyConsoleFilter(column,new RowFilter{Text=text,Kind=operation.StartsWith("beginnt")?FilterKind.Begins:operation.StartsWith("endet")?FilterKind.Ends:FilterKind.Contains});
+        return ApplyConsoleFilter(column,new RowFilter{Text=text,Kind=operation.StartsWith("beginnt")?FilterKind.StartsWith:operation.StartsWith("endet")?FilterKind.EndsWith:FilterKind.Contains});
       }
       var sort=RangeSort.Match(prompt);
       if(sort.Success) {

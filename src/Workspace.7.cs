@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml.Linq;
-using Excel;
 using Microsoft.Win32;
 
 namespace wellavel {

@@ -47,7 +47,7 @@ namespace wellavel
             // January holds the Datum values 2026-01-03 and 2026-01-25, which are source rows 1
             // and 3. Its Netto total is 40 + 100 = 140, while the Betrag grand total is 20 + 30 +
             // 50 = 100. The second month makes the column count 2.
-            Require(pivot.Columns.Count == 2 && pivot.Total.Cells[""][0].Display() == "100" && pivot.Total.Cells[january][1].Display() == "140" && pivot.Total.Cells[january][1].Rows.SequenceEqual(new[] { 1, 3 }), "Pivot groups by month, computes separate measures and retains matching source rows");
+            Require(pivot.Columns.Count == 2 && pivot.Total.Cells[""][0].Display(0) == "100" && pivot.Total.Cells[january][1].Display(0) == "140" && pivot.Total.Cells[january][1].Rows.SequenceEqual(new[] { 1, 3 }), "Pivot groups by month, computes separate measures and retains matching source rows");
             // The change breaks the column formula in one row only. The trace must show 50 * 3 →
             // 150 and flag the deviation from the other rows.
             ChangeText(Book.Key(3, 2), "=B4*3");

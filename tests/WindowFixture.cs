@@ -1,0 +1,62 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace wellavel.Tests
+{
+    /// <summary>
+    /// One main window for the whole run: under Mono it takes about 30 s to build. It lives on its
+    /// own STA thread with a message loop; tests run their steps on that thread through Run.
+    /// </summary>
+    public sealed class WindowFixture : IDisposable
+    {
+        internal Workspace Window { get; private set; }
+        private readonly Thread thread;
+        private Exception failure;
+
+        public WindowFixture()
+        {
+            var ready = new ManualResetEventSlim();
+            thread = new Thread(() =>
+            {
+                try
+                {
+                    License.UnlockForSelfTest();
+                    Window = new Workspace();
+                    Window.Shown += (sender, e) => ready.Set();
+                    Application.Run(Window);
+                }
+                catch (Exception error) { failure = error; ready.Set(); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            if (!ready.Wait(TimeSpan.FromMinutes(5)) || failure != null) throw new InvalidOperationException("The main window did not start.", failure);
+        }
+
+        internal T Run<T>(Func<Workspace, T> step) { return (T)Window.Invoke(new Func<T>(() => step(Window))); }
+        internal void Run(Action<Workspace> step) { Window.Invoke(new Action(() => step(Window))); }
+
+        /// <summary>Calls a member of the window by name, as the program's own self test does.</summary>
+        internal static object Call(object target, string name, params object[] args)
+        {
+            try { return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+        internal static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        public void Dispose()
+        {
+            try { Window.BeginInvoke(new Action(() => { Window.Dispose(); Application.ExitThread(); })); } catch (InvalidOperationException) { }
+            thread.Join(TimeSpan.FromSeconds(30));
+        }
+    }
+
+    [CollectionDefinition("Window")]
+    public sealed class WindowCollection : ICollectionFixture<WindowFixture> { }
+}
