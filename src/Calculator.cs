@@ -1624,7 +1624,8 @@ namespace wellavel {
           string op = token; int precedence = Precedence(op);
           if (precedence == 0 || precedence < minimum) break; Next();
           Func<object> right = Expression(precedence + 1);
-          operation = left => calculator.FormulaStep(op, Broadcast(Materialize(left), Materialize(right()), (a, b) => Operation(op, a, b)));
+          // A left error is raised before the right operand runs, so the leftmost error wins.
+          operation = left => calculator.FormulaStep(op, Broadcast(Checked(Materialize(left)), Materialize(right()), (a, b) => Operation(op, a, b)));
           }
           if (tail == null) tail = new List<Func<object, object>>();
           tail.Add(operation);
