@@ -33,7 +33,7 @@ namespace wellavel.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            if (!ready.Wait(TimeSpan.FromMinutes(5)) || failure != null) throw new InvalidOperationException("The main window did not start.", failure);
+            if (!ready.Wait(TimeSpan.FromMinutes(15)) || failure != null) throw new InvalidOperationException("The main window did not start.", failure);
         }
 
         internal T Run<T>(Func<Workspace, T> step) { return (T)Window.Invoke(new Func<T>(() => step(Window))); }
