@@ -1006,9 +1006,10 @@ namespace wellavel {
 				// do not fail the import.
 				int row = 0;
 				while (reader.Read()) { CheckReadCancellation(); for (int col = 0; col < reader.FieldCount; col++) { object value = reader.GetValue(col); if (value == null) continue; if (row >= 100000 || col >= 200) throw new InvalidDataException("Excel data exceeds the sheet dimensions.");
-						// The reader's number format index maps through FormatIds. Unknown ids
-						// give the general format.
-						int formatCode = Array.IndexOf(FormatIds, reader.GetNumberFormatIndex(col));
+						// Built-in number format ids below 164 map through FormatIds; custom ones by
+						// the format string the reader returns, in any letter case. Unknown ones give
+						// the general format.
+						int formatId = reader.GetNumberFormatIndex(col), formatCode = formatId < 164 ? Array.IndexOf(FormatIds, formatId) : Array.FindIndex(Formats, format => format.Length > 0 && string.Equals(format, reader.GetNumberFormatString(col), StringComparison.OrdinalIgnoreCase));
 						var cell = new Cell { Text = ImportedValue(value), Format = formatCode < 0 ? "" : Formats[formatCode] };
 						AddImported(sheet, Book.Key(row, col), cell, ref total); } row++; }
 				book.Sheets.Add(sheet);
@@ -1363,7 +1364,7 @@ namespace wellavel {
 		/// </summary>
 		internal static string TryUpdateXlsx(string path, Book edited, string expectedRevision, string backup) {
 			// Patches changed cells in place; returns null when the caller has to rewrite the whole file.
-			Validate(edited); string currentRevision; Book baseline = ReadXlsx(path, out currentRevision);
+			Validate(edited); string currentRevision; Book baseline = ReadXlsx(path, out currentRevision); var calc = new Calculator(edited);
 			if (currentRevision != expectedRevision) throw new IOException(
 				"Die Datei wurde außerhalb von wellavel geändert. Speichere unter einem neuen Namen.");
 			// Sheets must match by name and order, because edited sheet i is patched into workbook
@@ -1377,13 +1378,14 @@ namespace wellavel {
 				foreach (int key in updated.Cells.Keys.Union(original.Cells.Keys)) {
 					Cell before = original.Read(key), after = updated.Read(key); if (before.Same(after)) continue;
 					// Only text and TextStyle changes can be patched. Any other formatting change
-					// needs a full rewrite.
-					if (before.LayoutStyle != after.LayoutStyle || before.Fill != after.Fill || before.Wrap != after.Wrap || before.Format != after.Format) return null;
+					// needs a full rewrite. A date without a format reads back as yyyy-MM-dd, the
+					// format WriteXlsx gives it, so that difference is no change.
+					if (before.LayoutStyle != after.LayoutStyle || before.Fill != after.Fill || before.Wrap != after.Wrap || before.Format != after.Format && !(before.Format == "yyyy-MM-dd" && after.Format.Length == 0 && calc.Value(updated, key) is DateTime)) return null;
 					values.Add(key); }
 				values.Sort(); changes.Add(values); }
 			// Nothing changed, so the file is left alone and its revision stays valid.
 			if (changes.All(list => list.Count == 0)) return currentRevision;
-			var calc = new Calculator(edited); string result = null;
+			string result = null;
 			// An UnsupportedXlsxPatch passes through Atomic, whose finally deletes the temp copy,
 			// so the original file stays unchanged.
 			try { Atomic(path, temp => {
@@ -1482,8 +1484,9 @@ namespace wellavel {
 					if (isFormula && (DynamicFunction.IsMatch(exported) || calc.SpillAt(edited, column) != null)) throw new UnsupportedXlsxPatch();
 					// Cleared text writes no value, leaving only the cell's style.
 					object value = after.Length == 0 ? null : calc.Value(edited, column);
-					// Dates without a number format are written as text and need the cell's existing style.
-					if (value is DateTime && edited.Read(column).Format.Length == 0) { if (cell.Attribute("s") == null) throw new UnsupportedXlsxPatch(); value = ((DateTime)value).ToString("yyyy-MM-dd", Calculator.Culture); }
+					// A date without a number format is written as its serial number, which needs the
+					// cell's existing style to show yyyy-MM-dd, as WriteXlsx gives it.
+					if (value is DateTime && edited.Read(column).Format.Length == 0 && baseline.Read(column).Format != "yyyy-MM-dd") throw new UnsupportedXlsxPatch();
 					XElement replacement = new XElement(Main + "c");
 					if (isFormula) replacement.Add(new XElement(Main + "f", exported));
 					WriteValue(replacement, value, isFormula);

@@ -221,22 +221,22 @@ namespace wellavel {
   /// <summary>
   /// This only checks the limit; CountDemoCommand does the counting and saves each increment.
   /// </summary>
-  void CheckDemoCommand(){if(License.Full)return;SyncDemoDay();if(demoCommandsUsed>=FormatTokenLength)
+  void CheckDemoCommand(){if(License.Full)return;SyncDemoDay();if(demoCommandsUsed>=License.DemoCommands)
    throw new DemoLimitException(string.Format(UiLanguage.Text(License.DemoBuild
     ?"Die Demo erlaubt {0} Befehle pro Tag. Mit der Vollversion arbeitest du unbegrenzt weiter; morgen stehen wieder {0} Befehle bereit."
-    :"Ohne Lizenz sind {0} Befehle pro Tag möglich. Gib deinen Lizenzschlüssel ein, um unbegrenzt weiterzuarbeiten."),FormatTokenLength));}
+    :"Ohne Lizenz sind {0} Befehle pro Tag möglich. Gib deinen Lizenzschlüssel ein, um unbegrenzt weiterzuarbeiten."),License.DemoCommands));}
   void CountDemoCommand(){if(License.Full)return;SyncDemoDay();demoCommandsUsed++;License.SaveUsage(DemoUsagePath,demoDay,demoCommandsUsed);}
   /// <summary>
   /// Math.Max keeps the remainder at 0 if usage ever exceeds the limit.
   /// </summary>
-  string DemoCommandsLeft(){if(License.Full)return"";SyncDemoDay();return string.Format(UiLanguage.Text("Demo: heute noch {0} von {1} Befehlen"),Math.Max(0,FormatTokenLength-demoCommandsUsed),FormatTokenLength);}
+  string DemoCommandsLeft(){if(License.Full)return"";SyncDemoDay();return string.Format(UiLanguage.Text("Demo: heute noch {0} von {1} Befehlen"),Math.Max(0,License.DemoCommands-demoCommandsUsed),License.DemoCommands);}
   void RequirePro(){if(License.Pro)return;throw new DemoLimitException(UiLanguage.Text(License.Full?
    "Dashboards gehören zu wellavel Pro. Mit einem Pro-Schlüssel schaltest du die Dashboard-Galerie und die Kennzahlen-Ansichten frei; deine Standard-Lizenz bleibt gültig, bis du den Pro-Schlüssel eingibst."
    :"Dashboards gehören zu wellavel Pro. Die Demo zeigt die Funktionen von wellavel Standard."),true);}
   /// <summary>
-  /// Without a full licence, any existing sheet blocks another, so the demo stays at one sheet.
+  /// Without a full licence, a book that already has License.DemoSheets sheets blocks another.
   /// </summary>
-  void CheckDemoSheet(){if(License.Full||book.Sheets.Count<1)return;throw new DemoLimitException(UiLanguage.Text(
+  void CheckDemoSheet(){if(License.Full||book.Sheets.Count<License.DemoSheets)return;throw new DemoLimitException(UiLanguage.Text(
    "Die Demo arbeitet mit einem Tabellenblatt. Schalte die Vollversion frei, um weitere Blätter anzulegen."));}
  }
 }

@@ -40,14 +40,14 @@ internal sealed partial class Workspace : Form {
  }
  void OpenShop() {
   // If the shell cannot open the shop, the address is shown in a message box instead.
-  try { Process.Start(new ProcessStartInfo("https://shop.example/") { UseShellExecute = true }); }
-  catch (Exception) { MessageBox.Show(this, "https://shop.example/", "wellavel", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+  try { Process.Start(new ProcessStartInfo(License.ShopUrl) { UseShellExecute = true }); }
+  catch (Exception) { MessageBox.Show(this, License.ShopUrl, "wellavel", MessageBoxButtons.OK, MessageBoxIcon.Information); }
  }
  internal void RequestLicense() { Guard(ShowLicenseDialog); }
  void ShowLicenseDialog() {
   // Demo builds redirect here to the limit dialog. Its key button is hidden there, so the two
   // dialogs cannot call each other in a loop.
-  if (License.DemoBuild) { ShowDemoLimit(new DemoLimitException(string.Format(UiLanguage.Text("Das ist die Demoversion: ein Tabellenblatt und {0} Befehle pro Tag. Speichern und Export sind frei. Die Vollversion gibt es unter wellavel.com."), FormatTokenLength))); return; }
+  if (License.DemoBuild) { ShowDemoLimit(new DemoLimitException(string.Format(UiLanguage.Text("Das ist die Demoversion: ein Tabellenblatt und {0} Befehle pro Tag. Speichern und Export sind frei. Die Vollversion gibt es unter wellavel.com."), License.DemoCommands))); return; }
   using (var dialog = new Form()) {
    dialog.Text = UiLanguage.Text("Lizenz");
    dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -112,16 +112,17 @@ internal sealed partial class Workspace : Form {
    // moves references down 1 row and right 2 columns.
    Cell cell = sheet.Read(key).Copy(); cell.Text = Book.MoveFormula(text, key / 200 - current / 200, key % 200 - current % 200); changes.Add(key, cell);
   }
-  // Validation runs before the editor is cancelled, so a rejected change leaves the typed text in
-  // the editor.
-  ValidateCellChanges(changes, null);
+  // Tables grow as with Enter (ApplyCells). Validation runs before the editor is cancelled, so a
+  // rejected change leaves the typed text in the editor.
+  List<SheetObject> grown = GrowTables(changes);
+  ValidateCellChanges(changes, grown);
   suppressGridPush = true;
   try {
    // The flag stays raised while the editor is cancelled and is always cleared in finally, even
    // when this throws.
    if (!grid.CancelEdit() || grid.IsCurrentCellInEditMode && !grid.EndEdit()) throw new InvalidOperationException("Die Eingabe konnte nicht auf die Auswahl übertragen werden.");
   } finally { suppressGridPush = false; }
-  if (history.Edit(sheet, changes)) RefreshData(true);
+  if (history.Edit(sheet, changes, grown)) RefreshData(true);
  }
  static void CycleReference(TextBox input) {
   if (input.ReadOnly || !input.Text.StartsWith("=")) return;

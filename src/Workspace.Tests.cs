@@ -317,7 +317,7 @@ namespace wellavel
                 DemoUsagePath = Path.Combine(Path.GetTempPath(), "wellavel-smoke-usage-" + Guid.NewGuid().ToString("N") + ".txt");
                 demoDay = DateTime.MinValue;
                 demoCommandsUsed = 0;
-                for (int i = 0; i < FormatTokenLength; i++)
+                for (int i = 0; i < License.DemoCommands; i++)
                     Require(!RunConsolePrompt("=SUM(1," + i + ")").Error, "Demo commands run until the limit");
                 Require(!TryConsolePrompt("=SUM(1,2)").Error, "The limit applies to the session counter only");
                 bool stopped = false;
@@ -328,7 +328,7 @@ namespace wellavel
                 // Only the first five characters of the localized template are compared, because
                 // the rest contains the counts. A stored count equal to the loop count also shows
                 // that the TryConsolePrompt call above was not counted.
-                Require(DemoCommandsLeft().StartsWith(UiLanguage.Text("Demo: heute noch {0} von {1} Befehlen").Substring(0, 5), StringComparison.Ordinal) && License.UsedToday(DemoUsagePath, DateTime.Today) == FormatTokenLength, "The daily counter survives a restart");
+                Require(DemoCommandsLeft().StartsWith(UiLanguage.Text("Demo: heute noch {0} von {1} Befehlen").Substring(0, 5), StringComparison.Ordinal) && License.UsedToday(DemoUsagePath, DateTime.Today) == License.DemoCommands, "The daily counter survives a restart");
             }
             finally
             {
