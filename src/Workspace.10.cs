@@ -263,7 +263,7 @@ namespace wellavel {
                 StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, Font = cellFont
             }) {
-                Label description = new Label { Text = "Bereich " + area.ToString() + " · Ganze Zeilen innerhalb dieses Bereichs", Location = new Point(14, 14), AutoSize = true };
+                Label description = new Label { Text = string.Format(UiLanguage.Text("Bereich {0} · Ganze Zeilen innerhalb dieses Bereichs"), area), Location = new Point(14, 14), AutoSize = true };
                 CheckBox header = new CheckBox { Text = "Erste Zeile als Überschrift behandeln", Location = new Point(14, 42), Width = 412, Checked = true };
                 ComboBox primary = SortColumnBox(area, 87, false);
                 ComboBox secondary = SortColumnBox(area, 150, true);

@@ -21,7 +21,7 @@ namespace wellavel
         {
             // A pending cell edit is committed before objects are listed.
             FinishEdit();
-            using (var dialog = new Form { Text = "Blattobjekte · " + sheet.Name, Width = 620, Height = 410, MinimumSize = new Size(490, 310), StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, Font = cellFont })
+            using (var dialog = new Form { Text = string.Format(UiLanguage.Text("Blattobjekte · {0}"), sheet.Name), Width = 620, Height = 410, MinimumSize = new Size(490, 310), StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, Font = cellFont })
             {
                 var list = new ListBox { Dock = DockStyle.Fill, AccessibleName = "Gespeicherte Blattobjekte" };
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 47, Padding = new Padding(6), WrapContents = false };
@@ -161,7 +161,7 @@ namespace wellavel
                     // this list of options.
                     if (mode.Visible) mode.SelectedIndex = existing == null ? 0 : existing.Option;
                 };
-                kind.SelectedIndexChanged += delegate { configure(); };
+                kind.SelectedIndexChanged += delegate { configure(); UiLanguage.Apply(dialog); };
                 configure();
                 ok.Click += delegate
                 {

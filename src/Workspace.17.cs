@@ -239,7 +239,7 @@ namespace wellavel {
                 UiLanguage.Apply(commandWindow);
                 commandWindow.RefreshCommandLanguage();
             }
-            RefreshToolbar(); RefreshCommandScope(); RebuildTabs(); RefreshCommandBarLanguage();
+            RefreshToolbar(); RefreshCommandScope(); RebuildTabs(); RefreshCommandBarLanguage(); RefreshDemoBadge(); RefreshEdition();
         }
 
         private string FillWorkbookFromPrompt(string prompt) {

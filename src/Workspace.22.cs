@@ -173,7 +173,7 @@ namespace wellavel
                 endLabel.Visible = end.Visible = between;
                 // Between halves the first box so the upper-value box fits beside it.
                 text.Width = between ? 214 : 448;
-                valueLabel.Text = between ? "Von" : (IsNumberFilter(Kind) ? "Zahl" : "Text oder Wert");
+                valueLabel.Text = UiLanguage.Text(between ? "Von" : (IsNumberFilter(Kind) ? "Zahl" : "Text oder Wert"));
                 if (values)
                 {
                     RefreshValues();
@@ -255,9 +255,9 @@ namespace wellavel
             {
                 // Only checked values still in the column are counted, so a saved value that has
                 // since vanished is left out of the count.
-                guidance.Text = Kind == FilterKind.Values && available != null ? available.Count(value => checkedValues.Contains(value)) + " von " + available.Count + " Werten ausgewählt" :
-                    Kind == FilterKind.Blank || Kind == FilterKind.NotBlank ? "Ein leeres Formelergebnis zählt ebenfalls als leer." :
-                    IsNumberFilter(Kind) ? "Zahlenwert eingeben, z. B. 12,5." : "Der Textvergleich ignoriert Groß- und Kleinschreibung.";
+                guidance.Text = Kind == FilterKind.Values && available != null ? string.Format(UiLanguage.Text("{0} von {1} Werten ausgewählt"), available.Count(value => checkedValues.Contains(value)), available.Count) :
+                    UiLanguage.Text(Kind == FilterKind.Blank || Kind == FilterKind.NotBlank ? "Ein leeres Formelergebnis zählt ebenfalls als leer." :
+                    IsNumberFilter(Kind) ? "Zahlenwert eingeben, z. B. 12,5." : "Der Textvergleich ignoriert Groß- und Kleinschreibung.");
             }
 
             private void UpdateApplyState()

@@ -14,7 +14,7 @@ namespace wellavel
     {
 private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner) {
             int[] settings = item.PivotFields(area.Right - area.Left + 1);
-            using (Form dialog = new Form { Text = "Pivot-Auswertung · " + item.Name, Width = 900, Height = 535, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, Font = cellFont })
+            using (Form dialog = new Form { Text = string.Format(UiLanguage.Text("Pivot-Auswertung · {0}"), item.Name), Width = 900, Height = 535, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, Font = cellFont })
             {
                 FlowLayoutPanel controls = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 100, Padding = new Padding(6), AutoScroll = true };
                 ComboBox group = SortColumnBox(area, 0, false), cross = SortColumnBox(area, 0, true), value = SortColumnBox(area, 0, false), second = SortColumnBox(area, 0, true);
@@ -86,7 +86,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
             panel.Controls.Add(new Label { Text = label, AutoSize = true }); panel.Controls.Add(box); return panel;
         }
         private void ShowPivotRows(CellArea area, List<int> rows, IWin32Window owner) {
-            using (Form dialog = new Form { Text = rows.Count.ToString() + " Quelldatensätze", Width = 760, Height = 440, StartPosition = FormStartPosition.CenterParent, Font = cellFont, ShowInTaskbar = false })
+            using (Form dialog = new Form { Text = string.Format(UiLanguage.Text("{0} Quelldatensätze"), rows.Count), Width = 760, Height = 440, StartPosition = FormStartPosition.CenterParent, Font = cellFont, ShowInTaskbar = false })
             {
                 DataGridView grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, VirtualMode = true, AllowUserToAddRows = false, RowHeadersVisible = false, AccessibleName = "Quelldatensätze" };
                 grid.Columns.Add("row", "Zeile");

@@ -210,7 +210,7 @@ namespace wellavel
                 kinds.SelectedIndexChanged += delegate { measure.Enabled = kinds.SelectedIndex != 1; };
                 Button apply = new Button { Text = "Blatt erstellen", Location = new Point(211, 199), Size = new Size(112, 31), DialogResult = DialogResult.OK }, cancel = new Button { Text = "Abbrechen", Location = new Point(333, 199), Size = new Size(91, 31), DialogResult = DialogResult.Cancel };
                 FoxTheme.StyleButton(apply, true); FoxTheme.StyleButton(cancel, false);
-                dialog.Controls.AddRange(new Control[] { group, measure, kinds, apply, cancel, new Label { Text = "Bereich " + area.ToString() + " · nur sichtbare Datenzeilen", Location = new Point(14, 14), AutoSize = true }, new Label { Text = "Gruppieren nach", Location = new Point(14, 45), AutoSize = true }, new Label { Text = "Wertespalte", Location = new Point(14, 108), AutoSize = true }, new Label { Text = "Berechnung", Location = new Point(258, 108), AutoSize = true } });
+                dialog.Controls.AddRange(new Control[] { group, measure, kinds, apply, cancel, new Label { Text = string.Format(UiLanguage.Text("Bereich {0} · nur sichtbare Datenzeilen"), area), Location = new Point(14, 14), AutoSize = true }, new Label { Text = "Gruppieren nach", Location = new Point(14, 45), AutoSize = true }, new Label { Text = "Wertespalte", Location = new Point(14, 108), AutoSize = true }, new Label { Text = "Berechnung", Location = new Point(258, 108), AutoSize = true } });
                 dialog.AcceptButton = apply; dialog.CancelButton = cancel;
                 if (UiLanguage.Show(dialog, this) != DialogResult.OK) return;
                 // The index is cast straight to SummaryKind, so the enum must keep the order of
@@ -328,7 +328,7 @@ namespace wellavel
 
         private void ShowChartPreview(string[] labels, List<Tuple<string, double?[]>> measures)
         {
-            Form dialog = new Form { Text = "Diagramm · " + sheet.Name, ClientSize = new Size(770, 480), MinimumSize = new Size(490, 355), ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent, BackColor = Paper, Font = cellFont, Icon = Icon };
+            Form dialog = new Form { Text = string.Format(UiLanguage.Text("Diagramm · {0}"), sheet.Name), ClientSize = new Size(770, 480), MinimumSize = new Size(490, 355), ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent, BackColor = Paper, Font = cellFont, Icon = Icon };
             var chart = new System.Windows.Forms.DataVisualization.Charting.Chart { Dock = DockStyle.Fill, BackColor = FoxTheme.Surface, AccessibleName = "Diagrammvorschau" }; chart.ChartAreas.Add(new System.Windows.Forms.DataVisualization.Charting.ChartArea("Daten"));
             chart.Legends.Add(new System.Windows.Forms.DataVisualization.Charting.Legend("Reihen") { Docking = System.Windows.Forms.DataVisualization.Charting.Docking.Bottom, BackColor = FoxTheme.Surface, ForeColor = Ink });
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 45, Padding = new Padding(6), WrapContents = false }; ComboBox types = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 132, AccessibleName = "Diagrammtyp" };
