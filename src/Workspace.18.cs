@@ -185,8 +185,10 @@ internal sealed partial class Workspace : Form {
             throw new InvalidOperationException(string.Format(UiLanguage.Text("„{0}“ ließ sich nicht in angemessener Zeit lesen und ist vermutlich beschädigt. Das Öffnen wurde abgebrochen; deine aktuelle Arbeitsmappe bleibt unverändert."), Path.GetFileName(filename)));
         } catch (Exception error) {
             // I/O and access errors keep their own message. Other failures are reworded by
-            // ReadFailure, with the original kept as the inner exception.
+            // ReadFailure, with the original kept as the inner exception; data errors stay
+            // InvalidDataException.
             if (error is IOException || error is UnauthorizedAccessException) throw;
+            if (error is InvalidDataException) throw new InvalidDataException(ReadFailure(filename, error), error);
             throw new InvalidOperationException(ReadFailure(filename, error), error);
         }
         string full = Path.GetFullPath(filename);
