@@ -362,7 +362,7 @@ namespace wellavel {
             updating = true;
             // Hidden rows are cleared before the switch and reapplied by ApplyFilter for the new
             // sheet. The finally block resets updating even when Go throws.
-            try { SetHiddenRows(new HashSet<int>()); sheet = target; ApplyFrozenView(); int key; if (!positions.TryGetValue(target, out key)) key = 0; Go(key); }
+            try { SetHiddenRows(new HashSet<int>()); sheet = target; commandContextValid = false; ApplyFrozenView(); int key; if (!positions.TryGetValue(target, out key)) key = 0; Go(key); }
             finally { updating = false; }
             RebuildTabs(); grid.Invalidate(); ApplyFilter(); RefreshWrappedCells();
         }

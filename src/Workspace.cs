@@ -79,24 +79,24 @@ namespace wellavel
         private int barHistoryPosition;
         private bool barResultShown;
 
-        private static readonly Regex BarQuoted = new Regex("\"([^\"]*)\"|„([^“]*)“|“([^”]*)”|'([^']*)'", RegexOptions.CultureInvariant), BarReference = new Regex(@"(?:'[^']+'|[A-Za-z0-9_]+)![A-Za-z]{1,3}[1-9][0-9]{0,5}(?::[A-Za-z]{1,3}[1-9][0-9]{0,5})?|[A-Za-z]{1,3}[1-9][0-9]{0,5}(?::[A-Za-z]{1,3}[1-9][0-9]{0,5})?", RegexOptions.CultureInvariant), BarColumnLetter = new Regex(@"^[A-Za-z]{1,3}$", RegexOptions.CultureInvariant), BarHeading = new Regex(@"Kopfzeile|Überschriften(?!\s+(?:nicht|ohne))|header", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase), BarAssignments = new Regex(@"\s+(?:für|using)\s+|(?::|=)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        private static readonly Regex BarQuoted = new Regex("\"([^\"]*)\"|„([^“]*)“|“([^”]*)”|'([^']*)'", RegexOptions.CultureInvariant), BarReference = new Regex(@"(?:'[^']+'|[A-Za-z0-9_]+)![A-Za-z]{1,3}[1-9][0-9]{0,5}(?::[A-Za-z]{1,3}[1-9][0-9]{0,5})?|\b(?<c1>[A-Za-z]{1,3})(?<r1>[1-9][0-9]{0,5})(?::(?<c2>[A-Za-z]{1,3})(?<r2>[1-9][0-9]{0,5}))?\b", RegexOptions.CultureInvariant), BarColumnLetter = new Regex(@"(?:^filtere?\s+|\b(?:nach|spalte|summe|column|by)\s+)(?<col>[A-Za-z]{1,3})(?![^\s<>=!;])", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase), BarHeading = new Regex(@"(?:^filtere?\s+|\b(?:nach|spalte|summe|column|by)\s+)(?!(?:rows?|zeilen|leere?|nicht)\s)(?:""(?<name>[^""]*)""|„(?<name>[^“]*)“|“(?<name>[^”]*)”|'(?<name>[^']*)'|(?<name>[^\s<>=!;""„“”']+))", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase), BarAssignments = new Regex(@"^[^\s:=]+(?:\s+[^\s:=]+)?\s*\??\s*:\s*(?<rest>.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         private CommandConsole commandWindow;
-        private static readonly Regex FilterPrompt = new Regex(@"\b(?:filter|zeig|blende|behalte)\s+(?:mir\s+)?(?:alle\s+)?(?:nur\s+)?(.+)$", RegexOptions.CultureInvariant);
-        private static readonly Regex GermanFilter = new Regex(@"^Spalte\s+(\$?[A-Za-z]{1,3})\s*(=|≠|<|>|≤|<=|≥|>=|enthält)\s*(.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-        private static readonly Regex NavigateCell = new Regex(@"^(?:gehe?|geh|springe?|navigiere?|ziele?|zielen|navigate|goto|go|jump)(?:\s+(?:zu|zur|zum|nach|to))?\s+(?:zelle?\s+)?(.+!\$?[A-Za-z]{1,3}\$?\d{1,6})\s*$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-        private static readonly Regex NavigateSheet = new Regex(@"^(?:gehe?|geh|springe?|navigiere?|ziele?|zielen|navigate|goto|go|jump)(?:\s+(?:zu|zur|zum|nach|to))?\s+(?:in\s+)?(?:Tabelle|Blatt|Arbeitsblatt|Sheet)\s+(.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        private static readonly Regex FilterPrompt = new Regex(@"^filter\s+rows?\s+(?:(?:by|in|column|in\s+column)\s+)?(?:(?<column>" + ConsoleColumn + @")\s+)?(?:for|contains|containing|with|matching)\s+(?:(?:value|word|text)(?:/(?:value|word|text))*\s+)?(?<text>.+)$", CommandOptions);
+        private static readonly Regex GermanFilter = new Regex(@"^(?:filtere|zeige)\s+(?:(?:nur|alle)\s+)?zeilen\s+(?:(?:in|aus)\s+(?:der\s+)?spalte\s+(?<column>" + ConsoleColumn + @")\s+)?(?:nach|mit)\s+(?<text>.+)$", CommandOptions);
+        private static readonly Regex NavigateCell = new Regex(@"^(?:(?:gehe?|geh|springe?|navigiere?|ziele?|zielen|navigate|goto|go|jump)(?:\s+(?:zu|zur|zum|nach|to))?|zu)\s+(?:zelle?\s+)?(?<cell>\$?[A-Za-z]{1,3}\$?\d{1,6})\s*$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        private static readonly Regex NavigateSheet = new Regex(@"^(?:(?:gehe?|geh|springe?|navigiere?|ziele?|zielen|navigate|goto|go|jump|wechsle|wechsel)(?:\s+(?:zu|zur|zum|nach|to))?\s+(?:in\s+)?(?:Tabelle|Tabellenblatt|Blatt|Arbeitsblatt|Sheet)|blatt)\s+(?<sheet>.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private CommandSheetContext commandContext;
         private bool commandContextValid;
 
         private const string ConsoleRange = @"\$?[A-Za-z]{1,3}\$?[0-9]{1,6}(?::\$?[A-Za-z]{1,3}\$?[0-9]{1,6})?";
         private const string ConsoleColumn = "(?:(?:\"[^\"]*\"|„[^“]*“|“[^”]*”|'[^']*')|[^\\s<>=!]+)";
 
-        private static readonly Regex NumberFilter = new Regex(@"^(?:Zeige|Zeig|Show|Filtere)\s+(?:mir\s+)?(?:nur\s+)?Zeilen(?:\s+auf\s+dem\s+Arbeitsblatt)?\s+(\$?[A-Za-z]{1,3})\s*(größer als|mehr als|größer|mehr|liegt vor|kleiner als|weniger als|kleiner|weniger|zwischen|entspricht|greater than|more than|greater|more|is between|less than|less|between|equal to|equals|between)\s*(-?(?:\d+(?:\.\d+)?|\.\d+))(?:\s+(?:und|bis|and|to)\s+(-?(?:\d+(?:\.\d+)?|\.\d+)))?\s*$");
-        private static readonly Regex RangeSort;
-        private static readonly Regex RangeReplace;
-        private static readonly Regex ObjectRange;
-        private static readonly Regex ObjectShow;
+        private static readonly Regex NumberFilter = new Regex(@"^filter\s+(?!(?:rows?|zeilen)\s)(?<column>" + ConsoleColumn + @")\s*(?<operator>>=|<=|<>|!=|>|<|=(?=\s*-?(?:\d+(?:[.,]\d+)?|[.,]\d+)$))\s*(?<value>.+)$", CommandOptions);
+        private static readonly Regex RangeSort = new Regex(@"^sortiere?\s+(?<area>" + ConsoleRange + @")\s+nach\s+(?<column>" + ConsoleColumn + @")(?:\s+(?<order>aufsteigend|absteigend))?$", CommandOptions);
+        private static readonly Regex RangeReplace = new Regex(@"^ersetze(?<preview>\?)?\s+(?<old>" + QuotedArgument + @"|\S+)\s+durch\s+(?<new>" + QuotedArgument + @"|\S+)\s+in\s+(?<area>" + ConsoleRange + @")$", CommandOptions);
+        private static readonly Regex ObjectRange = new Regex(@"^(?<edit>ändere\s+)?(?<type>benenne|bereich|tabelle|diagramm|pivot|dropdown|markiere)\s+(?<area>" + ConsoleRange + @")\s+als\s+(?<name>" + QuotedArgument + @"|[^\s""„“”']+)(?:\s+mit\s+(?<settings>.+))?$", CommandOptions);
+        private static readonly Regex ObjectShow = new Regex(@"^zeige\s+(?<type>bereich|tabelle|diagramm|pivot|dropdown)\s+(?<name>.+)$", CommandOptions);
 
         private ToolStripMenuItem filterMenu, clearFilter, clearColumnFilter, clearWorkbookFilter;
         private bool filterPending;
@@ -122,7 +122,7 @@ namespace wellavel
 
         private System.Collections.Generic.List<int> entrySelection;
         private bool entrySelectionTooLarge;
-        private static readonly Regex EditReferences = new Regex(@"\$?[A-Za-z]{1,3}\$?[1-9][0-9]{0,5}");
+        private static readonly Regex EditReferences = new Regex(@"""(?:[^""]|"""")*""|'(?:[^']|'')*'|\[[^\[\]\r\n]+\]|(?<![A-Za-z0-9_.$])(?<address>" + ReferenceLeaf + @")(?![A-Za-z0-9_.$]|\s*[!(])");
         private bool suppressGridPush;
 
         private static readonly DashboardTemplate[] DashboardTemplates =
@@ -144,27 +144,27 @@ namespace wellavel
 
         private const string CommandAddress = @"\$?[A-Za-z]{1,3}\$?[0-9]{1,6}";
         private const RegexOptions CommandOptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-        private static readonly Regex CreateSheetPrompt;
-        private static readonly Regex CopyClause;
-        private static readonly Regex CopyDestination;
-        private static readonly Regex WriteValuePrompt;
-        private static readonly Regex SetValuePrompt;
-        private static readonly Regex FormulaStart;
-        private static readonly Regex ColumnFillPrompt;
-        private static readonly Regex RangeFillPrompt;
+        private static readonly Regex CreateSheetPrompt = new Regex(@"^(?:erstelle|create)\s+(?:(?:ein|eine|einen|a|an)\s+)?(?:neues|neue|neuen|new)\s+(?:tabellenblatt|arbeitsblatt|blatt|sheet|worksheet)(?<rest>\s.*)?$", CommandOptions);
+        private static readonly Regex CopyClause = new Regex(@"\b(?:und|and)\s+(?:kopiere|copy)(?:\s+(?:(?:die|den|das|the)\s+)?(?:inhalte?|werte?|ergebnis|bereich|contents?|values?|result|range)(?:\s+(?:von|aus|of|from))?)?\s+", CommandOptions);
+        private static readonly Regex CopyDestination = new Regex(@"\s+(?:nach|in|ab|to|into|at)\s+(?:(?:zelle|cell)\s+)?(?:(?<cell>" + CommandAddress + @")|(?:das|dem|den|the)\s+(?:neuen?\s+|new\s+)?(?:tabellenblatt|arbeitsblatt|blatt|sheet|worksheet))$", CommandOptions);
+        private static readonly Regex WriteValuePrompt = new Regex(@"^(?:schreibe?|trage|write|enter|put|type)\s+(?:(?:a|an|the)\s+(?=[""„“']))?(?<value>.+?)\s+(?:in|into|nach|to)\s+(?:(?:die\s+)?(?:zelle|cell)\s+)?(?<cell>" + CommandAddress + @")(?:\s+ein)?$", CommandOptions);
+        private static readonly Regex SetValuePrompt = new Regex(@"^(?:setze|set)\s+(?:(?:die\s+)?(?:zelle|cell)\s+)?(?<cell>" + CommandAddress + @")\s+(?:auf|to)\s+(?<value>.+)$", CommandOptions);
+        private static readonly Regex FormulaStart = new Regex(@"^[\p{L}_][\p{L}0-9_.]*\s*\(");
+        private static readonly Regex ColumnFillPrompt = new Regex(@"^" + FillVerb + @"\s+(?:in\s+)?(?:(?:die|der)\s+)?(?:spalte|column)\s+(?<column>[A-Za-z]{1,3})\s+(?:(?:mit|with)\s+)?(?<value>.+?)(?:\s+ein)?$", CommandOptions);
+        private static readonly Regex RangeFillPrompt = new Regex(@"^" + FillVerb + @"\s+(?:(?:den\s+)?(?:bereich|range)\s+)?(?<from>" + CommandAddress + @"):(?<to>" + CommandAddress + @")\s+(?:mit|with)\s+(?<value>.+)$", CommandOptions);
 
-        private static readonly string[] ObjectTypes;
-        private static readonly string[] SummaryTypes;
+        private static readonly string[] ObjectTypes = { "Benannter Bereich", "Tabelle", "Dropdownliste", "Bedingte Formatierung", "Diagramm", "Pivot-Auswertung" };
+        private static readonly string[] SummaryTypes = { "Summe", "Anzahl", "Mittelwert", "Minimum", "Maximum" };
         private const string ReferenceLeaf = @"\$?[A-Za-z]{1,3}\$?[1-9][0-9]{0,5}";
-        private static readonly Regex StructuralRefs;
+        private static readonly Regex StructuralRefs = new Regex(@"(?<text>""(?:[^""]|"""")*""|\[[^\[\]\r\n]+\])|(?<![A-Za-z0-9_.$])(?:(?<sheet>'(?:[^']|'')+'|[A-Za-z_][A-Za-z0-9_.]*)!)?(?<a>" + ReferenceLeaf + @")(?::(?<b>" + ReferenceLeaf + @"))?(?<spill>#)?(?![A-Za-z0-9_.$]|\s*[!(])");
         private const string AllSheets = @"(?:(?:über\s+alle|auf\s+allen|in\s+allen)\s+tabellenblättern?|(?:across|on|in)\s+all\s+(?:worksheets|sheets))";
         private const string FillVerb = "(?:fülle|fühle|fuelle|fuehle|befülle|fill)";
         private const string QuotedArgument = "(?:\"[^\"]*\"|„[^“]*“|“[^”]*”|'[^']*')";
-        private static readonly Regex WorkbookFillPrefix;
-        private static readonly Regex WorkbookFillSuffix;
-        private static readonly Regex HeadingAssignment;
-        private static readonly Regex ShortWorkbookFill;
-        private static readonly Regex ShortHeadingAssignment;
+        private static readonly Regex WorkbookFillPrefix = new Regex(@"^" + FillVerb + @"\s+" + AllSheets + @"\s+(?<clauses>.+)$", CommandOptions);
+        private static readonly Regex WorkbookFillSuffix = new Regex(@"^" + FillVerb + @"\s+(?<clauses>.+?)\s+" + AllSheets + @"$", CommandOptions);
+        private static readonly Regex HeadingAssignment = new Regex(@"\G(?:(?:die|der|the)\s+)?(?:(?:spalten?|column)\s+)?(?<heading>" + QuotedArgument + @"|[^\s""„“”']+)\s+(?:mit|with)\s+(?:(?<literal>text)\s+)?(?<value>" + QuotedArgument + @"|\S+?)(?=,\s|\s+(?:und|and)\s|$)(?<and>,?\s+(?:und|and)\s+|,\s+)?", CommandOptions);
+        private static readonly Regex ShortWorkbookFill = new Regex(@"^(?<scope>alle|blatt)(?:\s+(?<empty>leer))?\s*(?<preview>\?)?\s*:\s*(?<clauses>.*)$", CommandOptions);
+        private static readonly Regex ShortHeadingAssignment = new Regex(@"\G\s*(?<heading>" + QuotedArgument + @"|[^=;]+?)\s*=\s*(?<value>" + QuotedArgument + @"(?=\s*(?:;|$))|[^;]*)(?:(?<and>;)\s*|$)", CommandOptions);
 
         private static bool ChartNumber(object value, out double result)
         {
