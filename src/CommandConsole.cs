@@ -481,9 +481,9 @@ internal sealed class CommandConsole : Form
     {
         // Only unmodified Up and Down browse history, and only when history is not empty.
         if ((e.KeyCode != Keys.Up && e.KeyCode != Keys.Down) || e.Modifiers != Keys.None || history.Count == 0) return;
-        // The unsent text is saved only when leaving the new line, so browsing never overwrites
-        // the draft.
-        if (historyPosition == history.Count && e.KeyCode == Keys.Up) draft = input.Text;
+        // The unsent text is saved only while on the new line, so browsing never overwrites the
+        // draft and Down there keeps the typed text.
+        if (historyPosition == history.Count) draft = input.Text;
         // Clamped to 0..history.Count; with 3 entries, Up goes 3 → 2 → 1 → 0 and stays at 0, and
         // Down from 2 returns to 3, the draft.
         historyPosition = Math.Max(0, Math.Min(history.Count, historyPosition +

@@ -196,8 +196,8 @@ internal static class CommandUnderstanding
         });
         // The leading and trailing spaces let every phrase in Phrases match with spaces on both
         // sides, even at the very start or end. Commas become separate tokens here, and the next
-        // step joins decimal commas back together.
-        text = " " + text.ToLowerInvariant().Replace("?", " ").Replace("!", " ").Replace(",", " , ") + " ";
+        // step joins decimal commas back together. A "!" of "!=" is kept for the operator.
+        text = " " + Regex.Replace(text.ToLowerInvariant().Replace("?", " "), "!(?!=)", " ").Replace(",", " , ") + " ";
         text = Regex.Replace(text, @"(>=|<=|<>|!=|=|>|<)", " $1 ");
         // Undoes the comma spacing between digits, so "3,5" reaches Number() as one token instead
         // of "3", ",", "5".

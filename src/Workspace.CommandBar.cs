@@ -97,9 +97,9 @@ namespace wellavel {
                     // Arrows with modifiers, or with no history yet, keep their normal behaviour.
                     if (e.Modifiers != Keys.None || barHistory.Count == 0) break;
                     e.SuppressKeyPress = true;
-                    // The draft is saved only when stepping up out of the draft slot, so moving
-                    // within history never overwrites it.
-                    if (barHistoryPosition == barHistory.Count && e.KeyCode == Keys.Up)
+                    // The draft is saved only while in the draft slot, so moving within history
+                    // never overwrites it and Down there keeps the typed text.
+                    if (barHistoryPosition == barHistory.Count)
                         barDraft = commandInput.Text;
                     // Position runs from 0 to Count, and Count is the draft slot. Example: with 3
                     // entries at position 3, Up gives 2 and Down stays at 3, which shows the draft
