@@ -63,8 +63,10 @@ namespace wellavel
         internal T Run<T>(IWin32Window owner, Func<CancellationToken, T> operation)
         {
             Task<T> work = null;
-            // Work starts only after the dialog is shown, so Limit is measured from that moment.
-            Shown += async (sender, args) =>
+            // Work starts only after the dialog is shown and the messages already queued have run,
+            // so Limit is measured from that moment. Mono raises Shown before its dialog loop
+            // starts; a slow message still queued then would hold up the timers for the whole read.
+            Shown += (sender, args) => BeginInvoke((Action)(async () =>
             {
                 started = DateTime.UtcNow;
                 watchdog.Interval = 250;
@@ -96,7 +98,7 @@ namespace wellavel
                 try { await work; } catch (Exception) { }
                 if (abandoned) return;
                 complete = true; watchdog.Stop(); Close();
-            };
+            }));
             UiLanguage.Show(this, owner);
             if (timedOut) throw new TimeoutException();
             if (abandoned) throw new OperationCanceledException();

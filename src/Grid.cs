@@ -18,6 +18,8 @@ namespace wellavel
         readonly FieldInfo individualRowState;
         readonly System.Action invalidateRowCounts;
         readonly System.Action invalidateRowHeights;
+        // Mono scrolls by this field and leaves FirstDisplayedScrollingRowIndex as last assigned.
+        readonly FieldInfo firstShownRow = typeof(DataGridView).GetField("first_row_index", BindingFlags.Instance | BindingFlags.NonPublic);
         public Grid()
         {
             DoubleBuffered = true;
@@ -32,6 +34,8 @@ namespace wellavel
             // exception.
             if (method != null) setRowState = (System.Action<int, DataGridViewElementStates, bool>)System.Delegate.CreateDelegate(typeof(System.Action<int, DataGridViewElementStates, bool>), Rows, method, false);
         }
+        /// <summary>The first displayed scrolling row, read where the framework keeps it.</summary>
+        internal int FirstShownRow { get { return firstShownRow == null ? FirstDisplayedScrollingRowIndex : (int)firstShownRow.GetValue(this); } }
         System.Action BindRowCache(string name)
         {
             var method = typeof(DataGridViewRowCollection).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);

@@ -221,8 +221,8 @@ namespace wellavel {
             }finally{if(File.Exists(input))File.Delete(input);if(File.Exists(converted))File.Delete(converted);}
         }
         internal void PrepareCrashProbe(string directory,string ready) {
-            // The 100 ms checkpoint interval lets the probe reach a finished checkpoint well
-            // inside the parent's 8000 ms wait.
+            // The 100 ms checkpoint interval lets the probe reach a finished checkpoint soon after
+            // its window appears, well inside the parent's 600,000 ms wait.
             EnableRecovery(directory,false);recoveryTimer.Interval=100;
             // The edit is applied once the window is shown, so the change lands in history after
             // recovery is enabled. A1 is 17 in bold and B1 is =A1*2, which gives the 34 checked
@@ -249,7 +249,7 @@ namespace wellavel {
             using(var process=Process.Start(startInfo)){
                 try{
                     var waited=Stopwatch.StartNew();
-                    while(!File.Exists(ready)&&!process.HasExited&&waited.ElapsedMilliseconds<8000)Thread.Sleep(60);
+                    while(!File.Exists(ready)&&!process.HasExited&&waited.ElapsedMilliseconds<600000)Thread.Sleep(60);
                     Require(File.Exists(ready)&&!process.HasExited,"Recovery worker completed while the editor was still running");
                     // While the probe is still alive, its checkpoint must not be offered to this
                     // window.

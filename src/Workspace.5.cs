@@ -255,6 +255,8 @@ namespace wellavel {
             ClearFullColumn(); grid.ClearSelection();
             // The DataGridView indexer takes the column first, then the row.
             grid.CurrentCell = grid[key % 200, key / 200];
+            // Mono can stop a long scroll short of the cell; a second move brings it on screen.
+            if (!grid.CurrentCell.Displayed) grid.CurrentCell = grid[key % 200, key / 200];
             grid.CurrentCell.Selected = true; UpdateEditor();
         }
         private void ChangeText(int key, string text) {

@@ -156,7 +156,7 @@ namespace wellavel
                 foreach (int row in enlargedRows.Where(row => !wrappedCells.Contains(row)).ToArray())
                     SetWrappedRowHeight(row, DefaultRowHeight); // Restore rows whose wrapped content was cleared
                 if (wrappedCells.Count == 0) return;
-                int first = grid.FirstDisplayedScrollingRowIndex;
+                int first = grid.FirstShownRow;
                 // A frozen first row lies outside the scrolling rows, so it is measured on its
                 // own.
                 if (grid.Rows[0].Frozen && grid.Rows[0].Visible) MeasureWrappedRow(0);

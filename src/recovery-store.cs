@@ -21,14 +21,22 @@ namespace wellavel{
   /// <summary>
   /// CreateNew throws if the lock already exists, so a new id never takes over existing files.
   /// </summary>
-  public RecoveryStore(string root):this(root,Guid.NewGuid().ToString("N")){claim=File.Open(LockPath,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None);}
+  public RecoveryStore(string root):this(root,Guid.NewGuid().ToString("N")){claim=File.Open(LockPath,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None);Hold();}
   RecoveryStore(string root,string id){this.root=root;this.id=id;Directory.CreateDirectory(root);}
+  /// <summary>
+  /// Mono enforces FileShare.None only within one process, so a byte lock keeps other processes
+  /// out. Closing any handle to a file drops this process's byte locks on it, so a lock file held
+  /// here is never opened again here.
+  /// </summary>
+  static readonly HashSet<string> held=new HashSet<string>();
+  void Hold(){claim.Lock(0,1);lock(held)held.Add(LockPath);}
   public static RecoveryStore TryClaim(string root,string id){
    // Only 32-hex-digit ids pass, so no path separators or extra dots reach Path.Combine.
    Guid unused;if(!Guid.TryParseExact(id,"N",out unused))return null;
    var store=new RecoveryStore(root,id);
    // A lock left by a crashed process is reopened. An IOException means another process holds it.
-   try{store.claim=File.Open(store.LockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){return null;}
+   lock(held)if(held.Contains(store.LockPath))return null;
+   try{store.claim=File.Open(store.LockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);store.Hold();}catch(IOException){if(store.claim!=null)store.claim.Dispose();return null;}
    // With no checkpoint there is nothing to recover. Dispose then removes the lock.
    if(File.Exists(store.Current)||File.Exists(store.Previous))return store;
    store.Dispose();return null;
@@ -80,6 +88,6 @@ namespace wellavel{
   /// The handle is closed first because the FileShare.None handle blocks deletion. The lock is kept
   /// while a checkpoint remains.
   /// </summary>
-  public void Dispose(){if(claim==null)return;claim.Dispose();claim=null;if(!File.Exists(Current)&&!File.Exists(Previous)){try{File.Delete(LockPath);}catch(IOException){}catch(UnauthorizedAccessException){}}}
+  public void Dispose(){if(claim==null)return;claim.Dispose();claim=null;lock(held)held.Remove(LockPath);if(!File.Exists(Current)&&!File.Exists(Previous)){try{File.Delete(LockPath);}catch(IOException){}catch(UnauthorizedAccessException){}}}
  }
 }

@@ -1,8 +1,25 @@
 using System;
+using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 namespace wellavel{
  sealed class SpreadsheetCell:DataGridViewTextBoxCell{
+  // Mono's text box cell keeps its own editor in this private field and shows it in place of the
+  // one EditType made. .NET has no such field.
+  static readonly FieldInfo ownEditor=typeof(DataGridViewTextBoxCell).GetField("editingControl",BindingFlags.Instance|BindingFlags.NonPublic);
   public override Type EditType{get{return typeof(SpreadsheetEditor);}}
+  public override void InitializeEditingControl(int rowIndex,object initialFormattedValue,DataGridViewCellStyle dataGridViewCellStyle){
+   // Handed the grid's SpreadsheetEditor, Mono's cell keeps that one.
+   if(ownEditor!=null&&DataGridView!=null&&DataGridView.EditingControl is SpreadsheetEditor)ownEditor.SetValue(this,DataGridView.EditingControl);
+   base.InitializeEditingControl(rowIndex,initialFormattedValue,dataGridViewCellStyle);
+  }
+  public override bool Displayed{get{
+   // Mono never sets Displayed, so there the cell's display rectangle must overlap the grid.
+   if(base.Displayed)return true;
+   if(DataGridView==null||RowIndex<0)return false;
+   var shown=Rectangle.Intersect(DataGridView.ClientRectangle,DataGridView.GetCellDisplayRectangle(ColumnIndex,RowIndex,false));
+   return shown.Width>0&&shown.Height>0;
+  }}
  }
  sealed class SpreadsheetEditor:DataGridViewTextBoxEditingControl{
   public SpreadsheetEditor(){Multiline=true;WordWrap=false;}
