@@ -23,7 +23,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var cells = new Dictionary<int, Cell> { { 0, new Cell { Text = "Team" } }, { 1, new Cell { Text = "Betrag" } } };
                 for (int row = 1; row <= 3; row++) { cells[Book.Key(row, 0)] = new Cell { Text = "T" + row }; cells[Book.Key(row, 1)] = new Cell { Text = (row * 7).ToString() }; }
                 WindowFixture.Call(window, "ApplyCells", cells);

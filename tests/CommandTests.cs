@@ -14,7 +14,7 @@ namespace wellavel.Tests
 
         private static void Fresh(Workspace w)
         {
-            WindowFixture.Call(w, "SetBook", new Book(), null, false, null, null);
+            WindowFixture.NewBook(w);
             WindowFixture.Call(w, "PasteData", new DataObject(DataFormats.UnicodeText, "Kunde\tStatus\tBetrag\r\nAlpha\tOffen\t120\r\nBeta\tErledigt\t80\r\nGamma\tOffen\t310\r\nGamma\tOffen\t310"), false);
         }
         private static ConsoleReply Run(Workspace w, string prompt) { return (ConsoleReply)WindowFixture.Call(w, "RunConsolePrompt", prompt); }

@@ -15,7 +15,7 @@ namespace wellavel.Tests
         private readonly WindowFixture fixture;
         public ConsoleTests(WindowFixture fixture) { this.fixture = fixture; }
 
-        private static void Fresh(Workspace w, string rows) { WindowFixture.Call(w, "SetBook", new Book(), null, false, null, null); WindowFixture.Call(w, "PasteData", new DataObject(DataFormats.UnicodeText, rows), false); }
+        private static void Fresh(Workspace w, string rows) { WindowFixture.NewBook(w); WindowFixture.Call(w, "PasteData", new DataObject(DataFormats.UnicodeText, rows), false); }
         private const string Orders = "Kunde\tStatus\tBetrag\r\nAlpha\tOffen\t120\r\nBeta\tErledigt\t80\r\nGamma\tOffen\t310\r\nGamma\tOffen\t310";
         private static T Find<T>(Control root, string name) where T : Control { return (T)root.Controls.Find(name, true).Single(); }
         private static void Key(Control control, Keys key) { typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) }); }

@@ -24,7 +24,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 object template = Template("BusinessTemplates", id);
                 WindowFixture.Call(window, "CreateBusinessSource", template, true);
                 var args = new object[] { WindowFixture.Field<Sheet>(window, "sheet"), template, 0 };
@@ -43,7 +43,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 object template = Template("DashboardTemplates", id);
                 WindowFixture.Call(window, "CreateDashboardSource", template, true);
                 var args = new object[] { WindowFixture.Field<Sheet>(window, "sheet"), template, 0 };
@@ -57,7 +57,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 WindowFixture.Call(window, "CreateBusinessSource", Template("BusinessTemplates", "budget"), true);
                 WindowFixture.Call(window, "ChangeText", 3, "Kasse");
                 var error = Assert.Throws<InvalidOperationException>(() => WindowFixture.Call(window, "RunDashboardCommand", "dashboard"));

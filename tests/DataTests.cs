@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static wellavel.Tests.WindowFixture;
 
 namespace wellavel.Tests;
 
@@ -16,7 +17,6 @@ public sealed class DataTests
     public DataTests(WindowFixture fixture) { this.fixture = fixture; }
 
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-    static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
     static object Call(object target, string name, params object[] args) => WindowFixture.Call(target, name, args);
     static object Get(object target, string name) => target.GetType().GetField(name, Any).GetValue(target);
     static object Kind(string type, string name) => Enum.Parse(typeof(Workspace).GetNestedType(type, BindingFlags.NonPublic), name);
@@ -29,9 +29,6 @@ public sealed class DataTests
     static T Named<T>(Control root, string name) where T : Control { return All(root).OfType<T>().Single(control => control.Name == name || control.AccessibleName == name); }
     static ComboBox[] Boxes(Form dialog) => All(dialog).OfType<ComboBox>().OrderBy(box => box.Top).ThenBy(box => box.Left).ToArray();
 
-    /// <summary>A fresh book with cells given as "A1=text" (so "A1==B1" holds a formula).</summary>
-    static void Start(Workspace w, params string[] cells) { Call(w, "SetBook", new Book(), null, false, null, null); if (cells.Length > 0) Put(w, cells); }
-    static void Put(Workspace w, params string[] cells) => Call(w, "ApplyCells", cells.ToDictionary(cell => Key(cell.Substring(0, cell.IndexOf('='))), cell => new Cell { Text = cell.Substring(cell.IndexOf('=') + 1) }));
     static string Show(Workspace w, params string[] cells) { var calculator = WindowFixture.Field<Calculator>(w, "calculator"); return string.Join("|", cells.Select(a => calculator.Display(Page(w), Key(a)))); }
     static void Go(Workspace w, string cell) => Call(w, "MoveByKeys", Key(cell), false);
     static void Select(Workspace w, string from, string to) { Go(w, from); Call(w, "MoveByKeys", Key(to), true); }
@@ -71,7 +68,7 @@ public sealed class DataTests
     [Fact]
     public void SortDialogOrdersRowsByTwoColumnsBelowTheHeader() => fixture.Run(w =>
     {
-        Start(w, "A1=Name", "B1=Menge", "A2=Birne", "B2=4", "A3=Apfel", "B3=2", "A4=Cola", "B4=1", "A5=Apfel", "B5=12");
+        NewBook(w, "A1=Name", "B1=Menge", "A2=Birne", "B2=4", "A3=Apfel", "B3=2", "A4=Cola", "B4=1", "A5=Apfel", "B5=12");
         Go(w, "B3");
         Modal(() => Call(w, "EditSort"), dialog =>
         {
@@ -88,7 +85,7 @@ public sealed class DataTests
     [Fact]
     public void QuickSortWidensAColumnToItsBlockWithinTheSelectedRows() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "C1=Notiz", "A2=Nord", "B2=5", "C2=n", "A3=Süd", "B3=20", "C3=s", "A4=West", "B4=10", "C4=w", "A6=Ost", "B6=99");
+        NewBook(w, "A1=Team", "B1=Betrag", "C1=Notiz", "A2=Nord", "B2=5", "C2=n", "A3=Süd", "B3=20", "C3=s", "A4=West", "B4=10", "C4=w", "A6=Ost", "B6=99");
         Select(w, "B1", "B4"); Call(w, "QuickSort", true);
         Assert.Equal("Team|Süd|West|Nord||Ost", Show(w, "A1", "A2", "A3", "A4", "A5", "A6"));
         Assert.Equal("s|w|n", Show(w, "C2", "C3", "C4"));
@@ -99,7 +96,7 @@ public sealed class DataTests
     [Fact]
     public void SortOrdersValueKindsAndRefusesUnsafeAreas() => fixture.Run(w =>
     {
-        Start(w, "A1=Wert", "A2=3", "A3=b", "A4=TRUE", "A5==1/0", "B6=leer", "A7=A", "A8=1");
+        NewBook(w, "A1=Wert", "A2=3", "A3=b", "A4=TRUE", "A5==1/0", "B6=leer", "A7=A", "A8=1");
         Action<string, bool> sort = (end, descending) => Call(w, "SortArea", Area("A1", end), true, 0, descending, -1, false);
         string[] column = { "A1", "A2", "A3", "A4", "A5", "A6", "A7", "A8" };
         // Numbers, text and booleans swap with the direction; errors and empty cells stay last.
@@ -123,7 +120,7 @@ public sealed class DataTests
     public void RemoveDuplicatesAsksThenKeepsFirstOfEqualRows() => fixture.Run(w =>
     {
         // apfel/2 repeats Apfel/2 ignoring case, and 45292 is the serial of 2024-01-01; the text '2 differs from the number 2.
-        Start(w, "A1=Obst", "B1=Menge", "A2=Apfel", "B2=2", "A3=apfel", "B3=2", "A4=Apfel", "B4='2", "A5=Datum", "B5=2024-01-01", "A6=datum", "B6=45292", "A7=Birne", "B7=1");
+        NewBook(w, "A1=Obst", "B1=Menge", "A2=Apfel", "B2=2", "A3=apfel", "B3=2", "A4=Apfel", "B4='2", "A5=Datum", "B5=2024-01-01", "A6=datum", "B6=45292", "A7=Birne", "B7=1");
         string[] column = { "A2", "A3", "A4", "A5", "A6", "A7" };
         Select(w, "A1", "B7");
         Modal(() => Call(w, "RemoveDuplicates"), box => box.DialogResult = DialogResult.Cancel);
@@ -137,7 +134,7 @@ public sealed class DataTests
     [Fact]
     public void FillDownAndRightCopyTheFirstCellWithShiftedFormulas() => fixture.Run(w =>
     {
-        Start(w, "A1=2", "A2=3", "A3=4", "B1==A1*2");
+        NewBook(w, "A1=2", "A2=3", "A3=4", "B1==A1*2");
         Select(w, "B1", "B3"); Call(w, "FillSelection", false);
         Select(w, "B1", "D1"); Call(w, "FillSelection", true);
         Assert.Equal(new[] { "=A2*2", "=A3*2", "=B1*2", "=C1*2" }, new[] { "B2", "B3", "C1", "D1" }.Select(a => Page(w).Read(Key(a)).Text));
@@ -153,7 +150,7 @@ public sealed class DataTests
     [Fact]
     public void FilterDialogCombinesAConditionWithAValueList() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=5", "A3=Süd", "B3=20", "A4=Nord", "B4=30", "A5=West", "B5=40");
+        NewBook(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=5", "A3=Süd", "B3=20", "A4=Nord", "B4=30", "A5=West", "B5=40");
         Filter(w, "B", dialog => Condition(dialog, "Größer als", "10"));
         Assert.Equal(new[] { 1 }, Hidden(w));
         Filter(w, "A", dialog =>
@@ -170,7 +167,7 @@ public sealed class DataTests
     [Fact]
     public void QuickFiltersClearByColumnSheetAndWorkbook() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Notiz", "A2=Nord", "B2=x", "A3=Süd", "A4=West", "B4=y", "A5==\"\"");
+        NewBook(w, "A1=Team", "B1=Notiz", "A2=Nord", "B2=x", "A3=Süd", "A4=West", "B4=y", "A5==\"\"");
         Sheet first = Page(w);
         Quick(w, "B1", "NotBlank"); Quick(w, "A1", "Blank");
         Assert.Equal(new[] { 1, 2, 3, 4 }, Hidden(w));
@@ -203,7 +200,7 @@ public sealed class DataTests
     public void EachDialogConditionKeepsItsRows(string label, string text, int[] shown, string end = "") => fixture.Run(w =>
     {
         // Text conditions read the shown text; number conditions take numbers and dates, never the text '10.
-        Start(w, "A1=Wert", "A2=Nord", "A3=5", "A4=10", "A5='10", "A6==\"\"", "A7=Nordwest", "A8=2024-01-02");
+        NewBook(w, "A1=Wert", "A2=Nord", "A3=5", "A4=10", "A5='10", "A6==\"\"", "A7=Nordwest", "A8=2024-01-02");
         Filter(w, "A", dialog => Condition(dialog, label, text, end));
         Assert.Equal(Enumerable.Range(1, 7).Except(shown), Hidden(w));
     });
@@ -211,7 +208,7 @@ public sealed class DataTests
     [Fact]
     public void FilterDialogAppliesOnlyCompleteConditions() => fixture.Run(w =>
     {
-        Start(w, "A1=5", "A2=5", "A3=10", "A4=x");
+        NewBook(w, "A1=5", "A2=5", "A3=10", "A4=x");
         Filter(w, "A", dialog =>
         {
             var apply = Named<Button>(dialog, "ApplyRowFilter"); var text = Named<TextBox>(dialog, "FilterText"); var end = Named<TextBox>(dialog, "FilterEnd");
@@ -235,7 +232,7 @@ public sealed class DataTests
     [Fact]
     public void SummaryDialogWritesAveragesToANewSheet() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=10", "A3=Süd", "B3=4", "A4=Nord", "B4=20");
+        NewBook(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=10", "A3=Süd", "B3=4", "A4=Nord", "B4=20");
         Go(w, "A1");
         Modal(() => Call(w, "ShowSummary"), dialog =>
         {
@@ -253,7 +250,7 @@ public sealed class DataTests
     [Fact]
     public void SummaryGroupsByValueKindAndSkipsHiddenRows() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "C1=Sichtbar", "A2=Nord", "B2=10", "C2=ja", "A3=nord", "B3=20", "C3=ja", "A4=1", "B4=5", "C4=ja",
+        NewBook(w, "A1=Team", "B1=Betrag", "C1=Sichtbar", "A2=Nord", "B2=10", "C2=ja", "A3=nord", "B3=20", "C3=ja", "A4=1", "B4=5", "C4=ja",
             "A5='1", "B5=7", "C5=ja", "B6=3", "C6=ja", "A7=Süd", "B7=x", "C7=ja", "A8=West", "B8=100");
         Quick(w, "C1", "NotBlank");
         Func<string, string> rows = kind => { var result = (Sheet)Call(w, "BuildSummary", Area("A1", "C8"), 0, 1, Kind("SummaryKind", kind), kind, false); return string.Join("|", Enumerable.Range(0, 7).Select(row => result.Read(Book.Key(row, 0)).Text + "=" + result.Read(Book.Key(row, 1)).Text)); };
@@ -268,7 +265,7 @@ public sealed class DataTests
     [Fact]
     public void StatisticsSumSelectionsAndCountVisibleCells() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=8", "A3=Süd", "B3=15", "A4=Nord", "B4=-2", "A5=West", "B5==1/0", "A6=Ost", "B6=x", "B7=100");
+        NewBook(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=8", "A3=Süd", "B3=15", "A4=Nord", "B4=-2", "A5=West", "B5==1/0", "A6=Ost", "B6=x", "B7=100");
         Select(w, "B1", "B4"); Call(w, "UpdateStatus");
         string status = WindowFixture.Field<Label>(w, "status").Text;
         Assert.Contains("Summe 21", status); Assert.Contains("Mittelwert 7", status);
@@ -281,7 +278,7 @@ public sealed class DataTests
     [Fact]
     public void ManageDialogAddsShowsAndRemovesANamedRange() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=12", "A3=Süd", "B3=25");
+        NewBook(w, "A1=Team", "B1=Betrag", "A2=Nord", "B2=12", "A3=Süd", "B3=25");
         Select(w, "B2", "B3");
         // New, edit, show, remove, close.
         Func<Form, Button[]> buttons = dialog => All(dialog).OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().ToArray();
@@ -310,7 +307,7 @@ public sealed class DataTests
     [Fact]
     public void TablesGrowByRowsRightBelowWithinLimits() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Betrag", "C1=Doppelt", "A2=Nord", "B2=12", "C2==B2*2", "A3=Süd", "B3=25", "C3==B3*2", "E1==SUM(Umsatz[Betrag])");
+        NewBook(w, "A1=Team", "B1=Betrag", "C1=Doppelt", "A2=Nord", "B2=12", "C2==B2*2", "A3=Süd", "B3=25", "C3==B3*2", "E1==SUM(Umsatz[Betrag])");
         Add(w, SheetObjectKind.Table, "Umsatz", "A1", "C3"); Add(w, SheetObjectKind.List, "Teams", "A2", "A3", "Nord\nSüd\nWest");
         Put(w, "A4=West", "B4=5");
         Sheet sheet = Page(w);
@@ -320,7 +317,7 @@ public sealed class DataTests
         Put(w, "B6=1");
         Assert.Equal(Key("C4"), sheet.Objects[0].End);
         // 200 columns times 501 new rows pass the limit of 100,000 new cells; growing into another table is refused.
-        Start(w, "A5=Kopf", "A6=1");
+        NewBook(w, "A5=Kopf", "A6=1");
         Add(w, SheetObjectKind.Table, "Breit", "A1", "GR2"); Add(w, SheetObjectKind.Table, "Zweite", "A5", "B6");
         Assert.Equal("Zu viele neue Tabellenzellen in einem Schritt.", Refused(() => Put(w, Enumerable.Range(3, 501).Select(row => "C" + row + "=x").ToArray())));
         Assert.Equal("Die Tabelle würde eine andere strukturierte Tabelle überlappen.", Refused(() => Put(w, "A3=x", "A4=y", "A5=Neu")));
@@ -337,7 +334,7 @@ public sealed class DataTests
     [InlineData(SheetObjectKind.Highlight, "Hoch", "A1:A2", "viel", 1)] [InlineData(SheetObjectKind.Pivot, "Pivot", "A1:B3", "0,1", 0)]
     public void InvalidObjectsAreRefused(SheetObjectKind kind, string name, string range, string settings, int option) => fixture.Run(w =>
     {
-        Start(w);
+        NewBook(w);
         string[] corners = range.Split(':');
         Assert.StartsWith("Prüfe Name, Zellbereich und Einstellungen.", Refused(() => Add(w, kind, name, corners[0], corners[1], settings, option)));
         Assert.Empty(Page(w).Objects);
@@ -346,7 +343,7 @@ public sealed class DataTests
     [Fact]
     public void FormulaNamesAreUniqueInTheWorkbookOtherNamesPerSheet() => fixture.Run(w =>
     {
-        Start(w);
+        NewBook(w);
         Add(w, SheetObjectKind.NamedRange, "_Umsatz.2024", "A1", "A2"); Add(w, SheetObjectKind.Table, "Kunden", "B1", "C2");
         const string taken = "Dieser Name ist bereits vergeben.";
         Assert.Equal(taken, Refused(() => Add(w, SheetObjectKind.List, "kunden", "D1", "D2", "Ja")));
@@ -359,7 +356,7 @@ public sealed class DataTests
     [Fact]
     public void DropdownListsAcceptOnlyTheirChoicesAndHighlightsWinOverTables() => fixture.Run(w =>
     {
-        Start(w, "A1=Status", "B1=Betrag", "B2=12", "B3=25");
+        NewBook(w, "A1=Status", "B1=Betrag", "B2=12", "B3=25");
         Add(w, SheetObjectKind.List, "Status", "A2", "A3", "Offen\nErledigt"); Add(w, SheetObjectKind.Table, "Liste", "A1", "B3");
         Add(w, SheetObjectKind.Highlight, "Hoch", "B2", "B3", "20", 1); Add(w, SheetObjectKind.Highlight, "Off", "A2", "A3", "off", 0);
         Put(w, "A2=offen", "A3='Erledigt");
@@ -380,7 +377,7 @@ public sealed class DataTests
     [Fact]
     public void PivotDialogAggregatesAndDrillsDownToSourceRows() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Monat", "C1=Betrag", "A2=Nord", "B2=Jan", "C2=10", "A3=Süd", "B3=Jan", "C3=4", "A4=nord", "B4=Feb", "C4=20", "A5=Süd", "B5=Feb", "C5=x");
+        NewBook(w, "A1=Team", "B1=Monat", "C1=Betrag", "A2=Nord", "B2=Jan", "C2=10", "A3=Süd", "B3=Jan", "C3=4", "A4=nord", "B4=Feb", "C4=20", "A5=Süd", "B5=Feb", "C5=x");
         Add(w, SheetObjectKind.Pivot, "Teams", "A1", "C5", "1,3");
         Modal(() => Call(w, "ShowSavedPivot", Page(w).Objects[0], Area("A1", "C5"), w), dialog =>
         {
@@ -405,7 +402,7 @@ public sealed class DataTests
     [Fact]
     public void PivotReportGroupsMonthsAndKeepsTheRowsOfEachValue() => fixture.Run(w =>
     {
-        Start(w, "A1=Team", "B1=Datum", "C1=Betrag", "D1=Menge", "E1=Sichtbar", "A2=Nord", "B2=2026-02-03", "C2=10", "D2=1", "E2=j", "A3=nord", "B3=2026-01-05", "C3=x", "D3=3", "E3=j",
+        NewBook(w, "A1=Team", "B1=Datum", "C1=Betrag", "D1=Menge", "E1=Sichtbar", "A2=Nord", "B2=2026-02-03", "C2=10", "D2=1", "E2=j", "A3=nord", "B3=2026-01-05", "C3=x", "D3=3", "E3=j",
             "B4=2026-02-20", "C4=5", "E4=j", "A5=Süd", "B5=45300", "C5=1e308", "E5=j", "A6=Süd", "B6=2026-01-09", "C6=1e308", "E6=j", "A7=West", "B7=2026-03-01", "C7=1");
         Quick(w, "E1", "NotBlank");
         object report = Call(w, "BuildPivotReport", Area("A1", "E7"), 0, 1, new[] { 2, 3 }, true);
@@ -425,7 +422,7 @@ public sealed class DataTests
     [Fact]
     public void PivotReportRefusesTooManyColumnValuesOrCells() => fixture.Run(w =>
     {
-        Start(w, Enumerable.Range(2, 306).SelectMany(row => new[] { "A" + row + "=" + row, "B" + row + "=" + row % 48 }).ToArray());
+        NewBook(w, Enumerable.Range(2, 306).SelectMany(row => new[] { "A" + row + "=" + row, "B" + row + "=" + row % 48 }).ToArray());
         // 305 groups, 48 columns and two measures give 306 * 49 * 2 = 29,988 cells; one group more passes 30,000.
         Call(w, "BuildPivotReport", Area("A1", "C306"), 0, 1, new[] { 2, 2 }, false);
         Assert.StartsWith("Die Pivot-Ansicht ist zu groß.", Refused(() => Call(w, "BuildPivotReport", Area("A1", "C307"), 0, 1, new[] { 2, 2 }, false)));

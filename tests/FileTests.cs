@@ -25,7 +25,7 @@ namespace wellavel.Tests
         /// <summary>A fresh book with the given texts in A1, B1, …, and A1 selected.</summary>
         private static void Fresh(Workspace window, params string[] cells)
         {
-            Do(window, "SetBook", new Book(), null, false, null, null);
+            WindowFixture.NewBook(window);
             for (int i = 0; i < cells.Length; i++) Do(window, "ChangeText", i, cells[i]);
             Do(window, "Go", 0);
         }

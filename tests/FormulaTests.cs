@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static wellavel.Tests.WindowFixture;
 
 namespace wellavel.Tests
 {
@@ -9,7 +10,6 @@ namespace wellavel.Tests
         // A1:A4 numbers, B1:B4 text, D1 an error, E1:F3 a sorted lookup table, G1 a holiday.
         static readonly string[] Data = { "A1=10", "A2=20", "A3=20", "A4=30", "B1=Nord", "B2=Süd", "B3=Nord", "B4=West", "D1==1/0", "D2=x", "E1=1", "E2=5", "E3=10", "F1=x", "F2=y", "F3=z", "G1=2024-01-03" };
 
-        static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
         static void Fill(Sheet sheet, params string[] cells) { foreach (var cell in cells) { int at = cell.IndexOf('='); sheet.Write(Key(cell.Substring(0, at)), new Cell { Text = cell.Substring(at + 1) }); } }
         static string Show(string formula) { var book = new Book(); Fill(book.Sheets[0], Data); Fill(book.Sheets[0], "J20=" + formula); return new Calculator(book).Display(book.Sheets[0], Key("J20")); }
 
@@ -164,7 +164,7 @@ namespace wellavel.Tests
         {
             var texts = fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var book = WindowFixture.Field<Book>(window, "book"); var sheet = WindowFixture.Field<Sheet>(window, "sheet");
                 var rates = new Sheet { Name = "Rates" }; rates.Write(0, new Cell { Text = "3" }); book.Sheets.Add(rates);
                 sheet.Write(0, new Cell { Text = "Team" }); sheet.Write(1, new Cell { Text = "Betrag" }); sheet.Write(2, new Cell { Text = "Netto" });
@@ -180,7 +180,5 @@ namespace wellavel.Tests
             Assert.Contains("Weitere Eingabezellen vorhanden.", texts[3]); Assert.Equal(50, texts[3].Split('\n').Count(line => line.StartsWith("Sheet 1!A")));
             Assert.Contains("Ergebnis: #CYCLE!", texts[4]); Assert.DoesNotContain("!E2 =", texts[4]);
         }
-
-        static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static wellavel.Tests.WindowFixture;
 
 namespace wellavel.Tests
 {
@@ -18,17 +19,9 @@ namespace wellavel.Tests
         static T Get<T>(Workspace w, string name) { return WindowFixture.Field<T>(w, name); }
         static Sheet Page(Workspace w) { return Get<Sheet>(w, "sheet"); }
         static Book Workbook(Workspace w) { return Get<Book>(w, "book"); }
-        static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
         static Cell Read(Workspace w, string address) { return Page(w).Read(Key(address)); }
         static string Shown(Workspace w, string address) { return Get<Calculator>(w, "calculator").Display(Page(w), Key(address)); }
         static int Current(Workspace w) { return (int)Call(w, "get_CurrentKey"); }
-        static void Fresh(Workspace w, params string[] cells)
-        {
-            Call(w, "SetBook", new Book(), null, false, null, null);
-            var changes = new System.Collections.Generic.Dictionary<int, Cell>();
-            foreach (string cell in cells) { int at = cell.IndexOf('='); changes[Key(cell.Substring(0, at))] = new Cell { Text = cell.Substring(at + 1) }; }
-            if (changes.Count > 0) Call(w, "ApplyCells", changes);
-        }
         static void Go(Workspace w, string address) { Call(w, "Go", Key(address)); }
         static void Select(Workspace w, string from, string to)
         {
@@ -99,7 +92,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=4", "B1==A1*2");
+                NewBook(w, "A1=4", "B1==A1*2");
                 Go(w, "B1");
                 var grid = Get<DataGridView>(w, "grid"); grid.Focus();
                 Assert.True(Grid(w, Keys.F2));
@@ -123,7 +116,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=1", "A2=2", "A3=3", "D3=x");
+                NewBook(w, "A1=1", "A2=2", "A3=3", "D3=x");
                 var address = Get<TextBox>(w, "address");
                 Assert.True(Press(w, Keys.F5)); Assert.True(address.Focused);
                 Action<string> enter = text => { address.Text = text; Call(w, "AddressKey", address, new KeyEventArgs(Keys.Return)); };
@@ -145,7 +138,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Call(w, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(w);
                 Call(w, "ApplyCells", new System.Collections.Generic.Dictionary<int, Cell> { { 0, new Cell { Text = "3", Format = "0.00" } }, { 1, new Cell { Text = "=A1*2", Bold = true, Fill = 0xddf4ec } } });
                 Select(w, "A1", "B1"); var copied = CopyData(w, false);
                 Assert.Equal("3.00\t6", copied.GetData(DataFormats.UnicodeText));
@@ -170,7 +163,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=Kopf");
+                NewBook(w, "A1=Kopf");
                 Page(w).Merges = new System.Collections.Generic.List<string> { "A1:B1" };
                 var two = new DataObject(); two.SetData(DataFormats.UnicodeText, "x\ty");
                 Go(w, "A1");
@@ -192,7 +185,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=5");
+                NewBook(w, "A1=5");
                 Call(w, "AddSheet");
                 Call(w, "ChangeText", 0, "='Sheet 1'!A1*2");
                 Call(w, "Rename", Workbook(w).Sheets[0], "Daten");
@@ -217,7 +210,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w);
+                NewBook(w);
                 for (int i = 1; i <= 101; i++) Call(w, "ChangeText", 0, i.ToString());
                 var history = Get<History>(w, "history");
                 for (int i = 0; i < 100; i++) Call(w, "RunHistory", false);
@@ -236,7 +229,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=1234.5", "A3=9");
+                NewBook(w, "A1=1234.5", "A3=9");
                 Select(w, "A1", "B1");
                 Assert.True(Grid(w, Keys.Control | Keys.B));
                 MenuItem(w, item => item.Text == "Gruppiert · 2 Stellen").PerformClick();
@@ -269,7 +262,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=a", "B1=b");
+                NewBook(w, "A1=a", "B1=b");
                 Go(w, "A1"); Assert.Equal("Markiere mindestens zwei Zellen.", Refused(() => Call(w, "MergeAndCenter")));
                 Select(w, "A1", "B1"); Refused(() => Call(w, "MergeAndCenter"));
                 Assert.Empty(Page(w).Merges);
@@ -285,7 +278,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=eins");
+                NewBook(w, "A1=eins");
                 Call(w, "AddSheet");
                 Assert.Equal("Sheet 2", Page(w).Name);
                 Call(w, "ChangeText", 0, "zwei");
@@ -307,7 +300,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w);
+                NewBook(w);
                 Sheet first = Page(w);
                 Assert.Equal("Keep at least one sheet in the workbook.", Refused(() => Call(w, "DeleteSheet", first)));
                 Call(w, "AddSheet"); Call(w, "AddSheet");
@@ -330,7 +323,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=Apfel", "A2=Birne", "A3=apfelsaft", "B3==\"Apfel\"");
+                NewBook(w, "A1=Apfel", "A2=Birne", "A3=apfelsaft", "B3==\"Apfel\"");
                 Call(w, "ShowFinder", true);
                 var finder = Get<Form>(w, "finder");
                 try
@@ -362,7 +355,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w, "A1=Apfel", "A2=apfel", "A3=a1", "B1==\"Apfel\"&A1");
+                NewBook(w, "A1=Apfel", "A2=apfel", "A3=a1", "B1==\"Apfel\"&A1");
                 var options = Activator.CreateInstance(typeof(Workspace).GetNestedType("SearchOptions", BindingFlags.NonPublic));
                 Action<string, object> set = (name, value) => options.GetType().GetField(name).SetValue(options, value);
                 Func<int> replaceAll = () => (int)Call(w, "ReplaceMatches", options, true);
@@ -386,7 +379,7 @@ namespace wellavel.Tests
         {
             fixture.Run(w =>
             {
-                Fresh(w);
+                NewBook(w);
                 var grid = Get<DataGridView>(w, "grid");
                 Call(w, "ToggleFreeze", true); Call(w, "ToggleFreeze", false);
                 Assert.True(grid.Rows[0].Frozen && grid.Columns[0].Frozen);
@@ -400,7 +393,7 @@ namespace wellavel.Tests
                 gridlines.PerformClick(); Assert.Equal(DataGridViewCellBorderStyle.None, grid.CellBorderStyle);
                 gridlines.PerformClick(); Assert.Equal(DataGridViewCellBorderStyle.Single, grid.CellBorderStyle);
                 // The top row cannot be frozen while a filter hides it.
-                Fresh(w, "A1=x", "B2=y");
+                NewBook(w, "A1=x", "B2=y");
                 var kind = typeof(Workspace).GetNestedType("FilterKind", BindingFlags.NonPublic);
                 var blank = Activator.CreateInstance(typeof(Workspace).GetNestedType("RowFilter", BindingFlags.NonPublic));
                 blank.GetType().GetField("Kind").SetValue(blank, Enum.Parse(kind, "Blank"));

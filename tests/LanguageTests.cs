@@ -17,7 +17,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 WindowFixture.Call(window, "ShowCommandWindow");
                 var console = WindowFixture.Field<CommandConsole>(window, "commandWindow");
                 var languages = WindowFixture.Field<ToolStripDropDownButton>(window, "languageMenu");

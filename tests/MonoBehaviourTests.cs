@@ -19,7 +19,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var grid = WindowFixture.Field<Grid>(window, "grid");
                 WindowFixture.Call(window, "Go", Book.Key(99999, 199));
                 Assert.True(grid.CurrentCell.Displayed);
@@ -36,7 +36,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var grid = WindowFixture.Field<Grid>(window, "grid");
                 WindowFixture.Call(window, "ChangeText", 0, "2");
                 WindowFixture.Call(window, "Go", 1); grid.Focus();
@@ -62,14 +62,14 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var grid = WindowFixture.Field<Grid>(window, "grid");
                 int key = Book.Key(5000, 0);
                 WindowFixture.Call(window, "ApplyCells", new Dictionary<int, Cell> { { key, new Cell { Text = string.Join(" ", Enumerable.Repeat("Umbruch", 30)), Wrap = true } } });
                 WindowFixture.Call(window, "Go", key);
                 WindowFixture.Call(window, "LayoutWrappedRows");
                 Assert.True(grid.Rows[5000].Height > 27);
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 WindowFixture.Call(window, "LayoutWrappedRows");
             });
         }
@@ -83,7 +83,7 @@ namespace wellavel.Tests
             {
                 fixture.Run(window =>
                 {
-                    WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                    WindowFixture.NewBook(window);
                     WindowFixture.Call(window, "ChangeText", 0, "Ungespeichert");
                     var original = WindowFixture.Field<Book>(window, "book");
                     bool closed = false;

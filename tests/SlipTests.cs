@@ -26,7 +26,7 @@ namespace wellavel.Tests
                 License.LockForTest(); Set(window, "quietOffers", true);
                 try
                 {
-                    WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                    WindowFixture.NewBook(window);
                     var extra = WindowFixture.Call(window, "MakeSheet", "Zweites");
                     Assert.Throws<DemoLimitException>(() => WindowFixture.Call(window, "InsertSheet", extra));
                     Assert.True(WindowFixture.Field<Book>(window, "book").Sheets.Count == License.DemoSheets);
@@ -53,7 +53,7 @@ namespace wellavel.Tests
         {
             fixture.Run(window =>
             {
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 WindowFixture.Call(window, "ApplyCells", new Dictionary<int, Cell> { { 0, new Cell { Text = "Team" } }, { 1, new Cell { Text = "Betrag" } }, { 200, new Cell { Text = "Nord" } }, { 201, new Cell { Text = "12" } } });
                 WindowFixture.Call(window, "ReplaceSheetObject", null, new SheetObject { Kind = SheetObjectKind.Table, Name = "Umsatz", Start = 0, End = 201, Settings = "" });
                 // A3:A4, the two rows right below the table, get the same text with Ctrl+Enter.
@@ -78,7 +78,7 @@ namespace wellavel.Tests
             {
                 fixture.Run(window =>
                 {
-                    WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                    WindowFixture.NewBook(window);
                     WindowFixture.Call(window, "ChangeText", 0, "2024-05-01");
                     Assert.True((bool)WindowFixture.Call(window, "SaveWorkbook", target, false));
                     WindowFixture.Call(window, "ChangeText", 1, "Ende");

@@ -15,7 +15,7 @@ namespace wellavel.Tests
             string shown = fixture.Run(window =>
             {
                 Assert.True(window.Visible);
-                WindowFixture.Call(window, "SetBook", new Book(), null, false, null, null);
+                WindowFixture.NewBook(window);
                 var formula = WindowFixture.Field<TextBox>(window, "formula");
                 formula.Text = "15"; WindowFixture.Call(window, "CommitFormula");
                 WindowFixture.Call(window, "Go", 1); formula.Text = "=A1*2"; WindowFixture.Call(window, "CommitFormula");

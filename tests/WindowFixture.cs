@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -49,6 +50,17 @@ namespace wellavel.Tests
         {
             return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
         }
+        /// <summary>
+        /// Gives the window a new workbook, as the self test starts its steps, with cells given as
+        /// "A1=text" (so "A1==B1" holds a formula) entered as the grid enters them.
+        /// </summary>
+        internal static void NewBook(Workspace window, params string[] cells)
+        {
+            Call(window, "SetBook", new Book(), null, false, null, null);
+            if (cells.Length > 0) Put(window, cells);
+        }
+        internal static void Put(Workspace window, params string[] cells) { Call(window, "ApplyCells", cells.ToDictionary(cell => Key(cell.Substring(0, cell.IndexOf('='))), cell => new Cell { Text = cell.Substring(cell.IndexOf('=') + 1) })); }
+        internal static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
 
         public void Dispose()
         {
