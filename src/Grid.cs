@@ -100,5 +100,15 @@ namespace wellavel
             if (!IsCurrentCellInEditMode && Shortcut != null && Shortcut(key)) return true;
             return base.ProcessCmdKey(ref message, key);
         }
+        bool keyMayEdit = true;
+        protected override bool ProcessKeyEventArgs(ref Message message)
+        {
+            // Mono begins an in-cell edit on every message of a letter, digit or sign key, with Ctrl
+            // or Alt held and on the key's release too. Only a key pressed (256 is WM_KEYDOWN)
+            // without Ctrl or Alt begins one, as under .NET.
+            keyMayEdit = message.Msg == 256 && (ModifierKeys & (Keys.Control | Keys.Alt)) == 0;
+            try { return base.ProcessKeyEventArgs(ref message); } finally { keyMayEdit = true; }
+        }
+        public override bool BeginEdit(bool selectAll) { return keyMayEdit && base.BeginEdit(selectAll); }
     }
 }

@@ -92,6 +92,13 @@ namespace wellavel {
                 if (capturedFormats != null && e.Button == MouseButtons.Left && e.RowIndex >= 0 && e.ColumnIndex >= 0)
                     Guard(PaintSelectedFormats);
             };
+            // Mono selects nothing by dragging: with the left button held, the rectangle from the
+            // pressed cell to the cell under the pointer is selected.
+            grid.CellMouseMove += (sender,e) => {
+                if (e.Button != MouseButtons.Left || dragStart < 0 || e.RowIndex < 0 || e.ColumnIndex < 0) return;
+                int key = Book.Key(e.RowIndex, e.ColumnIndex);
+                if (key != dragEnd) { dragEnd = key; Guard(() => SelectKeyboardArea(new CellArea(dragStart, key))); }
+            };
             grid.CellDoubleClick += (sender,e) => {
                 if (capturedFormats == null && e.RowIndex >= 0 && e.ColumnIndex >= 0) BeginExplicitEdit();
             };
@@ -113,7 +120,14 @@ namespace wellavel {
             grid.ContextMenuStrip = menu;
             grid.CellMouseDown += (sender,e) => {
                 if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
-                if (e.Button == MouseButtons.Left) { ClearFullColumn(); QueueStatus(); return; }
+                if (e.Button == MouseButtons.Left) {
+                    // A plain press starts a new selection, which Shift+arrows and dragging extend;
+                    // a press with a modifier starts no drag.
+                    bool plain = Control.ModifierKeys == Keys.None;
+                    if (plain) keyAnchor = -1;
+                    dragStart = dragEnd = plain ? Book.Key(e.RowIndex, e.ColumnIndex) : -1;
+                    ClearFullColumn(); QueueStatus(); return;
+                }
                 if (e.Button != MouseButtons.Right || IsManagedSelection(e.RowIndex, e.ColumnIndex)) return;
                 // Right-clicking inside the selection keeps it for the menu; any other cell
                 // becomes current first.
@@ -121,6 +135,7 @@ namespace wellavel {
                     Go(Book.Key(e.RowIndex, e.ColumnIndex));
             };
         }
+        int dragStart = -1, dragEnd = -1;
         void PaintCell(object sender, DataGridViewCellPaintingEventArgs e) {
             bool rowHeader = e.ColumnIndex == -1 && e.RowIndex >= 0;
             bool columnHeader = e.RowIndex == -1 && e.ColumnIndex >= 0;

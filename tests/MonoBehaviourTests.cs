@@ -58,6 +58,75 @@ namespace wellavel.Tests
         }
 
         [Fact]
+        public void CtrlShortcutsCopyPasteAndCutWithoutEditingTheCell()
+        {
+            fixture.Run(window =>
+            {
+                WindowFixture.NewBook(window, "A1=21");
+                WindowFixture.Call(window, "ApplyCells", new Dictionary<int, Cell> { { 1, new Cell { Text = "=A1*2", Format = "0.00" } } });
+                var grid = WindowFixture.Field<Grid>(window, "grid");
+                var sheet = WindowFixture.Field<Sheet>(window, "sheet");
+                WindowFixture.Call(window, "Go", 1); grid.Focus();
+                WindowFixture.SendKey(grid, Keys.Control | Keys.C);
+                Assert.False(grid.IsCurrentCellInEditMode);
+                WindowFixture.Call(window, "Go", WindowFixture.Key("C3"));
+                Assert.Equal("=A1*2", sheet.Read(1).Text);
+                WindowFixture.SendKey(grid, Keys.Control | Keys.V);
+                Assert.False(grid.IsCurrentCellInEditMode);
+                Assert.Equal("=B3*2", sheet.Read(WindowFixture.Key("C3")).Text);
+                Assert.Equal("0.00", sheet.Read(WindowFixture.Key("C3")).Format);
+                WindowFixture.SendKey(grid, Keys.Control | Keys.X);
+                WindowFixture.Call(window, "Go", WindowFixture.Key("D5"));
+                WindowFixture.SendKey(grid, Keys.Control | Keys.V);
+                Assert.Equal("=B3*2", sheet.Read(WindowFixture.Key("D5")).Text);
+                Assert.Equal("", sheet.Read(WindowFixture.Key("C3")).Text);
+                // A plain key still begins an edit that replaces the content.
+                WindowFixture.SendKey(grid, Keys.D7);
+                Assert.True(grid.IsCurrentCellInEditMode);
+                grid.CancelEdit(); grid.EndEdit();
+            });
+        }
+
+        [Fact]
+        public void DraggingAndShiftArrowsSelectTheRectangle()
+        {
+            fixture.Run(window =>
+            {
+                WindowFixture.NewBook(window, "A1=1", "B6=5", "C7=100");
+                var grid = WindowFixture.Field<Grid>(window, "grid");
+                var status = WindowFixture.Field<Label>(window, "status");
+                Func<List<int>> selection = () => (List<int>)WindowFixture.Call(window, "Selection", 100000);
+                // Pressing the current cell would begin an edit, so the press starts elsewhere.
+                WindowFixture.Call(window, "Go", WindowFixture.Key("C7"));
+                var rectangle = new[] { "A1", "A2", "A3", "A4", "A5", "A6", "B1", "B2", "B3", "B4", "B5", "B6" }.Select(WindowFixture.Key).ToList();
+                WindowFixture.SendMouse(grid, 0x201, WindowFixture.Middle(grid, "A1"), true);
+                WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "A3"), true);
+                WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "B6"), true);
+                WindowFixture.SendMouse(grid, 0x202, WindowFixture.Middle(grid, "B6"), false);
+                Assert.Equal(rectangle, selection().OrderBy(key => key % 200).ThenBy(key => key / 200));
+                WindowFixture.Call(window, "UpdateStatus");
+                Assert.Contains("12 Zellen ausgewählt", status.Text);
+                Assert.Contains("Summe 6", status.Text);
+                // Moving without the button held selects nothing more.
+                WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "C7"), false);
+                Assert.Equal(12, selection().Count);
+                // Shift+arrows from A1, with Shift pressed anew before each as a user may, and back up.
+                WindowFixture.Call(window, "Go", 0);
+                foreach (Keys key in new[] { Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Right, Keys.Up })
+                {
+                    WindowFixture.SendKey(grid, Keys.ShiftKey | Keys.Shift); WindowFixture.SendKey(grid, Keys.Shift | key);
+                }
+                Assert.Equal(rectangle, selection().OrderBy(key => key % 200).ThenBy(key => key / 200));
+                Assert.Equal(WindowFixture.Key("B6"), (int)WindowFixture.Call(window, "get_CurrentKey"));
+                // A plain click starts anew.
+                WindowFixture.SendMouse(grid, 0x201, WindowFixture.Middle(grid, "C7"), true);
+                WindowFixture.SendMouse(grid, 0x202, WindowFixture.Middle(grid, "C7"), false);
+                WindowFixture.SendKey(grid, Keys.Shift | Keys.Right);
+                Assert.Equal(new[] { WindowFixture.Key("C7"), WindowFixture.Key("D7") }, selection().OrderBy(key => key));
+            });
+        }
+
+        [Fact]
         public void WrappedRowFarDownGetsItsHeight()
         {
             fixture.Run(window =>

@@ -61,6 +61,28 @@ namespace wellavel.Tests
         }
         internal static void Put(Workspace window, params string[] cells) { Call(window, "ApplyCells", cells.ToDictionary(cell => Key(cell.Substring(0, cell.IndexOf('='))), cell => new Cell { Text = cell.Substring(cell.IndexOf('=') + 1) })); }
         internal static int Key(string address) { Assert.True(Book.TryAddress(address, out int key)); return key; }
+        /// <summary>
+        /// Sends a key as the message loop hands it on: the press to the grid's ProcessCmdKey with
+        /// the modifiers in key, and to its window procedure where that leaves it; the release to the
+        /// window procedure (256 and 257 are WM_KEYDOWN and WM_KEYUP).
+        /// </summary>
+        internal static void SendKey(Grid grid, Keys key)
+        {
+            var code = (IntPtr)(int)(key & Keys.KeyCode);
+            if (!(bool)Call(grid, "ProcessCmdKey", Message.Create(grid.Handle, 256, code, IntPtr.Zero), key)) Call(grid, "WndProc", Message.Create(grid.Handle, 256, code, IntPtr.Zero));
+            Call(grid, "WndProc", Message.Create(grid.Handle, 257, code, IntPtr.Zero));
+        }
+        /// <summary>Sends a mouse message (such as 0x201, WM_LBUTTONDOWN) at a point of the grid, with the left button held or not.</summary>
+        internal static void SendMouse(Grid grid, int message, System.Drawing.Point at, bool leftHeld)
+        {
+            Call(grid, "WndProc", Message.Create(grid.Handle, message, (IntPtr)(leftHeld ? 1 : 0), (IntPtr)((at.Y << 16) | (at.X & 0xFFFF))));
+        }
+        /// <summary>The middle of a cell on screen.</summary>
+        internal static System.Drawing.Point Middle(Grid grid, string address)
+        {
+            int key = Key(address); var bounds = grid.GetCellDisplayRectangle(key % 200, key / 200, false);
+            return new System.Drawing.Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
+        }
 
         public void Dispose()
         {
