@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -33,6 +35,78 @@ namespace wellavel
             // With throwOnBindFailure false, a mismatched signature gives null instead of an
             // exception.
             if (method != null) setRowState = (System.Action<int, DataGridViewElementStates, bool>)System.Delegate.CreateDelegate(typeof(System.Action<int, DataGridViewElementStates, bool>), Rows, method, false);
+        }
+        // Mono neither paints nor scrolls frozen rows and columns apart from the others. There the
+        // frozen top row and first column are painted as bands over the first scrolled row and
+        // column; mouse messages over a band and an edit of a cell in it see the grid as scrolled
+        // back to the start, and a current cell that a band would cover is scrolled out from under it.
+        readonly FieldInfo firstShownColumn = typeof(DataGridView).GetField("first_col_index", BindingFlags.Instance | BindingFlags.NonPublic);
+        readonly MethodInfo scrollRows = typeof(DataGridView).GetMethod("OnVScrollBarScroll", BindingFlags.Instance | BindingFlags.NonPublic);
+        readonly MethodInfo scrollColumns = typeof(DataGridView).GetMethod("OnHScrollBarScroll", BindingFlags.Instance | BindingFlags.NonPublic);
+        int FirstShownColumn { get { return (int)firstShownColumn.GetValue(this); } }
+        bool RowBand { get { return firstShownRow != null && scrollRows != null && RowCount > 0 && Rows[0].Frozen && Rows[0].Visible && FirstShownRow > 0; } }
+        bool ColumnBand { get { return firstShownColumn != null && scrollColumns != null && ColumnCount > 0 && Columns[0].Frozen && Columns[0].Visible && FirstShownColumn > 0; } }
+        Rectangle TopBand { get { return RowBand ? new Rectangle(0, ColumnHeadersHeight, ClientSize.Width, Rows[0].Height) : Rectangle.Empty; } }
+        Rectangle LeftBand { get { return ColumnBand ? new Rectangle(RowHeadersWidth, 0, Columns[0].Width, ClientSize.Height) : Rectangle.Empty; } }
+        /// <summary>Runs work with Mono's first shown row and/or column set back to 0.</summary>
+        void FromStart(bool row, bool column, System.Action work)
+        {
+            int shownRow = row ? FirstShownRow : 0, shownColumn = column ? FirstShownColumn : 0;
+            if (row) firstShownRow.SetValue(this, 0);
+            if (column) firstShownColumn.SetValue(this, 0);
+            try { work(); }
+            finally
+            {
+                // Work that scrolled the grid keeps its new position.
+                if (row && FirstShownRow == 0) firstShownRow.SetValue(this, shownRow);
+                if (column && FirstShownColumn == 0) firstShownColumn.SetValue(this, shownColumn);
+            }
+        }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Rectangle top = TopBand, left = LeftBand;
+            PaintBand(e, top, true, false); PaintBand(e, left, false, true); PaintBand(e, Rectangle.Intersect(top, left), true, true);
+            // The scrolled cells are painted last, around the bands, so the displayed states stay theirs.
+            if (!top.IsEmpty) e.Graphics.ExcludeClip(top);
+            if (!left.IsEmpty) e.Graphics.ExcludeClip(left);
+            base.OnPaint(e);
+        }
+        void PaintBand(PaintEventArgs e, Rectangle band, bool row, bool column)
+        {
+            if (band.IsEmpty) return;
+            GraphicsState state = e.Graphics.Save();
+            e.Graphics.SetClip(band, CombineMode.Intersect);
+            try { FromStart(row, column, () => base.OnPaint(new PaintEventArgs(e.Graphics, band))); }
+            finally { e.Graphics.Restore(state); }
+        }
+        protected override void WndProc(ref Message message)
+        {
+            // 0x200 to 0x209 are the mouse move, button and double-click messages.
+            if (message.Msg >= 0x200 && message.Msg <= 0x209)
+            {
+                int x = (short)(long)message.LParam, y = (short)((long)message.LParam >> 16);
+                bool row = TopBand.Contains(x, y), column = LeftBand.Contains(x, y);
+                if (row || column) { Message mouse = message; FromStart(row, column, () => base.WndProc(ref mouse)); message = mouse; return; }
+            }
+            base.WndProc(ref message);
+        }
+        protected override void OnCurrentCellChanged(System.EventArgs e) { base.OnCurrentCellChanged(e); UncoverCurrentCell(); }
+        protected override void OnScroll(ScrollEventArgs e) { base.OnScroll(e); UncoverCurrentCell(); }
+        void UncoverCurrentCell()
+        {
+            Point cell = CurrentCellAddress;
+            if (RowBand && cell.Y == FirstShownRow)
+            {
+                int row = Rows.GetPreviousRow(cell.Y, DataGridViewElementStates.Visible);
+                ScrollBack(VerticalScrollBar, scrollRows, Enumerable.Range(0, row).Where(index => Rows[index].Visible).Sum(index => Rows[index].Height));
+            }
+            if (ColumnBand && cell.X == FirstShownColumn) ScrollBack(HorizontalScrollBar, scrollColumns, Enumerable.Range(0, cell.X - 1).Sum(index => Columns[index].Width));
+        }
+        /// <summary>Scrolls Mono's grid to a pixel offset as its scroll bar does.</summary>
+        void ScrollBack(ScrollBar bar, MethodInfo scroll, int offset)
+        {
+            bar.Value = offset;
+            scroll.Invoke(this, new object[] { this, new ScrollEventArgs(ScrollEventType.ThumbPosition, offset) });
         }
         /// <summary>The first displayed scrolling row, read where the framework keeps it.</summary>
         internal int FirstShownRow { get { return firstShownRow == null ? FirstDisplayedScrollingRowIndex : (int)firstShownRow.GetValue(this); } }
@@ -109,6 +183,12 @@ namespace wellavel
             keyMayEdit = message.Msg == 256 && (ModifierKeys & (Keys.Control | Keys.Alt)) == 0;
             try { return base.ProcessKeyEventArgs(ref message); } finally { keyMayEdit = true; }
         }
-        public override bool BeginEdit(bool selectAll) { return keyMayEdit && base.BeginEdit(selectAll); }
+        public override bool BeginEdit(bool selectAll)
+        {
+            // The editor of a frozen cell is placed where its band shows the cell.
+            bool begun = false;
+            if (keyMayEdit) FromStart(CurrentCellAddress.Y == 0 && RowBand, CurrentCellAddress.X == 0 && ColumnBand, () => begun = base.BeginEdit(selectAll));
+            return begun;
+        }
     }
 }

@@ -194,6 +194,8 @@ namespace wellavel {
             // Frozen is written only when it differs from the stored state.
             if (grid.Rows[0].Frozen != ((views & 1) != 0)) grid.Rows[0].Frozen = (views & 1) != 0;
             if (grid.Columns[0].Frozen != ((views & 2) != 0)) grid.Columns[0].Frozen = (views & 2) != 0;
+            // Mono does not repaint the grid when Frozen changes.
+            grid.Invalidate();
         }
 
         private void ShowLanguageSettings() {

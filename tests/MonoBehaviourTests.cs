@@ -127,6 +127,49 @@ namespace wellavel.Tests
         }
 
         [Fact]
+        public void FrozenTopRowAndFirstColumnStayOnScreenWhileTheRestScrolls()
+        {
+            fixture.Run(window =>
+            {
+                WindowFixture.NewBook(window);
+                WindowFixture.Call(window, "ApplyCells", new Dictionary<int, Cell> { { 0, new Cell { Text = "Kopf", Fill = 0xff0000 } }, { WindowFixture.Key("A90"), new Cell { Text = "x", Fill = 0x0000ff } } });
+                var grid = WindowFixture.Field<Grid>(window, "grid");
+                Func<System.Drawing.Point, int> painted = at =>
+                {
+                    using (var picture = new System.Drawing.Bitmap(grid.Width, grid.Height))
+                    using (var graphics = System.Drawing.Graphics.FromImage(picture))
+                    {
+                        WindowFixture.Call(grid, "OnPaint", new PaintEventArgs(graphics, grid.ClientRectangle));
+                        return picture.GetPixel(at.X, at.Y).ToArgb() & 0xffffff;
+                    }
+                };
+                var topLeft = new System.Drawing.Point(grid.RowHeadersWidth + 3, grid.ColumnHeadersHeight + 3);
+                WindowFixture.Call(window, "ToggleFreeze", true); WindowFixture.Call(window, "ToggleFreeze", false);
+                WindowFixture.Call(window, "Go", WindowFixture.Key("Z90"));
+                var z90 = grid.GetCellDisplayRectangle(25, 89, false);
+                Assert.True(grid.FirstShownRow > 0 && z90.Width > 0);
+                Assert.Equal(0xff0000, painted(topLeft));
+                Assert.Equal(0x0000ff, painted(new System.Drawing.Point(topLeft.X, z90.Y + 3)));
+                // A press on the frozen row selects its cell there, without scrolling.
+                int first = grid.FirstShownRow;
+                WindowFixture.SendMouse(grid, 0x201, new System.Drawing.Point(z90.X + 3, topLeft.Y), true);
+                WindowFixture.SendMouse(grid, 0x202, new System.Drawing.Point(z90.X + 3, topLeft.Y), false);
+                Assert.Equal(new System.Drawing.Point(25, 0), grid.CurrentCellAddress);
+                Assert.Equal(first, grid.FirstShownRow);
+                // Moving onto the first scrolled row or column, which the bands cover, scrolls it out from under them.
+                int column = WindowFixture.Field<int>(grid, "first_col_index");
+                WindowFixture.Call(window, "Go", Book.Key(first + 1, column + 1));
+                WindowFixture.SendKey(grid, Keys.Up); WindowFixture.SendKey(grid, Keys.Left);
+                Assert.Equal(new System.Drawing.Point(column, first), grid.CurrentCellAddress);
+                Assert.Equal(first - 1, grid.FirstShownRow);
+                Assert.Equal(column - 1, WindowFixture.Field<int>(grid, "first_col_index"));
+                WindowFixture.Call(window, "ResetFreeze");
+                WindowFixture.Call(window, "Go", WindowFixture.Key("Z90"));
+                Assert.NotEqual(0xff0000, painted(topLeft));
+            });
+        }
+
+        [Fact]
         public void WrappedRowFarDownGetsItsHeight()
         {
             fixture.Run(window =>
