@@ -94,6 +94,7 @@ namespace wellavel {
             };
             // Mono selects nothing by dragging: with the left button held, the rectangle from the
             // pressed cell to the cell under the pointer is selected.
+            grid.MouseDown += (sender,e) => dragStart = -1; // A press on a header starts no drag.
             grid.CellMouseMove += (sender,e) => {
                 if (e.Button != MouseButtons.Left || dragStart < 0 || e.RowIndex < 0 || e.ColumnIndex < 0) return;
                 int key = Book.Key(e.RowIndex, e.ColumnIndex);

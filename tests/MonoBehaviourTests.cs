@@ -107,9 +107,13 @@ namespace wellavel.Tests
                 WindowFixture.Call(window, "UpdateStatus");
                 Assert.Contains("12 Zellen ausgewählt", status.Text);
                 Assert.Contains("Summe 6", status.Text);
-                // Moving without the button held selects nothing more.
+                // Moving without the button held, or after a press on a header, selects nothing more.
                 WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "C7"), false);
                 Assert.Equal(12, selection().Count);
+                WindowFixture.SendMouse(grid, 0x201, new System.Drawing.Point(10, WindowFixture.Middle(grid, "A1").Y), true);
+                WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "C7"), true);
+                WindowFixture.SendMouse(grid, 0x202, WindowFixture.Middle(grid, "C7"), false);
+                Assert.DoesNotContain(WindowFixture.Key("C7"), selection());
                 // Shift+arrows from A1, with Shift pressed anew before each as a user may, and back up.
                 WindowFixture.Call(window, "Go", 0);
                 foreach (Keys key in new[] { Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Right, Keys.Up })
