@@ -124,9 +124,7 @@ namespace wellavel {
                 if (e.Button == MouseButtons.Left) {
                     // A plain press starts a new selection, which Shift+arrows and dragging extend;
                     // a press with a modifier starts no drag.
-                    bool plain = Control.ModifierKeys == Keys.None;
-                    if (plain) keyAnchor = -1;
-                    dragStart = dragEnd = plain ? Book.Key(e.RowIndex, e.ColumnIndex) : -1;
+                    if (Control.ModifierKeys == Keys.None) { keyAnchor = -1; dragStart = dragEnd = Book.Key(e.RowIndex, e.ColumnIndex); }
                     ClearFullColumn(); QueueStatus(); return;
                 }
                 if (e.Button != MouseButtons.Right || IsManagedSelection(e.RowIndex, e.ColumnIndex)) return;

@@ -22,8 +22,8 @@ namespace wellavel {
    if(normal==(Keys.Control|Keys.Up)||normal==(Keys.Control|Keys.Down)||normal==(Keys.Control|Keys.Left)||normal==(Keys.Control|Keys.Right)){Guard(()=>MoveByKeys(DataEdge(CurrentKey,normal&Keys.KeyCode),extend));return true;}
    // Mono adds each cell passed to a Shift+arrow selection; here it is the rectangle from the anchor.
    if(extend&&(normal==Keys.Up||normal==Keys.Down||normal==Keys.Left||normal==Keys.Right)){int next=Step(CurrentKey,normal);if(next>=0)Guard(()=>MoveByKeys(next,true));return true;}
-   if(extend&&(normal==Keys.PageUp||normal==Keys.PageDown)){int row=Math.Max(0,Math.Min(OperationLimit-1,CurrentKey/200+(normal==Keys.PageDown?1:-1)*grid.DisplayedRowCount(false)));
-    Guard(()=>MoveByKeys(Book.Key(NearestVisibleRow(row,normal==Keys.PageDown?1:-1),CurrentKey%200),true));return true;}
+   if(extend&&(normal==Keys.PageUp||normal==Keys.PageDown)){int direction=normal==Keys.PageDown?1:-1,row=Math.Max(0,Math.Min(OperationLimit-1,CurrentKey/200+direction*grid.DisplayedRowCount(false)));
+    Guard(()=>MoveByKeys(Book.Key(NearestVisibleRow(row,direction),CurrentKey%200),true));return true;}
    if(normal==Keys.Home||normal==(Keys.Control|Keys.Home)||normal==(Keys.Control|Keys.End)){Guard(()=>{if(normal==(Keys.Control|Keys.End)){MoveByKeys(UsedEnd(),extend);return;}MoveByKeys(normal==Keys.Home?Book.Key(CurrentKey/200,0):Book.Key(NearestVisibleRow(0,1),0),extend);});return true;}
    // Any other shortcut drops the anchor, so the next extending jump starts from the current cell.
    // Shift, Ctrl or Alt pressed alone, as it begins the next extending key, keeps it.
