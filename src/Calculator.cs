@@ -73,7 +73,8 @@ namespace wellavel {
           var day = DateValue(value);
           var provider = normalized.Contains("jj") || normalized.Contains("tt") ? System.Globalization.CultureInfo.GetCultureInfo("de-DE") : Culture;
           // m becomes M because lowercase m means minutes in .NET format strings.
-          return day.ToString(pattern.Replace('m', 'M'), provider);
+          // A lone d or M would be a standard .NET pattern; % makes it the custom day or month.
+          return day.ToString((pattern.Length == 1 ? "%" : "") + pattern.Replace('m', 'M'), provider);
         }
         // Any other format must be a numeric pattern of 0, #, comma and period with an optional
         // trailing %.
@@ -362,7 +363,7 @@ namespace wellavel {
       // Runs once per calendar day. A new day resets everything because TODAY results are cached.
       if (prepared && preparedDate == today) return;
       if (prepared) Reset();
-      preparedDate = today; prepared = true;
+      preparedDate = today;
       var objectNames = new HashSet<string>(book.Sheets.SelectMany(page => page.Objects)
         .Where(item => item.HasFormulaName).Select(item => item.Name), StringComparer.OrdinalIgnoreCase);
       // Formulas that may spill are evaluated up front, in key order, so every spill is in place
@@ -374,7 +375,7 @@ namespace wellavel {
           ResolveTop(sheet, pair.Key);
         }
       // Range summaries are reusable only within an evaluation snapshot.
-      ranges.Clear(); rangeCells = 0;
+      ranges.Clear(); rangeCells = 0; prepared = true;
       // Scalar values computed while spills were still being placed may have read a blank where a
       // spill now lies, so they are dropped. Array results stay, because re-resolving an anchor
       // would find its own spill cells taken and report #SPILL!.
@@ -461,7 +462,8 @@ namespace wellavel {
       // A cell already on the evaluation chain refers to itself; the error goes back to the reader
       // and is not cached here.
       if (!evaluating.Add(dependency)) return Error("#CYCLE!");
-      int failures = depthFailures; formulaStack.Add(dependency);
+      // A formula first evaluated inside a suppressed range read still records its own inputs.
+      int failures = depthFailures, suppressed = suppressedDependencies; suppressedDependencies = 0; formulaStack.Add(dependency);
       try {
         value = new Parser(this, sheet, raw.Substring(1)).Parse();
         // A failure thrown from AddSpill becomes the cell's own #SPILL! or #LIMIT! value.
@@ -469,7 +471,7 @@ namespace wellavel {
         // A formula yielding a blank shows 0.
         if (value == null) value = 0d;
       } catch (FormulaError error) { value = error; }
-      finally { evaluating.Remove(dependency); formulaStack.RemoveAt(formulaStack.Count - 1); }
+      finally { evaluating.Remove(dependency); formulaStack.RemoveAt(formulaStack.Count - 1); suppressedDependencies = suppressed; }
       // A value touched by the depth limit depends on how deep the caller was, not on the cell's
       // inputs. Such values stay uncached and are recomputed once Deep has filled in the deeper
       // cells.
@@ -1542,8 +1544,8 @@ namespace wellavel {
         calculator.RecordRange(sheet, top, left, rows, columns);
         FormulaArray cached;
         if (canReuse && calculator.ranges.TryGetValue(reuseKey, out cached)) return cached;
-        // Per-cell dependencies are suppressed while the range is read; the range dependency
-        // recorded above covers the cells.
+        // Per-cell dependencies of the reading formula are suppressed while the range is read; the
+        // range dependency recorded above covers the cells.
         calculator.SuppressCellDependencies(true);
         try { return ReadUncached(canReuse, reuseKey); } finally { calculator.SuppressCellDependencies(false); }
       }

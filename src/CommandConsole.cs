@@ -457,7 +457,8 @@ internal sealed class CommandConsole : Form
         if (log.TextLength > 60000)
         {
             // Trim the oldest output to keep the transcript bounded.
-            var cut = log.Text.IndexOf(Environment.NewLine, log.TextLength - 50000, StringComparison.Ordinal);
+            // The rich text box stores each line break as a bare \n.
+            var cut = log.Text.IndexOf('\n', log.TextLength - 50000);
             // With no line break in the last 50000 characters, the cut falls exactly 50000
             // characters from the end.
             if (cut < 0) cut = log.TextLength - 50000;

@@ -494,13 +494,13 @@ internal static class CommandUnderstanding
         }
         string value = candidates.Count == 0 ? null : string.Join(" ", candidates.Select(v => v.Text));
         if (value == null) return null;
-        // With no column named, the value decides the column and supplies the sheet's own
-        // spelling.
+        // With no column named, the value decides the column; the operator or string test below
+        // still applies, and an equality filter gets the sheet's own spelling.
         if (column == null)
         {
             int foundColumn; string found;
             if (!FindValue(context, value, out foundColumn, out found)) return null;
-            return "filter " + Book.Column(foundColumn) + "=" + found;
+            column = new Token { Column = foundColumn, Kind = "column" };
         }
         string stringOperator = tokens.Any(t => t.Kind == "contains") ? "enthält" :
             tokens.Any(t => t.Kind == "starts") ? "beginnt mit" :

@@ -160,8 +160,9 @@ internal sealed partial class Workspace : Form {
     internal bool EmergencyCheckpoint() {
         if (recoveryDirectory == null || !history.Dirty) return false;
         try {
-            // Wait only briefly for an already-started background write before replacing it.
-            if (recoveryWrite != null) recoveryWrite.Wait(5000);
+            // Wait only briefly for an already-started background write before replacing it. A
+            // failure of that write is replaced by this checkpoint.
+            if (recoveryWrite != null) try { recoveryWrite.Wait(5000); } catch (AggregateException) { }
             if (recovery == null) recovery = new RecoveryStore(recoveryDirectory);
             recovery.Checkpoint(RecoveryStore.Snapshot(book), RecoveryTitle());
             queuedRecoveryRevision = history.Revision;

@@ -280,7 +280,7 @@ namespace wellavel
                     ? DataGridViewCellBorderStyle.Single
                     : DataGridViewCellBorderStyle.None);
             AddMenuItem(view, "Gehe zu Zelle", "Ctrl+G", FocusAddress);
-            bar.Items.Add(new ToolStripSeparator());
+            view.DropDownItems.Add(new ToolStripSeparator());
             AddMenuItem(view, "Oberste Zeile fixieren / lösen", "", () => ToggleFreeze(true));
             AddMenuItem(view, "Erste Spalte fixieren / lösen", "", () => ToggleFreeze(false));
             AddMenuItem(view, "Alle Fixierungen lösen", "", ResetFreeze);

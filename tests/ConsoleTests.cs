@@ -213,6 +213,7 @@ namespace wellavel.Tests
         [InlineData("Betrag zwischen 100", null)]
         [InlineData("zeige nur vertrag", "filter B=Verträge")]
         [InlineData("zeige nur unbekannt", null)]
+        [InlineData("zeige über 120", "filter C > 120")]
         [InlineData("zeige offener betrag größer als 1", "filter E > 1")]
         [InlineData("anzahl offen", "=COUNTIF(B2:B5,\"Offen\")")]
         [InlineData("summe betrag offen", "=SUMIFS(C2:C5,B2:B5,\"Offen\")")]

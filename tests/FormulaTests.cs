@@ -50,7 +50,7 @@ namespace wellavel.Tests
         [InlineData("=LEFT(\"hello\",2)", "he")] [InlineData("=RIGHT(\"hello\",3)", "llo")] [InlineData("=MID(\"hello\",2,3)", "ell")] [InlineData("=MID(\"hello\",9,3)", "")]
         [InlineData("=LEN(B2)", "3")] [InlineData("=LOWER(\"AbC\")", "abc")] [InlineData("=UPPER(\"AbC\")", "ABC")] [InlineData("=TRIM(\"  a   b  \")", "a b")] [InlineData("=CLEAN(\"a\u0007b\")", "ab")]
         [InlineData("=SUBSTITUTE(\"a-b-c\",\"-\",\"+\")", "a+b+c")] [InlineData("=SUBSTITUTE(\"a-b-c\",\"-\",\"+\",2)", "a-b+c")] [InlineData("=VALUE(\"1,234.5\")", "1234.5")] [InlineData("=VALUE(\"abc\")", "#VALUE!")]
-        [InlineData("=TEXT(0.5,\"0%\")", "50%")] [InlineData("=TEXT(1234.5,\"#,##0.00\")", "1,234.50")] [InlineData("=TEXT(DATE(2024,3,5),\"TT.MM.JJJJ\")", "05.03.2024")] [InlineData("=TEXT(1,\"abc\")", "#VALUE!")]
+        [InlineData("=TEXT(0.5,\"0%\")", "50%")] [InlineData("=TEXT(1234.5,\"#,##0.00\")", "1,234.50")] [InlineData("=TEXT(DATE(2024,3,5),\"TT.MM.JJJJ\")", "05.03.2024")] [InlineData("=TEXT(1,\"abc\")", "#VALUE!")] [InlineData("=TEXT(DATE(2024,3,5),\"T\")", "5")]
         [InlineData("=TEXTBEFORE(\"a-b-c\",\"-\",-1)", "a-b")] [InlineData("=TEXTAFTER(\"a-b-c\",\"-\",-1)", "c")] [InlineData("=TEXTBEFORE(\"abc\",\"-\")", "#N/A")]
         [InlineData("=TEXTJOIN(\"|\",FALSE,IFNA(TEXTSPLIT(\"a,b;c\",\",\",\";\"),\"-\"))", "a|b|c|-")]
         public void Text(string formula, string expected) { Assert.Equal(expected, Show(formula)); }
@@ -129,6 +129,27 @@ namespace wellavel.Tests
             // Clearing the blocker releases the spill on the next refresh.
             sheet.Write(Key("E2"), new Cell()); calculator.Refresh();
             Assert.Equal(new[] { "1", "4", "1" }, new[] { "D1", "E2", "L1" }.Select(show));
+        }
+
+        [Fact]
+        public void RefreshReachesAFormulaFirstEvaluatedInsideALookupRange()
+        {
+            var book = new Book(); var sheet = book.Sheets[0];
+            Fill(sheet, "E1=1", "E2=5", "F1=x", "F2==G1*2", "G1=3", "J1==VLOOKUP(5,E1:F2,2,FALSE)");
+            var calculator = new Calculator(book); calculator.Refresh();
+            Assert.Equal("6", calculator.Display(sheet, Key("J1")));
+            Fill(sheet, "G1=4"); calculator.Refresh();
+            Assert.Equal(new[] { "8", "8" }, new[] { "F2", "J1" }.Select(a => calculator.Display(sheet, Key(a))));
+        }
+
+        [Fact]
+        public void PrepareCancelledWhilePlacingSpillsRunsAgain()
+        {
+            var book = new Book(); var sheet = book.Sheets[0];
+            Fill(sheet, "A1==SEQUENCE(3)", "B1==A2*10");
+            var calculator = new Calculator(book);
+            Assert.Throws<OperationCanceledException>(() => calculator.Prepare(() => throw new OperationCanceledException()));
+            Assert.Equal(new[] { "2", "20" }, new[] { "A2", "B1" }.Select(a => calculator.Display(sheet, Key(a))));
         }
 
         [Fact]
