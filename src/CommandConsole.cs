@@ -43,7 +43,7 @@ internal sealed class CommandConsole : Form
     private readonly Label scope = new();
     private readonly Label detail = new();
     private readonly Label example = new();
-    private readonly Label state = new();
+    private readonly Label feedback = new();
     private readonly RichTextBox log = new();
     private readonly Label emptyHistory = new();
     private readonly Button insert = new();
@@ -67,8 +67,8 @@ internal sealed class CommandConsole : Form
     /// Kept untranslated so RefreshCommandLanguage can translate the current message again after a
     /// language switch.
     /// </summary>
-    private string stateMessage = DefaultFeedback;
-    private bool stateError;
+    private string feedbackMessage = DefaultFeedback;
+    private bool feedbackError;
     private const string DefaultFeedback = "Enter ausführen   ·   ↑/↓ Verlauf   ·   Strg+F Suche";
 
     public CommandConsole(Font font, Icon icon, Func<string, ConsoleReply> execute)
@@ -262,9 +262,9 @@ internal sealed class CommandConsole : Form
         ConfigureButton(run, "Ausführen", "RunCommand");
         FoxTheme.StyleButton(run, true);
         panel.Controls.Add(run, 1, 3);
-        SetLabel(state, DefaultFeedback, Muted);
-        state.Name = "CommandFeedback";
-        state.AutoEllipsis = true;
+        SetLabel(feedback, DefaultFeedback, Muted);
+        feedback.Name = "CommandFeedback";
+        feedback.AutoEllipsis = true;
         suggestionButton.Name = "CommandSuggestion";
         suggestionButton.Dock = DockStyle.Fill;
         suggestionButton.TextAlign = ContentAlignment.MiddleLeft;
@@ -274,8 +274,8 @@ internal sealed class CommandConsole : Form
         suggestionButton.Hide();
         panel.Controls.Add(suggestionButton, 0, 4);
         panel.SetColumnSpan(suggestionButton, 2);
-        panel.Controls.Add(state, 0, 5);
-        panel.SetColumnSpan(state, 2);
+        panel.Controls.Add(feedback, 0, 5);
+        panel.SetColumnSpan(feedback, 2);
         return panel;
     }
 
@@ -319,7 +319,7 @@ internal sealed class CommandConsole : Form
         library.AccessibleName = UiLanguage.Text("Verfügbare Befehle");
         log.AccessibleName = UiLanguage.Text("Befehlsverlauf und Ergebnisse");
         input.AccessibleName = UiLanguage.Text("Befehl eingeben");
-        SetState(stateMessage, stateError);
+        SetFeedback(feedbackMessage, feedbackError);
         // Rebuilt here so RefreshLibrary and RefreshSuggestion work on the freshly loaded
         // examples.
         entries = CommandExamples.All().ToList();
@@ -331,21 +331,20 @@ internal sealed class CommandConsole : Form
     {
         var current = library.SelectedItem as CommandExample;
         var query = search.Text.Trim();
-        // This local array shadows the entries field; the field keeps the full, unfiltered list.
-        var entries = this.entries.Where(entry => CommandExamples.Matches(entry, query))
+        var matches = entries.Where(entry => CommandExamples.Matches(entry, query))
             .OrderBy(entry => string.Equals(entry.Name, query, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .ToArray();
         library.BeginUpdate();
         try
         {
             library.Items.Clear();
-            library.Items.AddRange(entries);
+            library.Items.AddRange(matches);
             // An exact name match ranks first and takes the selection; otherwise
             // the previous selection is kept when it is still listed.
-            if (entries.Length != 0)
-                library.SelectedIndex = current != null && entries.Contains(current) &&
-                    !string.Equals(entries[0].Name, query, StringComparison.OrdinalIgnoreCase)
-                        ? Array.IndexOf(entries, current) : 0;
+            if (matches.Length != 0)
+                library.SelectedIndex = current != null && matches.Contains(current) &&
+                    !string.Equals(matches[0].Name, query, StringComparison.OrdinalIgnoreCase)
+                        ? Array.IndexOf(matches, current) : 0;
         }
         finally { library.EndUpdate(); }
         // Also runs for an empty result so the no-match hint replaces the old details.
@@ -377,7 +376,7 @@ internal sealed class CommandConsole : Form
         historyPosition = history.Count;
         input.Focus();
         input.SelectionStart = input.TextLength;
-        SetState("Vorschlag übernommen. Prüfe Ziel und Werte vor dem Ausführen.", false);
+        SetFeedback("Vorschlag übernommen. Prüfe Ziel und Werte vor dem Ausführen.", false);
     }
 
     private void RefreshSuggestion()
@@ -404,7 +403,7 @@ internal sealed class CommandConsole : Form
         // Must come after the text is set: setting input.Text raises TextChanged, which calls
         // RefreshSuggestion and could show a suggestion again.
         SetSuggestion(null);
-        SetState("Beispiel übernommen. Passe Ziel und Werte an. Enter führt es aus.", false);
+        SetFeedback("Beispiel übernommen. Passe Ziel und Werte an. Enter führt es aus.", false);
     }
 
     private void SearchEnter(Control control)
@@ -434,8 +433,8 @@ internal sealed class CommandConsole : Form
         // command can be corrected or applied right away.
         if (!reply.Error && !reply.Preview) input.Clear();
         else { input.SelectionStart = input.TextLength; if (reply.Preview) SetSuggestion(null); }
-        // These German texts act as keys; SetState translates them for display.
-        SetState(reply.Error
+        // These German texts act as keys; SetFeedback translates them for display.
+        SetFeedback(reply.Error
             ? "Eingabe prüfen. Der Befehl bleibt zur Korrektur stehen."
             : reply.Preview ? "Vorschau geprüft. Entferne das ? zum Anwenden."
             : DefaultFeedback, reply.Error);
@@ -493,13 +492,13 @@ internal sealed class CommandConsole : Form
         input.SelectionStart = input.TextLength; e.SuppressKeyPress = true;
     }
 
-    private void SetState(string text, bool error)
+    private void SetFeedback(string text, bool error)
     {
-        stateMessage = text;
-        stateError = error;
+        feedbackMessage = text;
+        feedbackError = error;
         // Translated at display time, while the untranslated text is kept for a language switch.
-        state.Text = UiLanguage.Text(text);
-        state.ForeColor = error ? ErrorColor : Muted;
+        feedback.Text = UiLanguage.Text(text);
+        feedback.ForeColor = error ? ErrorColor : Muted;
     }
 
     protected override bool ProcessDialogKey(Keys keyData)

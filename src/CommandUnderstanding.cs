@@ -274,9 +274,10 @@ internal static class CommandUnderstanding
                 Book.TryAddress(tokens[i + 1].Text + "1", out column))
             {
                 tokens[i + 1].Kind = "column";
-                // Context splits a cell key into row = key / 200 and column = key % 200. The
-                // reference is built on row 1, so % 200 keeps only the column part of the result.
-                tokens[i + 1].Column = column % 200;
+                // Context splits a cell key into row = key / Book.Columns and column = key %
+                // Book.Columns. The reference is built on row 1, so % Book.Columns keeps only the
+                // column part of the result.
+                tokens[i + 1].Column = column % Book.Columns;
             }
         }
         // Preserve capitalization in generated commands from the user's actual words.
@@ -383,15 +384,15 @@ internal static class CommandUnderstanding
         int exact = ExactHeading(context, word);
         if (exact >= 0) return exact;
         if (word.Length < 4) return -1;
-        int best = -1, distance = int.MaxValue;
+        int best = -1, bestDistance = int.MaxValue;
         foreach (var column in context.Headings)
         {
             string heading = column.Value.Trim().ToLowerInvariant();
             if (heading.Length < 3 || heading.Contains(" ")) continue;
             if (Stem(heading) == Stem(word)) return column.Key;
-            int d = Distance(heading, word);
+            int distance = Distance(heading, word);
             int allowed = heading.Length >= 8 ? 2 : 1;
-            if (d <= allowed && d < distance) { best = column.Key; distance = d; }
+            if (distance <= allowed && distance < bestDistance) { best = column.Key; bestDistance = distance; }
         }
         return best;
     }
@@ -547,14 +548,14 @@ internal static class CommandUnderstanding
         var columns = tokens.Where(t => t.Kind == "column").ToList();
         var values = tokens.Where(t => t.Kind == "value" || t.Kind == "quoted" || t.Kind == "number").ToList();
 
-        Token sum = columns.FirstOrDefault(), criterionColumn = columns.Skip(1).FirstOrDefault();
+        Token aggregated = columns.FirstOrDefault(), criterionColumn = columns.Skip(1).FirstOrDefault();
         string criterion = null;
         if (values.Count > 0)
         {
             criterion = string.Join(" ", values.Select(v => v.Text));
             int foundColumn; string found;
             if (criterionColumn == null && FindValue(context, criterion, out foundColumn, out found) &&
-                (sum == null || foundColumn != sum.Column))
+                (aggregated == null || foundColumn != aggregated.Column))
             {
                 criterionColumn = new Token { Column = foundColumn, Kind = "column" };
                 criterion = found;
@@ -566,26 +567,26 @@ internal static class CommandUnderstanding
                     choices.FirstOrDefault(v => Stem(v) == Stem(criterion)) ?? criterion;
             }
         }
-        Token actualOperator = tokens.FirstOrDefault(t => t.Kind == "op" || t.Kind == "gt" || t.Kind == "lt" || t.Kind == "ge" || t.Kind == "le");
+        Token operatorToken = tokens.FirstOrDefault(t => t.Kind == "op" || t.Kind == "gt" || t.Kind == "lt" || t.Kind == "ge" || t.Kind == "le");
         // An explicit "=" is dropped because a bare criterion already means equality. Other
         // operators are prefixed, so ">" with "100" gives ">100".
-        string op = actualOperator == null ? "" : actualOperator.Kind == "gt" ? ">" : actualOperator.Kind == "lt" ? "<" :
-            actualOperator.Kind == "ge" ? ">=" : actualOperator.Kind == "le" ? "<=" : actualOperator.Text == "=" ? "" : actualOperator.Text;
+        string op = operatorToken == null ? "" : operatorToken.Kind == "gt" ? ">" : operatorToken.Kind == "lt" ? "<" :
+            operatorToken.Kind == "ge" ? ">=" : operatorToken.Kind == "le" ? "<=" : operatorToken.Text == "=" ? "" : operatorToken.Text;
 
-        if (sum == null)
+        if (aggregated == null)
         {
             // With no column to aggregate, only a count over a condition column can be formed.
             if (aggregate != "COUNT" || criterionColumn == null) return null;
             return "=COUNTIF(" + context.DataRange(criterionColumn.Column) + "," + Quote(op + criterion) + ")";
         }
-        string sumRange = context.DataRange(sum.Column);
+        string aggregatedRange = context.DataRange(aggregated.Column);
         // COUNT without a condition becomes COUNTA, so text cells are counted too.
-        if (criterionColumn == null || criterion == null) return "=" + (aggregate == "COUNT" ? "COUNTA" : aggregate) + "(" + sumRange + ")";
+        if (criterionColumn == null || criterion == null) return "=" + (aggregate == "COUNT" ? "COUNTA" : aggregate) + "(" + aggregatedRange + ")";
         string function = aggregate == "SUM" ? "SUMIFS" : aggregate == "AVERAGE" ? "AVERAGEIFS" : aggregate == "MAX" ? "MAXIFS" : aggregate == "MIN" ? "MINIFS" : "COUNTIFS";
         string criteria = context.DataRange(criterionColumn.Column) + "," + Quote(op + criterion);
         return function == "COUNTIFS"
             ? "=COUNTIFS(" + criteria + ")"
-            : "=" + function + "(" + sumRange + "," + criteria + ")";
+            : "=" + function + "(" + aggregatedRange + "," + criteria + ")";
     }
 
     /// <summary>
@@ -615,9 +616,9 @@ internal static class CommandUnderstanding
     {
         int separator = tokens.FindIndex(t => t.Kind == "with");
         if (separator < 0) return null;
-        Func<Token, bool> words = t => t.Kind == "value" || t.Kind == "quoted" || t.Kind == "number";
-        string search = Rest(tokens.Take(separator).ToList(), words);
-        string replacement = Rest(tokens.Skip(separator + 1).ToList(), words);
+        Func<Token, bool> isValue = t => t.Kind == "value" || t.Kind == "quoted" || t.Kind == "number";
+        string search = Rest(tokens.Take(separator).ToList(), isValue);
+        string replacement = Rest(tokens.Skip(separator + 1).ToList(), isValue);
         if (search.Length == 0) return null;
         Token column = tokens.FirstOrDefault(t => t.Kind == "column");
         Token range = tokens.FirstOrDefault(t => t.Kind == "address" && t.Text.Contains(":"));
@@ -664,7 +665,7 @@ internal static class CommandUnderstanding
             // Cells with empty Text do not widen the area, so a sheet holding only such cells
             // yields null.
             if (item.Value.Text.Length == 0) continue;
-            int row = item.Key / 200, column = item.Key % 200;
+            int row = item.Key / Book.Columns, column = item.Key % Book.Columns;
             firstRow = Math.Min(firstRow, row); lastRow = Math.Max(lastRow, row); lastColumn = Math.Max(lastColumn, column);
         }
         if (firstRow == int.MaxValue) return null;

@@ -156,7 +156,7 @@ EOMONTH|Returns the last day of the target month.|Devuelve el último día del m
         internal static CommandExample Example(CommandExample item, int language)
         {
             // Language 0 returns the item exactly as given.
-            if (language == 0) return item;
+            if (language == UiLanguage.German) return item;
             // Languages 1 to 4 index the four-element arrays in English, Spanish, Hindi, Greek
             // order, and any other nonzero value throws. Categories not in the map keep their name
             // as given.
@@ -230,11 +230,11 @@ EOMONTH|Returns the last day of the target month.|Devuelve el último día del m
                         // index.
                         if (entry.Key == "Zeilen sortieren")
                         {
-                            var de = new[] { "descending", "descendente", "अवरोही", "φθίνουσα" };
-                            var en = new[] { "ascending", "ascendente", "आरोही", "αύξουσα" };
-                            for (var i = 0; i < de.Length; i++)
-                                if (pattern.Contains(de[i])) AddRule(rules,
-                                    entry.Canonical.Replace("absteigend", "aufsteigend"), pattern.Replace(de[i], en[i]));
+                            var descendingWords = new[] { "descending", "descendente", "अवरोही", "φθίνουσα" };
+                            var ascendingWords = new[] { "ascending", "ascendente", "आरोही", "αύξουσα" };
+                            for (var i = 0; i < descendingWords.Length; i++)
+                                if (pattern.Contains(descendingWords[i])) AddRule(rules,
+                                    entry.Canonical.Replace("absteigend", "aufsteigend"), pattern.Replace(descendingWords[i], ascendingWords[i]));
                         }
                     }
             // Rules with more fixed text are tried first. Otherwise "filtra {0} vacío" would
@@ -247,21 +247,21 @@ EOMONTH|Returns the last day of the target month.|Devuelve el último día del m
         private static void AddRule(List<Rule> rules, string canonical, string pattern)
         {
             var index = 0;
-            var rest = string.Empty;
+            var expression = string.Empty;
             // Group names v0 to v2 follow the placeholder digit, not its position. A translation
             // may therefore reorder placeholders, as the Hindi replace pattern does, and still
             // fill the right slot of the German template.
             foreach (Match match in Placeholder.Matches(pattern))
             {
-                rest += Literal(pattern.Substring(index, match.Index - index));
+                expression += Literal(pattern.Substring(index, match.Index - index));
                 // Each value is matched lazily as a run of quoted segments ("…", „…“, “…”, '…') or
                 // single non-quote characters. A quoted value may therefore contain words that
                 // also appear in the surrounding text, such as "in" or "durch". A quote character
                 // without its partner keeps the rule from matching.
-                rest += "(?<v" + match.Groups[1].Value + ">(?:\"[^\"]*\"|„[^“]*“|“[^”]*”|'[^']*'|[^\"„“”'])*?)";
+                expression += "(?<v" + match.Groups[1].Value + ">(?:\"[^\"]*\"|„[^“]*“|“[^”]*”|'[^']*'|[^\"„“”'])*?)";
                 index = match.Index + match.Length;
             }
-            rest += Literal(pattern.Substring(index));
+            expression += Literal(pattern.Substring(index));
             // Specificity counts the pattern's fixed characters before escaping, e.g. 10 for
             // "filter {0} > {1}". Matching ignores case under the invariant culture and gives up
             // after 30 ms.
@@ -269,7 +269,7 @@ EOMONTH|Returns the last day of the target month.|Devuelve el último día del m
             {
                 Canonical = canonical,
                 Specificity = Placeholder.Replace(pattern, string.Empty).Length,
-                Pattern = new Regex("^" + rest + "$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase,
+                Pattern = new Regex("^" + expression + "$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase,
                     TimeSpan.FromMilliseconds(30))
             });
         }
