@@ -26,7 +26,7 @@ namespace wellavel {
     /// Matches only when SUBTOTAL is the root call; a SUBTOTAL inside a larger formula does not
     /// match.
     /// </summary>
-    private static readonly Regex NestedSubtotal = new Regex(@"^\s*=\s*SUBTOTAL\s*\(", RegexOptions.IgnoreCase);
+    private static readonly Regex SubtotalFormula = new Regex(@"^\s*=\s*SUBTOTAL\s*\(", RegexOptions.IgnoreCase);
 
     private static object Correlation(List<Func<object>> args) {
       Arity(args, 2, 2);
@@ -45,18 +45,18 @@ namespace wellavel {
       if (sx == 0 || sy == 0) return Error("#DIV/0!");
       var mx = pairs.Average(p => p.Item1 / sx);
       var my = pairs.Average(p => p.Item2 / sy);
-      // num gathers the squared x deviations, dy the squared y deviations, and dx the cross
-      // products.
-      double num = 0, dx = 0, dy = 0;
+      // sumXX gathers the squared x deviations, sumYY the squared y deviations, and sumXY the
+      // cross products.
+      double sumXX = 0, sumXY = 0, sumYY = 0;
       foreach (var pair in pairs) {
         var a = pair.Item1 / sx - mx;
         var b = pair.Item2 / sy - my;
-        num += a * a;
-        dy += b * b;
-        dx += a * b;
+        sumXX += a * a;
+        sumYY += b * b;
+        sumXY += a * b;
       }
       // Clamped to [-1, 1] against rounding just outside it.
-      return num == 0 || dy == 0 ? Error("#DIV/0!") : Math.Max(-1, Math.Min(1, dx / (Math.Sqrt(num) * Math.Sqrt(dy))));
+      return sumXX == 0 || sumYY == 0 ? Error("#DIV/0!") : Math.Max(-1, Math.Min(1, sumXY / (Math.Sqrt(sumXX) * Math.Sqrt(sumYY))));
     }
 
     private static object FormatAsText(List<Func<object>> args) {
@@ -198,7 +198,7 @@ namespace wellavel {
       string source = Text(Arg(args, 0)), delimiter = Text(Arg(args, 1));
       if (delimiter.Length == 0) return Error("#VALUE!");
       if (name == "TEXTSPLIT") {
-        string colDelimiter = Text(Arg(args, 2, ""));
+        string rowDelimiter = Text(Arg(args, 2, ""));
         bool ignoreEmpty = Truth(Arg(args, 3, false));
         int modeValue = Integer(Arg(args, 4, 0d));
         if (modeValue != 0 && modeValue != 1) return Error("#VALUE!");
@@ -206,7 +206,7 @@ namespace wellavel {
         // The third argument splits the text into rows and the second splits each row into cells;
         // an empty third argument leaves one row. With ignoreEmpty, rows left without cells are
         // dropped, and if none remain the result is #CALC!.
-        var rows = SplitParts(source, colDelimiter, comparison).Select(line => SplitParts(line, delimiter, comparison)
+        var rows = SplitParts(source, rowDelimiter, comparison).Select(line => SplitParts(line, delimiter, comparison)
           .Where(part => !ignoreEmpty || part.Length != 0).ToArray()).Where(line => line.Length != 0).ToList();
         if (rows.Count == 0) return Error("#CALC!");
         int width = rows.Max(line => line.Length);
@@ -216,9 +216,9 @@ namespace wellavel {
           for (int col = 0; col < width; col++) result[row, col] = col < rows[row].Length ? rows[row][col] : pad;
         return result;
       }
-      int count = Integer(Arg(args, 2, 1.0)), mode = Integer(Arg(args, 3, 0.0)), exact = Integer(Arg(args, 4, 0.0));
-      // Instance 0, or a mode or exact value outside 0 and 1, is #VALUE!.
-      if (count == 0 || mode < 0 || mode > 1 || exact < 0 || exact > 1) return Error("#VALUE!");
+      int count = Integer(Arg(args, 2, 1.0)), mode = Integer(Arg(args, 3, 0.0)), matchEnd = Integer(Arg(args, 4, 0.0));
+      // Instance 0, or a mode or match-end value outside 0 and 1, is #VALUE!.
+      if (count == 0 || mode < 0 || mode > 1 || matchEnd < 0 || matchEnd > 1) return Error("#VALUE!");
       var parts = SplitParts(source, delimiter, mode == 0 ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
       // A negative instance counts from the end: with three parts, -1 becomes 2, the last
       // delimiter.
@@ -231,7 +231,7 @@ namespace wellavel {
       }
       // With match-at-end set, the text edges act as extra delimiters. One past the last instance
       // gives the whole text before and empty text after; position 0 gives the reverse.
-      if (exact == 1 && (split == 0 || split == parts.Count)) return name == "TEXTBEFORE" ? split == parts.Count ? (object)source : "" : split == 0 ? (object)source : "";
+      if (matchEnd == 1 && (split == 0 || split == parts.Count)) return name == "TEXTBEFORE" ? split == parts.Count ? source : "" : split == 0 ? source : "";
       // No such instance: the sixth argument, #N/A by default.
       return Arg(args, 5, Error("#N/A"));
     }
@@ -364,7 +364,7 @@ namespace wellavel {
       if (prepared && preparedDate == today) return;
       if (prepared) Reset();
       preparedDate = today;
-      var objectNames = new HashSet<string>(book.Sheets.SelectMany(page => page.Objects)
+      var objectNames = new HashSet<string>(book.Sheets.SelectMany(sheet => sheet.Objects)
         .Where(item => item.HasFormulaName).Select(item => item.Name), StringComparer.OrdinalIgnoreCase);
       // Formulas that may spill are evaluated up front, in key order, so every spill is in place
       // before other cells read the area it covers. Cancellation is also checked while filtering,
@@ -457,13 +457,13 @@ namespace wellavel {
       }
       string raw = cell.Text;
       if (raw[0] != '=') { value = Literal(raw); page[key] = value; return value; }
-      var dependency = Tuple.Create(sheet, key);
-      if (evaluating.Count >= 128) { depthFailures++; deferredCell = dependency; return Error("#LIMIT!"); }
+      var formulaCell = Tuple.Create(sheet, key);
+      if (evaluating.Count >= 128) { depthFailures++; deferredCell = formulaCell; return Error("#LIMIT!"); }
       // A cell already on the evaluation chain refers to itself; the error goes back to the reader
       // and is not cached here.
-      if (!evaluating.Add(dependency)) return Error("#CYCLE!");
+      if (!evaluating.Add(formulaCell)) return Error("#CYCLE!");
       // A formula first evaluated inside a suppressed range read still records its own inputs.
-      int failures = depthFailures, suppressed = suppressedDependencies; suppressedDependencies = 0; formulaStack.Add(dependency);
+      int failures = depthFailures, suppressed = suppressedDependencies; suppressedDependencies = 0; formulaStack.Add(formulaCell);
       try {
         value = new Parser(this, sheet, raw.Substring(1)).Parse();
         // A failure thrown from AddSpill becomes the cell's own #SPILL! or #LIMIT! value.
@@ -471,7 +471,7 @@ namespace wellavel {
         // A formula yielding a blank shows 0.
         if (value == null) value = 0d;
       } catch (FormulaError error) { value = error; }
-      finally { evaluating.Remove(dependency); formulaStack.RemoveAt(formulaStack.Count - 1); suppressedDependencies = suppressed; }
+      finally { evaluating.Remove(formulaCell); formulaStack.RemoveAt(formulaStack.Count - 1); suppressedDependencies = suppressed; }
       // A value touched by the depth limit depends on how deep the caller was, not on the cell's
       // inputs. Such values stay uncached and are recomputed once Deep has filled in the deeper
       // cells.
@@ -490,10 +490,11 @@ namespace wellavel {
       return double.TryParse(raw, System.Globalization.NumberStyles.Float, Culture, out number) && !double.IsInfinity(number) && !double.IsNaN(number) ? number : (object)raw;
     }
     private void AddSpill(Sheet sheet, int key, FormulaArray array) {
-      // A key decodes as row = key / 200 and column = key % 200: key 405 is row 2, column 5.
-      int row = key / 200, column = key % 200;
-      // The spill must fit within 100000 rows and 200 columns from the anchor.
-      if (row + array.Rows > 100000 || column + array.Columns > 200) throw Error("#SPILL!");
+      // A key decodes as row = key / Book.Columns and column = key % Book.Columns: with 200
+      // columns, key 405 is row 2, column 5.
+      int row = key / Book.Columns, column = key % Book.Columns;
+      // From the anchor, the spill must fit within Book.Rows rows and Book.Columns columns.
+      if (row + array.Rows > Book.Rows || column + array.Columns > Book.Columns) throw Error("#SPILL!");
       // Spilled cells across the workbook are capped at 250000; the anchor itself is not counted.
       if (spillCells + array.Rows * array.Columns - 1 > 250000) throw Error("#LIMIT!");
       Dictionary<int, SpillCell> page;
@@ -501,13 +502,13 @@ namespace wellavel {
       for (int r = 0; r < array.Rows; r++)
         for (int c = 0; c < array.Columns; c++) {
           if (r == 0 && c == 0) continue;
-          int occupied = Book.Key(row + r, column + c);
+          int target = Book.Key(row + r, column + c);
           // Each target is registered as a blocker before it is checked. Editing the cell that
           // stopped the spill therefore invalidates the anchor.
-          RecordBlocker(sheet, occupied, key);
+          RecordBlocker(sheet, target, key);
           Cell existing;
           // A target already taken by another spill, or holding any text, blocks the spill.
-          if (page.ContainsKey(occupied) || sheet.Cells.TryGetValue(occupied, out existing) && existing.Text.Length > 0) throw Error("#SPILL!");
+          if (page.ContainsKey(target) || sheet.Cells.TryGetValue(target, out existing) && existing.Text.Length > 0) throw Error("#SPILL!");
         }
       // Cells are added only after every target has passed, so a failed spill leaves no partial
       // entries.
@@ -589,8 +590,8 @@ namespace wellavel {
     private static int Order(object a, object b) {
       Checked(a); Checked(b);
       // Blank cells compare as their corresponding empty value or zero.
-      if (a == null) a = b is string ? (object)"" : b is bool ? (object)false : 0d;
-      if (b == null) b = a is string ? (object)"" : a is bool ? (object)false : 0d;
+      if (a == null) a = b is string ? "" : b is bool ? (object)false : 0d;
+      if (b == null) b = a is string ? "" : a is bool ? (object)false : 0d;
       // Types order as numbers and dates, then text, then logicals; text compares ignoring case.
       int ta = IsNumber(a) ? 0 : a is string ? 1 : 2, tb = IsNumber(b) ? 0 : b is string ? 1 : 2;
       if (ta != tb) return ta.CompareTo(tb);
@@ -645,7 +646,7 @@ namespace wellavel {
     /// A read is charged to the innermost formula only. While suppressed, as during Range.Read, the
     /// range dependency covers it instead.
     /// </summary>
-    private void RecordCell(Sheet sheet, int key) { Seen(sheet, key); if (formulaStack.Count == 0 || suppressedDependencies > 0) return; var blockerKey = Tuple.Create(sheet, key); HashSet<Tuple<Sheet, int>> values; if (!dependents.TryGetValue(blockerKey, out values)) dependents[blockerKey] = values = new HashSet<Tuple<Sheet,int>>(); values.Add(formulaStack[formulaStack.Count - 1]); }
+    private void RecordCell(Sheet sheet, int key) { Seen(sheet, key); if (formulaStack.Count == 0 || suppressedDependencies > 0) return; var inputKey = Tuple.Create(sheet, key); HashSet<Tuple<Sheet, int>> values; if (!dependents.TryGetValue(inputKey, out values)) dependents[inputKey] = values = new HashSet<Tuple<Sheet,int>>(); values.Add(formulaStack[formulaStack.Count - 1]); }
 
     internal void RecordRange(Sheet sheet, int top, int left, int rows, int columns) {
       if (formulaStack.Count == 0) return;
@@ -657,7 +658,7 @@ namespace wellavel {
       var builder = new StringBuilder(); builder.Append(DateTime.Today.ToString("yyyyMMdd", Culture)).Append('|');
       // The identity hash tells a replaced sheet from one with the same name, and today's date
       // forces a rebuild on a new day.
-      foreach (Sheet page in book.Sheets) { builder.Append(page.Name).Append('/').Append(System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(page)).Append('/'); builder.Append(page.FilteredRows.Count).Append('/').Append(page.FilteredRows.Aggregate(17L, (hash, row) => hash * 31 + row)).Append('/'); foreach (SheetObject item in page.Objects) builder.Append(item.Name).Append(':').Append(item.Kind).Append(':').Append(item.Start).Append(':').Append(item.End).Append(':').Append(item.Settings).Append(';'); builder.Append('|'); }
+      foreach (Sheet sheet in book.Sheets) { builder.Append(sheet.Name).Append('/').Append(System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(sheet)).Append('/'); builder.Append(sheet.FilteredRows.Count).Append('/').Append(sheet.FilteredRows.Aggregate(17L, (hash, row) => hash * 31 + row)).Append('/'); foreach (SheetObject item in sheet.Objects) builder.Append(item.Name).Append(':').Append(item.Kind).Append(':').Append(item.Start).Append(':').Append(item.End).Append(':').Append(item.Settings).Append(';'); builder.Append('|'); }
       return builder.ToString();
     }
     private void TakeSnapshot() { seen.Clear(); snapshotShape = Shape(); tracking = true; }
@@ -690,7 +691,7 @@ namespace wellavel {
         HashSet<Tuple<Sheet, int>> values; if (dependents.TryGetValue(item, out values)) foreach (var next in values) pending.Enqueue(next);
         // The edited key is decoded into row and column and tested against every range read on its
         // sheet. Each test counts toward the 50000000 budget above.
-        HashSet<RangeDependency> ranges; if (rangeDependents.TryGetValue(item.Item1, out ranges)) { int row = item.Item2 / 200, column = item.Item2 % 200; rangeChecks += ranges.Count; foreach (RangeDependency range in ranges) if (row >= range.Top && row <= range.Bottom && column >= range.Left && column <= range.Right) pending.Enqueue(range.Formula); }
+        HashSet<RangeDependency> sheetRanges; if (rangeDependents.TryGetValue(item.Item1, out sheetRanges)) { int row = item.Item2 / Book.Columns, column = item.Item2 % Book.Columns; rangeChecks += sheetRanges.Count; foreach (RangeDependency range in sheetRanges) if (row >= range.Top && row <= range.Bottom && column >= range.Left && column <= range.Right) pending.Enqueue(range.Formula); }
       }
       foreach (var item in affected) { Dictionary<int, object> page; if (cache.TryGetValue(item.Item1, out page)) page.Remove(item.Item2); }
       ranges.Clear(); rangeCells = 0; LastInvalidated = affected.Count;
@@ -698,7 +699,7 @@ namespace wellavel {
       // edit would be reported again on every refresh.
       foreach (var item in affected) { Dictionary<int, string> page; if (seen.TryGetValue(item.Item1, out page)) page.Remove(item.Item2); }
       // Affected formulas that may spill are evaluated again.
-      var objectNames = new HashSet<string>(book.Sheets.SelectMany(page => page.Objects)
+      var objectNames = new HashSet<string>(book.Sheets.SelectMany(sheet => sheet.Objects)
         .Where(item => item.HasFormulaName).Select(item => item.Name), StringComparer.OrdinalIgnoreCase);
       // Re-resolving may place new spills; a later Refresh then rebuilds in full because spills
       // exist.
@@ -747,13 +748,13 @@ namespace wellavel {
         case "ISNUMBER": case "ISTEXT": case "ISNA": case "ISLOGICAL": case "ISERROR": case "ISBLANK":
           Arity(args, 1, 1);
           // Errors are captured first so the IS functions can inspect them.
-          return Broadcast(Captured(() => Materialize(Arg(args, 0))), null, (item, unused) => (object)(
+          return Broadcast(Captured(() => Materialize(Arg(args, 0))), null, (item, unused) => (
             name == "ISERROR" ? item is FormulaError : name == "ISNA" ? item is FormulaError && ((FormulaError)item).Message == "#N/A" :
             name == "ISNUMBER" ? IsNumber(item) : name == "ISTEXT" ? item is string : name == "ISBLANK" ? item == null : item is bool));
         case "TRUE": case "NA": case "FALSE":
           Arity(args, 0, 0); return name == "NA" ? Error("#N/A") : (object)(name == "TRUE");
         case "NOT":
-          Arity(args, 1, 1); return Broadcast(Materialize(Arg(args, 0)), null, (item, unused) => (object)!Truth(item));
+          Arity(args, 1, 1); return Broadcast(Materialize(Arg(args, 0)), null, (item, unused) => !Truth(item));
         case "OR": case "AND": {
           Arity(args, 1, 255);
           // Text and blank values are skipped.
@@ -889,20 +890,20 @@ namespace wellavel {
       Arity(args, many && !counts ? 3 : 2, many ? 255 : counts ? 2 : 3);
       int criterionStart = many && !counts ? 1 : 0, criterionEnd = many ? args.Count : 2;
       if ((criterionEnd - criterionStart) % 2 != 0) throw Error("#VALUE!");
-      var ranges = new List<FormulaArray>(); var criteria = new List<Func<object, bool>>();
+      var criteriaRanges = new List<FormulaArray>(); var criteria = new List<Func<object, bool>>();
       for (int i = criterionStart; i < criterionEnd; i += 2) {
         if (args[i] == null || args[i + 1] == null) throw Error("#VALUE!");
-        ranges.Add(Matrix(Arg(args, i))); criteria.Add(Criterion(Arg(args, i + 1)));
+        criteriaRanges.Add(Matrix(Arg(args, i))); criteria.Add(Criterion(Arg(args, i + 1)));
       }
-      FormulaArray values = counts ? ranges[0] : many ? Matrix(Arg(args, 0)) : args.Count == 3 && args[2] != null ? Matrix(Arg(args, 2)) : ranges[0];
+      FormulaArray values = counts ? criteriaRanges[0] : many ? Matrix(Arg(args, 0)) : args.Count == 3 && args[2] != null ? Matrix(Arg(args, 2)) : criteriaRanges[0];
       // Every criterion range must match the values' shape exactly.
-      if (ranges.Any(r => r.Rows != values.Rows || r.Columns != values.Columns)) throw Error("#VALUE!");
+      if (criteriaRanges.Any(r => r.Rows != values.Rows || r.Columns != values.Columns)) throw Error("#VALUE!");
       double sum = 0, maximum = double.NegativeInfinity, minimum = double.PositiveInfinity; bool maxIf = name == "MAXIFS", minIf = name == "MINIFS";
       int matches = 0;
       for (int r = 0; r < values.Rows; r++)
         for (int c = 0; c < values.Columns; c++) {
           bool match = true;
-          for (int i = 0; i < criteria.Count && match; i++) match = criteria[i](ranges[i][r, c]);
+          for (int i = 0; i < criteria.Count && match; i++) match = criteria[i](criteriaRanges[i][r, c]);
           if (!match) continue;
           if (counts) matches++;
           else {
@@ -945,17 +946,17 @@ namespace wellavel {
         if (!vertical) {
           // A one-row return range answers with its matching cell; a taller
           // one spills the matching column.
-          if (result.Rows == 1) { object value = result[0, found]; return value ?? 0d; }
+          if (result.Rows == 1) return result[0, found] ?? 0d;
           return Select(result, true, new[] { found });
         }
         if (result.Columns != 1) return Select(result, false, new[] { found });
-        object found_value = result[found, 0] ?? 0d; return found_value;
+        return result[found, 0] ?? 0d;
       }
       if (name == "MATCH" || name == "XMATCH") {
         Arity(args, 2, name == "MATCH" ? 3 : 4); FormulaArray lookup = Matrix(Arg(args, 1));
         if (lookup.Rows != 1 && lookup.Columns != 1) throw Error("#VALUE!");
         object needle = Checked(Arg(args, 0));
-        int mode = Integer(Arg(args, 2, name == "MATCH" ? (object)1d : (object)0d));
+        int mode = Integer(Arg(args, 2, name == "MATCH" ? 1d : 0d));
         // MATCH types map onto FindMatch modes: 1 becomes -1 (next smaller), -1 becomes 1 (next
         // larger), and 0 with text becomes wildcard mode 2.
         if (name == "MATCH") { if (mode < -1 || mode > 1) throw Error("#VALUE!"); mode = mode == 0 && needle is string ? 2 : -mode; }
@@ -963,17 +964,16 @@ namespace wellavel {
         return index >= 0 ? (object)(index + 1d) : Error("#N/A");
       }
       Arity(args, 3, 4); FormulaArray table = Matrix(Arg(args, 1));
-      bool horizontal = name == "HLOOKUP"; int index_number = Integer(Arg(args, 2));
-      if (index_number < 1) throw Error("#VALUE!");
-      if (index_number > (horizontal ? table.Rows : table.Columns)) throw Error("#REF!");
+      bool horizontal = name == "HLOOKUP"; int resultIndex = Integer(Arg(args, 2));
+      if (resultIndex < 1) throw Error("#VALUE!");
+      if (resultIndex > (horizontal ? table.Rows : table.Columns)) throw Error("#REF!");
       object[] keys = Enumerable.Range(0, horizontal ? table.Columns : table.Rows).Select(i => horizontal ? table[0, i] : table[i, 0]).ToArray();
       object key = Checked(Arg(args, 0));
       // Approximate lookup, the default, is a linear next-smaller search; exact lookup of text
       // allows wildcards.
       int position = FindMatch(key, keys, Truth(Arg(args, 3, true)) ? -1 : key is string ? 2 : 0, 1);
       if (position < 0) throw Error("#N/A");
-      object match = horizontal ? table[index_number - 1, position] : table[position, index_number - 1];
-      return match ?? 0d;
+      return (horizontal ? table[resultIndex - 1, position] : table[position, resultIndex - 1]) ?? 0d;
     }
     /// <summary>
     /// Modes: -1 exact or next smaller, 0 exact, 1 exact or next larger, 2 wildcard. Search: 1
@@ -1061,12 +1061,12 @@ namespace wellavel {
         var indices = Enumerable.Range(0, sortKeys.Length).OrderBy(i => sortKeys[i], Comparer<object>.Create((a, b) => SortOrder(a, b, direction)));
         return Select(input, byColumn, indices);
       }
-      bool byRow = Truth(Arg(args, 1, false)), once = Truth(Arg(args, 2, false));
+      bool byCol = Truth(Arg(args, 1, false)), once = Truth(Arg(args, 2, false));
       var groups = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase); var keys = new List<string>();
-      int count = byRow ? input.Columns : input.Rows;
+      int count = byCol ? input.Columns : input.Rows;
       for (int i = 0; i < count; i++) {
-        var key = new StringBuilder(); for (int j = 0; j < (byRow ? input.Rows : input.Columns); j++) {
-          object value = byRow ? input[j, i] : input[i, j]; string text = IsNumber(value) ? Number(value).ToString("R", Culture) : ScalarText(value);
+        var key = new StringBuilder(); for (int j = 0; j < (byCol ? input.Rows : input.Columns); j++) {
+          object value = byCol ? input[j, i] : input[i, j]; string text = IsNumber(value) ? Number(value).ToString("R", Culture) : ScalarText(value);
           // Each cell is tagged with its type and text length, so number 1 and text "1" differ and
           // "ab","c" cannot collide with "a","bc". Keys compare without case, and numbers use
           // round-trip form.
@@ -1077,7 +1077,7 @@ namespace wellavel {
       var included = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       // Rows appear in first-occurrence order; with exactly-once set, only rows that occur once
       // remain.
-      return Select(input, byRow, Enumerable.Range(0, count).Where(i => (!once || groups[keys[i]] == 1) && included.Add(keys[i])));
+      return Select(input, byCol, Enumerable.Range(0, count).Where(i => (!once || groups[keys[i]] == 1) && included.Add(keys[i])));
     }
     private static int SortOrder(object left, object right, int direction) {
       // Blanks sort last in both ascending and descending order.
@@ -1155,8 +1155,8 @@ namespace wellavel {
       // TAKE and DROP need at least one of the row and column counts.
       if (args.Count < 2 || (args[1] == null && (args.Count < 3 || args[2] == null))) throw Error("#VALUE!");
       bool drop = name == "DROP";
-      int rows = Integer(Arg(args, 1, (object)(drop ? 0d : input.Rows)));
-      int columns = Integer(Arg(args, 2, (object)(drop ? 0d : input.Columns)));
+      int rows = Integer(Arg(args, 1, drop ? 0d : input.Rows));
+      int columns = Integer(Arg(args, 2, drop ? 0d : input.Columns));
       input = Select(input, false, SliceIndices(input.Rows, rows, drop));
       return Select(input, true, SliceIndices(input.Columns, columns, drop));
     }
@@ -1264,7 +1264,7 @@ namespace wellavel {
       double rate = Number(Arg(args, 0)); if (rate == -1) throw Error("#DIV/0!"); if (rate < -1) throw Error("#NUM!");
       if (name == "NPV") {
         // The first value is discounted by one full period.
-        double total = 0, years = 1; foreach (double value in Numbers(args.Skip(1))) { years /= 1 + rate; total += value * years; }
+        double total = 0, discount = 1; foreach (double value in Numbers(args.Skip(1))) { discount /= 1 + rate; total += value * discount; }
         return Finite(total);
       }
       double periods = Number(Arg(args, 1)), payment = Number(Arg(args, 2)), present = Number(Arg(args, 3, 0d)), paysAtStart = Number(Arg(args, 4, 0d));
@@ -1292,10 +1292,10 @@ namespace wellavel {
       if (name == "WEEKDAY") {
         // Type 1 numbers Sunday as 1, type 2 Monday as 1, type 3 Monday as 0; types 11–17 start
         // the week on Monday through Sunday.
-        int type = Integer(Arg(args, 1, 1d)), sunday = (int)start.DayOfWeek;
-        if (type == 1) return sunday + 1d;
-        if (type == 2 || type == 3) return ((sunday + 6) % 7) + (type == 2 ? 1d : 0d);
-        if (type >= 11 && type <= 17) return ((sunday + 17 - type) % 7) + 1d;
+        int type = Integer(Arg(args, 1, 1d)), fromSunday = (int)start.DayOfWeek;
+        if (type == 1) return fromSunday + 1d;
+        if (type == 2 || type == 3) return ((fromSunday + 6) % 7) + (type == 2 ? 1d : 0d);
+        if (type >= 11 && type <= 17) return ((fromSunday + 17 - type) % 7) + 1d;
         throw Error("#NUM!");
       }
       int days = Integer(Arg(args, 1)); if (Math.Abs((long)days) > 3000000) throw Error("#NUM!");
@@ -1378,18 +1378,18 @@ namespace wellavel {
           return text;
         }
         case "FIND": case "SEARCH": {
-          // text holds the first argument, the string sought, and needle the second, the string
+          // text holds the first argument, the string sought, and within the second, the string
           // searched in. The 1-based start may be one past the end.
-          string needle = Text(option); int start = Integer(third) - 1;
-          if (start < 0 || start > needle.Length) throw Error("#VALUE!");
+          string within = Text(option); int start = Integer(third) - 1;
+          if (start < 0 || start > within.Length) throw Error("#VALUE!");
           int found;
           // SEARCH treats *, ? and ~ in the sought string as wildcards and finds the first match
           // at or after start; FIND is case-sensitive.
           if (name == "SEARCH" && text.IndexOfAny(new[] { '*', '?', '~' }) >= 0) {
-            try { var match = Wildcard(text, false).Match(needle, start); found = match.Success ? match.Index : -1; }
+            try { var match = Wildcard(text, false).Match(within, start); found = match.Success ? match.Index : -1; }
             catch (RegexMatchTimeoutException) { throw Error("#LIMIT!"); }
           }
-          else found = needle.IndexOf(text, start, name == "FIND" ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+          else found = within.IndexOf(text, start, name == "FIND" ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
           if (found < 0) throw Error("#VALUE!"); return (double)(found + 1);
         }
         // Sign, decimal point, thousands separators and exponent are accepted in the invariant
@@ -1437,11 +1437,11 @@ namespace wellavel {
       } catch (OverflowException) { return false; }
     }
     internal static DateTime DateValue(object value) {
-      Checked(value); DateTime text;
+      Checked(value); DateTime parsed;
       if (value is DateTime) return ((DateTime)value).Date;
       // Text is accepted only as yyyy-MM-dd or yyyy/M/d from the year 1900 on; logicals and blanks
       // are #VALUE!.
-      if (value is string && DateTime.TryParseExact((string)value, new[] { "yyyy-MM-dd", "yyyy/M/d" }, Culture, System.Globalization.DateTimeStyles.None, out text) && text.Year >= 1900) return text;
+      if (value is string && DateTime.TryParseExact((string)value, new[] { "yyyy-MM-dd", "yyyy/M/d" }, Culture, System.Globalization.DateTimeStyles.None, out parsed) && parsed.Year >= 1900) return parsed;
       if (!(value is double)) throw Error("#VALUE!"); double serial = Math.Floor((double)value);
       // Serial 60 names no day, matching DateSerial, and serials above 60 shift back by one.
       // 2958465 is the last day DateTime can hold.
@@ -1462,7 +1462,7 @@ namespace wellavel {
         catch (OverflowException) { throw Error("#NUM!"); }
       }
       if (name == "YEAR" || name == "MONTH" || name == "DAY" || name == "DATEVALUE") {
-        Arity(args, 1, 1); DateTime date = DateValue(Arg(args, 0)); return name == "DATEVALUE" ? DateSerial(date) : (double)(name == "YEAR" ? date.Year : name == "MONTH" ? date.Month : date.Day);
+        Arity(args, 1, 1); DateTime date = DateValue(Arg(args, 0)); return name == "DATEVALUE" ? DateSerial(date) : name == "YEAR" ? date.Year : name == "MONTH" ? date.Month : date.Day;
       }
       Arity(args, name == "DATEDIF" ? 3 : 2, name == "EDATE" || name == "EOMONTH" ? 2 : 3);
       DateTime start = DateValue(Arg(args, 0));
@@ -1506,8 +1506,8 @@ namespace wellavel {
       public Range(Calculator calculator, Sheet sheet, int start, int end) {
         this.calculator = calculator; this.sheet = sheet;
         // Corners are normalized, so A3:A1 is the same range as A1:A3.
-        top = Math.Min(start / 200, end / 200); left = Math.Min(start % 200, end % 200);
-        rows = Math.Abs(start / 200 - end / 200) + 1; columns = Math.Abs(start % 200 - end % 200) + 1;
+        top = Math.Min(start / Book.Columns, end / Book.Columns); left = Math.Min(start % Book.Columns, end % Book.Columns);
+        rows = Math.Abs(start / Book.Columns - end / Book.Columns) + 1; columns = Math.Abs(start % Book.Columns - end % Book.Columns) + 1;
       }
       public IEnumerable<object> VisibleValues() {
         // Capped at 100000 cells.
@@ -1522,7 +1522,7 @@ namespace wellavel {
             int key = Book.Key(row, column); calculator.Seen(sheet, key);
             // Only formulas whose root is SUBTOTAL are skipped; one inside a larger formula is
             // counted.
-            if (!NestedSubtotal.IsMatch(sheet.Read(key).Text)) yield return First(calculator.Resolve(sheet, key));
+            if (!SubtotalFormula.IsMatch(sheet.Read(key).Text)) yield return First(calculator.Resolve(sheet, key));
           }
         }
       }
@@ -1610,7 +1610,7 @@ namespace wellavel {
           // A sign binds tighter than every binary operator.
           Func<object> operand = Expression(7);
           // So -2^2 is (-2)^2 = 4.
-          head = () => Broadcast(Materialize(operand()), null, (value, unused) => (object)(ArithmeticNumber(value) * (negative ? -1 : 1)));
+          head = () => Broadcast(Materialize(operand()), null, (value, unused) => ArithmeticNumber(value) * (negative ? -1 : 1));
         }
         else head = Atom();
         List<Func<object, object>> tail = null;
@@ -1619,7 +1619,7 @@ namespace wellavel {
           Func<object, object> operation;
           // Inside a sign's operand (minimum 7) the percent is left to the outer loop, which gives
           // the same value.
-          if (minimum <= 6 && Take("%")) operation = left => Broadcast(Materialize(left), null, (value, unused) => (object)(ArithmeticNumber(value) / 100));
+          if (minimum <= 6 && Take("%")) operation = left => Broadcast(Materialize(left), null, (value, unused) => ArithmeticNumber(value) / 100);
           else {
           // Right operands parse one level higher, so equal operators group to the left: 1-2-3 is
           // -4 and 2^3^2 is 64.
@@ -1649,14 +1649,14 @@ namespace wellavel {
           names.Add(token); Next(); Require(",");
           expressions.Add(Expression(0)); Require(",");
           // Another name/value pair follows only when a name is followed by a comma.
-          int mark = index; int mark_tokens = tokens; string mark_token = token; string mark_kind = kind;
+          int mark = index; int markTokens = tokens; string markToken = token; string markKind = kind;
           if (kind != "name") break;
           Next();
-          bool argument_separator = token == ",";
+          bool morePairs = token == ",";
           // The lookahead is undone, so the name is parsed again either as the next LET name or as
           // the start of the body.
-          index = mark; tokens = mark_tokens; token = mark_token; kind = mark_kind;
-          if (!argument_separator) break;
+          index = mark; tokens = markTokens; token = markToken; kind = markKind;
+          if (!morePairs) break;
         } while (true);
         Func<object> body = Expression(0); Require(")");
         return () => {
@@ -1669,65 +1669,65 @@ namespace wellavel {
       }
 
       private object ResolveObject(string reference) {
-        int column = reference.IndexOf('[');
-        string objectName = column < 0 ? reference : reference.Substring(0, column);
+        int bracket = reference.IndexOf('[');
+        string objectName = bracket < 0 ? reference : reference.Substring(0, bracket);
         foreach (Sheet sheet in calculator.book.Sheets)
           foreach (SheetObject item in sheet.Objects) {
             // Objects are searched across all sheets, and the first name match wins, ignoring
             // case.
             if (!item.HasFormulaName || !string.Equals(objectName, item.Name, StringComparison.OrdinalIgnoreCase)) continue;
-            if (column < 0) return item.Start == item.End ? First(calculator.Resolve(sheet, item.Start)) : new Range(calculator, sheet, item.Start, item.End);
+            if (bracket < 0) return item.Start == item.End ? First(calculator.Resolve(sheet, item.Start)) : new Range(calculator, sheet, item.Start, item.End);
             if (item.Kind != SheetObjectKind.Table) return Error("#REF!");
             // The table's first row holds headers. A column is found by header text, ignoring
             // case; a duplicated header is #REF!.
-            string wanted = reference.Substring(column + 1, reference.Length - column - 2); int match = -1;
-            for (int c = item.Start % 200; c <= item.End % 200; c++) {
-              object header = First(calculator.Resolve(sheet, Book.Key(item.Start / 200, c)));
+            string wanted = reference.Substring(bracket + 1, reference.Length - bracket - 2); int match = -1;
+            for (int c = item.Start % Book.Columns; c <= item.End % Book.Columns; c++) {
+              object header = First(calculator.Resolve(sheet, Book.Key(item.Start / Book.Columns, c)));
               if (string.Equals(wanted, ScalarText(header), StringComparison.OrdinalIgnoreCase)) { if (match >= 0) return Error("#REF!"); match = c; }
             }
             if (match < 0) return Error("#REF!");
             // The data range excludes the header row.
-            return new Range(calculator, sheet, Book.Key(item.Start / 200 + 1, match), Book.Key(item.End / 200, match));
+            return new Range(calculator, sheet, Book.Key(item.Start / Book.Columns + 1, match), Book.Key(item.End / Book.Columns, match));
           }
         return Error("#NAME?");
       }
 
       private Func<object> Atom() {
         if (Take("(")) { Func<object> grouped = Expression(0); Require(")"); return grouped; }
-        string value_token = token, token_kind = kind;
-        if (token_kind == "") throw Error("#FORMULA!"); Next();
-        if (token_kind == "error") return () => Error(value_token.ToUpperInvariant());
-        if (token_kind == "number") {
-          double number; if (!double.TryParse(value_token, System.Globalization.NumberStyles.Float, Culture, out number)) return () => Error("#NUM!");
+        string tokenText = token, tokenKind = kind;
+        if (tokenKind == "") throw Error("#FORMULA!"); Next();
+        if (tokenKind == "error") return () => Error(tokenText.ToUpperInvariant());
+        if (tokenKind == "number") {
+          double number; if (!double.TryParse(tokenText, System.Globalization.NumberStyles.Float, Culture, out number)) return () => Error("#NUM!");
           return () => Finite(number);
         }
-        if (token_kind == "str") { string text = value_token.Substring(1, value_token.Length - 2).Replace("\"\"", "\""); return () => text; }
-        if (token_kind == "table") return () => ResolveObject(value_token);
-        if (token_kind != "name" && token_kind != "sheet") throw Error("#FORMULA!");
-        if (token_kind == "name" && Take("(")) {
+        if (tokenKind == "str") { string text = tokenText.Substring(1, tokenText.Length - 2).Replace("\"\"", "\""); return () => text; }
+        if (tokenKind == "table") return () => ResolveObject(tokenText);
+        if (tokenKind != "name" && tokenKind != "sheet") throw Error("#FORMULA!");
+        if (tokenKind == "name" && Take("(")) {
           // LET is parsed here because its names must not be evaluated as references.
-          if (string.Equals(value_token, "LET", StringComparison.OrdinalIgnoreCase) || string.Equals(value_token, "_xlfn.LET", StringComparison.OrdinalIgnoreCase)) return Let();
+          if (string.Equals(tokenText, "LET", StringComparison.OrdinalIgnoreCase) || string.Equals(tokenText, "_xlfn.LET", StringComparison.OrdinalIgnoreCase)) return Let();
           // Empty arguments become null, as in IF(A1,,2).
           var args = new List<Func<object>>(); if (!Take(")")) { do args.Add(token == "," || token == ")" ? null : Expression(0)); while (Take(",")); Require(")"); }
           // The _xlfn. and _xlws. prefixes are removed so stored names reach the plain functions.
-          string function = value_token.ToUpperInvariant().Replace("_XLFN.", "").Replace("_XLWS.", ""); return () => calculator.FormulaStep(function, Function(function, args));
+          string function = tokenText.ToUpperInvariant().Replace("_XLFN.", "").Replace("_XLWS.", ""); return () => calculator.FormulaStep(function, Function(function, args));
         }
         string sheetName = null;
-        if (Take("!")) { sheetName = token_kind == "sheet" ? value_token.Substring(1, value_token.Length - 2).Replace("''", "'") : value_token; value_token = token; Next(); }
-        else if (token_kind == "name") {
+        if (Take("!")) { sheetName = tokenKind == "sheet" ? tokenText.Substring(1, tokenText.Length - 2).Replace("''", "'") : tokenText; tokenText = token; Next(); }
+        else if (tokenKind == "name") {
           // Bare TRUE and FALSE are logical constants.
-          if (string.Equals(value_token, "TRUE", StringComparison.OrdinalIgnoreCase)) return () => true;
-          if (string.Equals(value_token, "FALSE", StringComparison.OrdinalIgnoreCase)) return () => false;
+          if (string.Equals(tokenText, "TRUE", StringComparison.OrdinalIgnoreCase)) return () => true;
+          if (string.Equals(tokenText, "FALSE", StringComparison.OrdinalIgnoreCase)) return () => false;
         }
         // A token shaped like a cell address that is not valid is #REF!. Other unknown names are
         // #NAME? unless they name a workbook object.
-        string failure = value_token.StartsWith("#") || Regex.IsMatch(value_token, @"^\$?[A-Za-z]+\$?[0-9]+$") ? "#REF!" : "#NAME?";
-        int key; bool valid = Book.TryAddress(value_token, out key);
+        string failure = tokenText.StartsWith("#") || Regex.IsMatch(tokenText, @"^\$?[A-Za-z]+\$?[0-9]+$") ? "#REF!" : "#NAME?";
+        int key; bool valid = Book.TryAddress(tokenText, out key);
         // A trailing # refers to the whole spill of the anchor cell.
         bool spilled = Take("#"); int end = -1;
         if (!spilled && Take(":")) { if (!Book.TryAddress(token, out end)) valid = false; Next(); }
         Func<object> resolver = () => {
-          if (!valid) return sheetName != null || spilled || end >= 0 || failure != "#NAME?" ? Error(failure) : ResolveObject(value_token);
+          if (!valid) return sheetName != null || spilled || end >= 0 || failure != "#NAME?" ? Error(failure) : ResolveObject(tokenText);
           Sheet sheet = sheetName == null ? current : calculator.book.Find(sheetName);
           if (sheet == null) return Error("#REF!");
           if (end >= 0) return new Range(calculator, sheet, key, end);
@@ -1740,7 +1740,7 @@ namespace wellavel {
         // Single-cell references become Reference delegates. A LET variable is looked up only for
         // an unqualified name that is not a valid address, so a name like A1 always means the
         // cell.
-        return !spilled && end < 0 ? (Func<object>)new Reference(() => { object local; return sheetName == null && !valid && variables.TryGetValue(value_token, out local) ? local : resolver(); }, valid ? () => { Sheet sheet = sheetName == null ? current : calculator.book.Find(sheetName); if (sheet == null) throw Error("#REF!"); return new Range(calculator, sheet, key, key); } : (Func<Range>)null).Read : resolver;
+        return !spilled && end < 0 ? (Func<object>)new Reference(() => { object local; return sheetName == null && !valid && variables.TryGetValue(tokenText, out local) ? local : resolver(); }, valid ? () => { Sheet sheet = sheetName == null ? current : calculator.book.Find(sheetName); if (sheet == null) throw Error("#REF!"); return new Range(calculator, sheet, key, key); } : (Func<Range>)null).Read : resolver;
       }
     }
   }

@@ -60,11 +60,10 @@ namespace wellavel
 
         internal static string Normalize(string formula)
         {
-            System.Text.RegularExpressions.MatchCollection tokens = Tokens.Matches(formula);
             // Decimal commas are converted only when the formula uses semicolons as argument
             // separators. Otherwise a comma between digits is an argument separator. Example:
             // "=RUNDEN(1,5;0)" becomes "=ROUND(1.5,0)".
-            bool semicolons = tokens.Cast<Match>().Any(token => token.Groups["semi"].Success);
+            bool semicolons = Tokens.Matches(formula).Cast<Match>().Any(token => token.Groups["semi"].Success);
             return Tokens.Replace(formula, token =>
             {
                 if (token.Groups["semi"].Success) return ",";
