@@ -42,7 +42,7 @@ namespace wellavel
                 else if (c == delimiter || c == '\r' || c == '\n')
                 {
                     row.Add(field.ToString());
-                    if (row.Count > 200) throw new InvalidDataException("A row exceeds the 200 column limit.");
+                    if (row.Count > Book.Columns) throw new InvalidDataException("A row exceeds the 200 column limit.");
                     field.Clear(); wasQuoted = false;
                     if (c != delimiter)
                     {
@@ -61,7 +61,7 @@ namespace wellavel
             if (quoted) throw new InvalidDataException("A quoted field was left open.");
             if (!pending) yield break;
             row.Add(field.ToString());
-            if (row.Count > 200) throw new InvalidDataException("A row exceeds the 200 column limit.");
+            if (row.Count > Book.Columns) throw new InvalidDataException("A row exceeds the 200 column limit.");
             yield return row;
         }
     }

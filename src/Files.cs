@@ -13,7 +13,7 @@ using System.Data;
 using ExcelDataReader;
 
 namespace wellavel {
-	// Native, versioned .foxysheet workbook format.
+	// Holds the workbook readers and writers for all supported formats.
 	public static class Files {
 		/// <summary>
 		/// Each thread sees its own token. Outside ReadCancellable it holds the default token,
@@ -236,11 +236,11 @@ namespace wellavel {
 			private readonly ZipArchive zip;
 			private XElement document;
 			private XElement fonts;
-			private XElement formats;
+			private XElement cellXfs;
 			private List<XElement> fontList;
-			private List<XElement> formatList;
+			private List<XElement> xfList;
 			private readonly Dictionary<Tuple<int, int>, int> fontIds = new Dictionary<Tuple<int, int>, int>();
-			private readonly Dictionary<Tuple<int, int>, int> formatIds = new Dictionary<Tuple<int, int>, int>();
+			private readonly Dictionary<Tuple<int, int>, int> xfIds = new Dictionary<Tuple<int, int>, int>();
 			internal XlsxFontUpdates(ZipArchive zip) { this.zip = zip; }
 			internal void Apply(XElement cell, int flags) {
 				// styles.xml is loaded once, on the first styled change. A file without it, or
@@ -248,24 +248,24 @@ namespace wellavel {
 				if (document == null) {
 					document = Get(zip, "xl/styles.xml", true);
 					if (document == null) throw new UnsupportedXlsxPatch();
-					fonts = document.Element(Main + "fonts"); formats = document.Element(Main + "cellXfs");
-					if (fonts == null || formats == null) throw new UnsupportedXlsxPatch();
+					fonts = document.Element(Main + "fonts"); cellXfs = document.Element(Main + "cellXfs");
+					if (fonts == null || cellXfs == null) throw new UnsupportedXlsxPatch();
 					fontList = fonts.Elements(Main + "font").ToList();
-					formatList = formats.Elements(Main + "xf").ToList();
+					xfList = cellXfs.Elements(Main + "xf").ToList();
 				}
 				// A cell without s uses xf 0.
 				int styleId = (int?)cell.Attribute("s") ?? 0;
-				if (styleId < 0 || styleId >= formatList.Count) throw new UnsupportedXlsxPatch();
-				var formatKey = Tuple.Create(styleId, flags);
-				int formatId;
+				if (styleId < 0 || styleId >= xfList.Count) throw new UnsupportedXlsxPatch();
+				var xfKey = Tuple.Create(styleId, flags);
+				int xfId;
 				// The record is reused for the same original xf and flags, so giving many cells
 				// the same change adds one xf, not one per cell.
-				if (!formatIds.TryGetValue(formatKey, out formatId)) {
-					XElement format = formatList[styleId];
-					int fontId = (int?)format.Attribute("fontId") ?? 0;
+				if (!xfIds.TryGetValue(xfKey, out xfId)) {
+					XElement xf = xfList[styleId];
+					int fontId = (int?)xf.Attribute("fontId") ?? 0;
 					// Once 64000 xf records exist, no more are added and the patch falls back to a
 					// full rewrite.
-					if (fontId < 0 || fontId >= fontList.Count || formatList.Count >= 64000) throw new UnsupportedXlsxPatch();
+					if (fontId < 0 || fontId >= fontList.Count || xfList.Count >= 64000) throw new UnsupportedXlsxPatch();
 					var fontKey = Tuple.Create(fontId, flags);
 					int newFontId;
 					if (!fontIds.TryGetValue(fontKey, out newFontId)) {
@@ -284,11 +284,11 @@ namespace wellavel {
 					}
 					// Copying the xf keeps its number format, fill, border and alignment. Only the
 					// font changes.
-					var copy = new XElement(format);
+					var copy = new XElement(xf);
 					copy.SetAttributeValue("fontId", newFontId); copy.SetAttributeValue("applyFont", 1);
-					formatId = formatList.Count; formats.Add(copy); formatList.Add(copy); formatIds.Add(formatKey, formatId);
+					xfId = xfList.Count; cellXfs.Add(copy); xfList.Add(copy); xfIds.Add(xfKey, xfId);
 				}
-				cell.SetAttributeValue("s", formatId);
+				cell.SetAttributeValue("s", xfId);
 			}
 			/// <summary>
 			/// The count attributes must match the lists after Apply added records. Nothing is
@@ -297,7 +297,7 @@ namespace wellavel {
 			internal void Write() {
 				if (document == null) return;
 				fonts.SetAttributeValue("count", fontList.Count);
-				formats.SetAttributeValue("count", formatList.Count);
+				cellXfs.SetAttributeValue("count", xfList.Count);
 				ReplacePart(zip, "xl/styles.xml", document);
 			}
 		}
@@ -397,9 +397,9 @@ namespace wellavel {
 				if (count > MaxCells) throw new InvalidDataException("The workbook exceeds the 250,000 populated cell limit.");
 				foreach (var pair in sheet.Cells) {
 					CheckReadCancellation(); var cell = pair.Value;
-					// The key bound is 100 × 200000 = 20,000,000, which equals 100,000 rows times
-					// 200 columns. Fill is a 24-bit RGB value, and LayoutStyle fits in one byte.
-					if (pair.Key < 0 || pair.Key >= MaxSheets * 200000 || cell == null || cell.Text == null || cell.LayoutStyle < 0 || cell.LayoutStyle > 255
+					// The key bound is Book.Rows × Book.Columns = 20,000,000. Fill is a 24-bit RGB
+					// value, and LayoutStyle fits in one byte.
+					if (pair.Key < 0 || pair.Key >= Book.Rows * Book.Columns || cell == null || cell.Text == null || cell.LayoutStyle < 0 || cell.LayoutStyle > 255
 						|| cell.Text.Length > MaxText || !Formats.Contains(cell.Format) || cell.Fill < 0 || cell.Fill > 16777215)
 						throw new InvalidDataException("The workbook contains an invalid cell.");
 				}
@@ -416,7 +416,7 @@ namespace wellavel {
 				// With expectedRevision set, the target must still exist and still hash to that
 				// revision. Otherwise the save is refused and the temp file is dropped.
 				if (expectedRevision != null) {
-					if (!File.Exists(target) || XlsxRevision(target) != expectedRevision) throw new IOException(
+					if (!File.Exists(target) || FileRevision(target) != expectedRevision) throw new IOException(
 						"This workbook changed on disk since wellavel opened or saved it. Use Save As to save your edits to another file.");
 					File.Replace(temp, target, backup);
 				} else if (File.Exists(target)) File.Replace(temp, target, backup); else File.Move(temp, target); }
@@ -425,7 +425,7 @@ namespace wellavel {
 		public static Book ReadCsv(string path) { return ReadDelimited(path); } // '=' formulas stay text by default
 
 		// Prevent formula injection in CSV: escape dangerous values
-		public static string CsvInput(string value) { string quoted = value.TrimStart(); return quoted.StartsWith("=") || value.StartsWith("'") ? "'" + value : value; }
+		public static string CsvInput(string value) { return value.TrimStart().StartsWith("=") || value.StartsWith("'") ? "'" + value : value; }
 		public static void WriteCsv(string path, Sheet sheet, Calculator calculator) { WriteDelimited(path, sheet, calculator, ','); }
 		/// <summary>
 		/// Writes the rectangle from A1 to the last used row and column, with a UTF-8 byte order
@@ -434,7 +434,7 @@ namespace wellavel {
 		public static void WriteDelimited(string path, Sheet sheet, Calculator calculator, char delimiter) {
 			Atomic(path, temp => { using (var stream = new StreamWriter(temp, false, new UTF8Encoding(true))) {
 			var keys = sheet.Cells.Where(pair => pair.Value.Text.Length > 0).Select(pair => pair.Key).Concat(calculator.SpillKeys(sheet)).ToList(); if (keys.Count == 0) return;
-			int lastCol = keys.Max(k => k % 200); int lastRow = keys.Max(k => k / 200);
+			int lastCol = keys.Max(k => k % Book.Columns); int lastRow = keys.Max(k => k / Book.Columns);
 			for (int row = 0; row <= lastRow; row++) { for (int col = 0; col <= lastCol; col++) { if (col > 0) stream.Write(delimiter);
 				object value = calculator.Value(sheet, Book.Key(row, col)); string text = Calculator.ScalarText(value);
 				// With semicolon separators, numbers get a decimal comma, matching the
@@ -452,9 +452,9 @@ namespace wellavel {
 		/// The Base64 SHA-256 of the whole file is the revision token that Atomic and TryUpdateXlsx
 		/// compare before replacing a file.
 		/// </summary>
-		public static string XlsxRevision(string path) {
-			using (var stream = File.OpenRead(path)) return XlsxRevision(stream); }
-		static string XlsxRevision(Stream input) { using (var sha = System.Security.Cryptography.SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(input)); }
+		public static string FileRevision(string path) {
+			using (var stream = File.OpenRead(path)) return FileRevision(stream); }
+		static string FileRevision(Stream input) { using (var sha = System.Security.Cryptography.SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(input)); }
 
 		// Native XLSX writer for the supported subset: calculated values, editable formulas, and cell formatting.
 		public static string WriteXlsx(string path, Book book, string expectedRevision = null, string backup = null) {
@@ -481,9 +481,10 @@ namespace wellavel {
 					workbookRelations.Add(Relationship(r, "worksheet", partPath)); types.Add(Override("/xl/" + partPath, "worksheet"));
 					sheets.Add(new XElement(Main + "sheet", new XAttribute("name", sheet.Name), new XAttribute("sheetId", i + 1), new XAttribute(Office + "id", r)));
 					var data    = new XElement(Main + "sheetData");
-					// Keys are row * 200 + column, so 401 is row 2, column 1, address B3. Sorting
-					// and grouping by key / 200 emits rows and cells in ascending order.
-					foreach (var row in sheet.Cells.Keys.Union(calculator.SpillKeys(sheet)).OrderBy(key => key).GroupBy(key => key / 200)) {
+					// Keys are row * Book.Columns + column, so 401 is row 2, column 1, address B3.
+					// Sorting and grouping by key / Book.Columns emits rows and cells in ascending
+					// order.
+					foreach (var row in sheet.Cells.Keys.Union(calculator.SpillKeys(sheet)).OrderBy(key => key).GroupBy(key => key / Book.Columns)) {
 					var rowXml = new XElement(Main + "row", new XAttribute("r", row.Key + 1));
 					foreach (int key in row) { Cell cell = sheet.Read(key); object value = calculator.Value(sheet, key);
 						var xml    = new XElement(Main + "c", new XAttribute("r", Book.Address(key)));
@@ -509,7 +510,7 @@ namespace wellavel {
 								dynamicArrays = true; xml.SetAttributeValue("cm", 1);
 								// For an anchor at B2 with a 3-row, 2-column spill, the range is
 								// B2:C4. Without a spill, the range is the anchor alone.
-								string start = Book.Address(key); string end = array == null ? start : Book.Address(Book.Key(key / 200 + array.Rows - 1, key % 200 + array.Columns - 1));
+								string start = Book.Address(key); string end = array == null ? start : Book.Address(Book.Key(key / Book.Columns + array.Rows - 1, key % Book.Columns + array.Columns - 1));
 								formula.SetAttributeValue("t", "array"); formula.SetAttributeValue("ref", start == end ? start : start + ":" + end); }
 							xml.Add(formula); WriteValue(xml, value, true); }
 						else if (cell.Text.Length > 0 || calculator.IsSpillChild(sheet, key)) WriteValue(xml, value, false);
@@ -529,21 +530,21 @@ namespace wellavel {
 				// the cached values.
 				Put(zip, "xl/workbook.xml", new XElement(Main + "workbook", new XAttribute(XNamespace.Xmlns + "r", Office), sheets, new XElement(Main + "calcPr", new XAttribute("fullCalcOnLoad", 1))));
 				var fonts = styles.Select(cell => cell.TextStyle).Distinct().ToList();
-				var fonts2 = new XElement(Main + "fonts", fonts.Select(flags => new XElement(Main + "font",
+				var fontsElement = new XElement(Main + "fonts", fonts.Select(flags => new XElement(Main + "font",
 					(flags & 1) == 0 ? null : new XElement(Main + "b"), (flags & 2) == 0 ? null : new XElement(Main + "i"),
 					(flags & 4) == 0 ? null : new XElement(Main + "u"), (flags & 8) == 0 ? null : new XElement(Main + "strike"),
 					new XElement(Main + "name", new XAttribute("val", "Calibri")), new XElement(Main + "sz", new XAttribute("val", 11)))));
 				// Fill ids 0 and 1 are the none and gray125 patterns written first, so the custom
 				// fill at list index i gets fillId i + 2.
 				var fills  = styles.Select(c => c.Fill).Distinct().Where(f => f != 0).ToList();
-				var fills2 = new XElement(Main + "fills", Pattern("none"), Pattern("gray125"));
-				foreach (int fill in fills) fills2.Add(new XElement(Main + "fill", new XElement(Main + "patternFill", new XAttribute("patternType", "solid"),
+				var fillsElement = new XElement(Main + "fills", Pattern("none"), Pattern("gray125"));
+				foreach (int fill in fills) fillsElement.Add(new XElement(Main + "fill", new XElement(Main + "patternFill", new XAttribute("patternType", "solid"),
 					new XElement(Main + "fgColor", new XAttribute("rgb", "FF" + fill.ToString("X6"))), new XElement(Main + "bgColor", new XAttribute("indexed", 64)))));
 				var borders = styles.Select(cell => cell.Borders).Distinct().ToList();
 				var sides = new[] { "left", "top", "right", "bottom" };
 				// Sides are emitted as left, right, top, bottom, but flag bits are 0 left, 1 top,
 				// 2 right, 3 bottom. The array { 0, 2, 1, 3 } maps between the two.
-				var borders2 = borders.Select(flags => new XElement(Main + "border",
+				var borderElements = borders.Select(flags => new XElement(Main + "border",
 					new[] { 0, 2, 1, 3 }.Select(i => new XElement(Main + sides[i], (flags & (1 << i)) == 0 ? null : new XAttribute("style", "thin"))),
 					new XElement(Main + "diagonal")));
 				var xfs = new XElement(Main + "cellXfs");
@@ -559,10 +560,10 @@ namespace wellavel {
 				// matches FormatIds.
 				var numFormats = styles.Any(style => style.Format == "dd.MM.yyyy") ? new XElement(Main + "numFmts", new XAttribute("count", 1),
 					new XElement(Main + "numFmt", new XAttribute("numFmtId", 164), new XAttribute("formatCode", "dd.mm.yyyy"))) : null;
-				Put(zip, "xl/styles.xml", new XElement(Main + "styleSheet", numFormats, fonts2, fills2, new XElement(Main + "borders", borders2),
+				Put(zip, "xl/styles.xml", new XElement(Main + "styleSheet", numFormats, fontsElement, fillsElement, new XElement(Main + "borders", borderElements),
 				new XElement(Main + "cellStyleXfs", new XElement(Main + "xf", new XAttribute("numFmtId", 0), new XAttribute("fontId", 0), new XAttribute("fillId", 0), new XAttribute("borderId", 0))),
 				xfs, new XElement(Main + "cellStyles", new XElement(Main + "cellStyle", new XAttribute("name", "Normal"), new XAttribute("xfId", 0), new XAttribute("builtinId", 0)))));
-			} revision = XlsxRevision(temp); }, expectedRevision: expectedRevision, backup: backup); return revision; }
+			} revision = FileRevision(temp); }, expectedRevision: expectedRevision, backup: backup); return revision; }
 
 		/// <summary>
 		/// =SUM(A1#) becomes SUM(_xlfn.ANCHORARRAY(A1)), and FILTER( becomes _xlfn._xlws.FILTER(.
@@ -631,7 +632,7 @@ namespace wellavel {
 		public static Book ReadXlsx(string path, out string revision) {
 			// The hash is computed on the same stream that is then rewound and parsed, so the
 			// revision describes exactly the bytes that were read.
-			using (var stream = File.OpenRead(path)) { revision = XlsxRevision(stream); stream.Position = 0; return ReadXlsx(stream); } }
+			using (var stream = File.OpenRead(path)) { revision = FileRevision(stream); stream.Position = 0; return ReadXlsx(stream); } }
 		static Book ReadXlsx(Stream input) {
 		var book = new Book(); book.Sheets.Clear();
 		using (ZipArchive zip = new ZipArchive(input, ZipArchiveMode.Read, true)) {
@@ -663,8 +664,8 @@ namespace wellavel {
 				var worksheet = Get(zip, Uri.UnescapeDataString(resolved.AbsolutePath.TrimStart('/')));
 				var merges = worksheet.Element(Main + "mergeCells");
 				if (merges != null) sheet.Merges = merges.Elements(Main + "mergeCell").Select(node => (string)node.Attribute("ref")).ToList();
-				var rows = worksheet.Element(Main + "sheetData"); if (rows == null) throw new InvalidDataException("Unsupported XLSX sheet type.");
-				var cells = rows.Elements(Main + "row").Elements(Main + "c");
+				var sheetData = worksheet.Element(Main + "sheetData"); if (sheetData == null) throw new InvalidDataException("Unsupported XLSX sheet type.");
+				var cells = sheetData.Elements(Main + "row").Elements(Main + "c");
 				// Both lookups are built from all cells of the sheet before any cell is read, so
 				// cell order within the sheet does not matter.
 				var spillChildren = ReadSpillChildren(cells, hasDynamicMetadata);
@@ -684,7 +685,7 @@ namespace wellavel {
 							// The definition is moved by the distance from its defining cell. For
 							// =A1*2 defined at B2, the cell at B4 gets it moved by 2 rows and 0
 							// columns.
-							cell.Text = Book.MoveFormula(shared.Item2, key / 200 - shared.Item1 / 200, key % 200 - shared.Item1 % 200);
+							cell.Text = Book.MoveFormula(shared.Item2, key / Book.Columns - shared.Item1 / Book.Columns, key % Book.Columns - shared.Item1 % Book.Columns);
 						} else {
 							if (formulaType != null && formulaType != "normal" && formulaType != "array") throw new InvalidDataException("This workbook uses unsupported data-table formulas.");
 							cell.Text = "=" + ImportFormula(formula.Value);
@@ -751,10 +752,10 @@ namespace wellavel {
 			// range.
 			if (!anchors.Add(anchor) || children.Contains(anchor)) throw new InvalidDataException("Overlapping dynamic arrays.");
 			if (last != -1) {
-				int firstRow = first / 200, firstColumn = first % 200, lastRow = last / 200, lastColumn = last % 200;
+				int firstRow = first / Book.Columns, firstColumn = first % Book.Columns, lastRow = last / Book.Columns, lastColumn = last % Book.Columns;
 				// A range must run from top-left to bottom-right and cover at most 100,000 cells.
 				// The product is taken as long so it cannot overflow.
-				if (firstRow > lastRow || firstColumn > lastColumn || (long)(lastRow - firstRow + 1) * (long)(lastColumn - firstColumn + 1) > 100000)
+				if (firstRow > lastRow || firstColumn > lastColumn || (long)(lastRow - firstRow + 1) * (lastColumn - firstColumn + 1) > 100000)
 					throw new InvalidDataException("Unsupported dynamic array range.");
 				for (int row = firstRow; row <= lastRow; row++) for (int column = firstColumn; column <= lastColumn; column++) {
 					int key = Book.Key(row, column);
@@ -795,12 +796,12 @@ namespace wellavel {
 			var borders = (root.Element(Main + "borders") ?? new XElement("empty")).Elements(Main + "border").ToList();
 			var fills = (root.Element(Main + "fills") ?? new XElement("empty")).Elements(Main + "fill").ToList();
 			// Custom number formats with code dd.mm.yyyy, in any letter case, map to dd.MM.yyyy.
-			var datumFormats = new HashSet<int>((root.Element(Main + "numFmts") ?? new XElement("empty")).Elements(Main + "numFmt").Where(e => string.Equals((string)e.Attribute("formatCode"), "dd.mm.yyyy", StringComparison.OrdinalIgnoreCase)).Select(e => (int?)e.Attribute("numFmtId") ?? -1));
+			var dateFormatIds = new HashSet<int>((root.Element(Main + "numFmts") ?? new XElement("empty")).Elements(Main + "numFmt").Where(e => string.Equals((string)e.Attribute("formatCode"), "dd.mm.yyyy", StringComparison.OrdinalIgnoreCase)).Select(e => (int?)e.Attribute("numFmtId") ?? -1));
 			foreach (var xf in (root.Element(Main + "cellXfs") ?? new XElement("empty")).Elements(Main + "xf")) {
 				int fontId = (int?)xf.Attribute("fontId") ?? 0, fillId = (int?)xf.Attribute("fillId") ?? 0, formatId = (int?)xf.Attribute("numFmtId") ?? 0;
 				// Built-in ids below 164 map through FormatIds. Any other id becomes the general
 				// format.
-				int formatCode = datumFormats.Contains(formatId) ? Array.IndexOf(Formats, "dd.MM.yyyy") : formatId < 164 ? Array.IndexOf(FormatIds, formatId) : -1;
+				int formatIndex = dateFormatIds.Contains(formatId) ? Array.IndexOf(Formats, "dd.MM.yyyy") : formatId < 164 ? Array.IndexOf(FormatIds, formatId) : -1;
 				var font = fontId >= 0 && fontId < fonts.Count ? fonts[fontId] : null;
 				int fill = 0;
 				if (fillId >= 0 && fillId < fills.Count) {
@@ -824,7 +825,7 @@ namespace wellavel {
 				// borders into bits 4-7. Centred, bottom-aligned with left and top borders gives 2
 				// | 3 << 2 | 3 << 4 = 62.
 				result.Add(new Cell { Bold = ExcelFontFlag(font, "b"), Italic = ExcelFontFlag(font, "i"), Underline = ExcelFontFlag(font, "u"), Strike = ExcelFontFlag(font, "strike"), Fill = fill,
-					Format = formatCode < 0 ? "" : Formats[formatCode], Wrap = wrap == "1" || wrap == "true", LayoutStyle = horizontal | vertical << 2 | borderFlags << 4 });
+					Format = formatIndex < 0 ? "" : Formats[formatIndex], Wrap = wrap == "1" || wrap == "true", LayoutStyle = horizontal | vertical << 2 | borderFlags << 4 });
 			} return result;
 		}
 		// Merges every CSV/TSV file of a folder into one sheet, optionally joined with a lookup file.
@@ -838,18 +839,18 @@ namespace wellavel {
 			var sources = Directory.EnumerateFiles(recipe.Folder, "*", SearchOption.TopDirectoryOnly).Where(file => (string.Equals(Path.GetExtension(file), ".csv", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetExtension(file), ".tsv", StringComparison.OrdinalIgnoreCase)) && !string.Equals(Path.GetFullPath(file), lookupPath, StringComparison.OrdinalIgnoreCase)).Take(1001).OrderBy(file => file, StringComparer.OrdinalIgnoreCase).ToArray();
 			if (sources.Length == 0 || sources.Length > 1000) throw new InvalidDataException("Der Ordner muss zwischen 1 und 1.000 CSV- oder TSV-Dateien enthalten.");
 			// Names of the date columns, separated by semicolons and matched ignoring case.
-			var styles = new HashSet<string>(recipe.Dates.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(name => name.Trim()), StringComparer.OrdinalIgnoreCase);
+			var dateColumns = new HashSet<string>(recipe.Dates.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(name => name.Trim()), StringComparer.OrdinalIgnoreCase);
 			var result = new RecipeResult(); var headings = new List<string>(); var columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 			var lookups = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-			RecipeSource lookupSource = lookupPath == null ? null : LoadRecipeSource(lookupPath); int lookupKey = -1;
-			var lookupSheaders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			RecipeSource lookupSource = lookupPath == null ? null : LoadRecipeSource(lookupPath); int lookupKeyColumn = -1;
+			var lookupHeadings = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			if (lookupSource != null) {
-				lookupKey = Array.FindIndex(lookupSource.Headings, name => string.Equals(name, recipe.Key, StringComparison.OrdinalIgnoreCase));
-				if (lookupKey < 0) throw new InvalidDataException("Die Nachschlagedatei enthält die Schlüsselspalte nicht.");
+				lookupKeyColumn = Array.FindIndex(lookupSource.Headings, name => string.Equals(name, recipe.Key, StringComparison.OrdinalIgnoreCase));
+				if (lookupKeyColumn < 0) throw new InvalidDataException("Die Nachschlagedatei enthält die Schlüsselspalte nicht.");
 				// Lookup columns get the prefix Nachschlage., and the key column itself is not
 				// copied.
-				for (int heading = 0; heading < lookupSource.Headings.Length; heading++) if (heading != lookupKey) lookupSheaders.Add("Nachschlage." + lookupSource.Headings[heading]);
-				foreach (int row in lookupSource.Rows) { CheckReadCancellation(); string keyValue = RecipeKey(lookupSource.Page.Read(Book.Key(row, lookupKey)).Text);
+				for (int lookupColumn = 0; lookupColumn < lookupSource.Headings.Length; lookupColumn++) if (lookupColumn != lookupKeyColumn) lookupHeadings.Add("Nachschlage." + lookupSource.Headings[lookupColumn]);
+				foreach (int row in lookupSource.Rows) { CheckReadCancellation(); string keyValue = RecipeKey(lookupSource.Page.Read(Book.Key(row, lookupKeyColumn)).Text);
 					// Keys are compared after RecipeKey. An empty or repeated key fails the whole
 					// run.
 					if (keyValue.Length == 0 || lookups.ContainsKey(keyValue)) throw new InvalidDataException("Die Nachschlagedatei enthält leere oder doppelte Schlüssel.");
@@ -857,13 +858,13 @@ namespace wellavel {
 			foreach (string file in sources) { CheckReadCancellation(); var source = LoadRecipeSource(file); result.Files++;
 				// A source heading equal to a prefixed lookup name would mix two columns, so it is
 				// refused.
-				if (source.Headings.Any(lookupSheaders.Contains)) throw new InvalidDataException(Path.GetFileName(file) + " enthält eine Überschrift, die mit einer Nachschlagespalte kollidiert.");
+				if (source.Headings.Any(lookupHeadings.Contains)) throw new InvalidDataException(Path.GetFileName(file) + " enthält eine Überschrift, die mit einer Nachschlagespalte kollidiert.");
 				var sourceColumns = source.Headings.Select(name => RecipeColumn(name, headings, columns)).ToArray();
 				// Lookup columns are registered after each file's own headings. They therefore
 				// follow the first file's columns and precede columns first seen in later files.
-				foreach (string heading in lookupSheaders.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) RecipeColumn(heading, headings, columns);
-				int sourceKey = lookupSource == null ? -1 : Array.FindIndex(source.Headings, name => string.Equals(name, recipe.Key, StringComparison.OrdinalIgnoreCase));
-				if (lookupSource != null && sourceKey < 0) throw new InvalidDataException(Path.GetFileName(file) + " enthält die Schlüsselspalte „" + recipe.Key + "“ nicht.");
+				foreach (string heading in lookupHeadings.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) RecipeColumn(heading, headings, columns);
+				int sourceKeyColumn = lookupSource == null ? -1 : Array.FindIndex(source.Headings, name => string.Equals(name, recipe.Key, StringComparison.OrdinalIgnoreCase));
+				if (lookupSource != null && sourceKeyColumn < 0) throw new InvalidDataException(Path.GetFileName(file) + " enthält die Schlüsselspalte „" + recipe.Key + "“ nicht.");
 				foreach (int inputRow in source.Rows) { CheckReadCancellation();
 					var cells = new Dictionary<int, Cell>(); bool accepted = true;
 					for (int column = 0; column < sourceColumns.Length; column++) {
@@ -871,7 +872,7 @@ namespace wellavel {
 						// A date column value must parse as yyyy-MM-dd, d.M.yyyy or dd.MM.yyyy
 						// with a year from 1900 on, or the whole row is rejected. Accepted dates
 						// are stored as yyyy-MM-dd and displayed as dd.MM.yyyy.
-						if (cell.Text.Length > 0 && styles.Contains(source.Headings[column])) { DateTime parsed;
+						if (cell.Text.Length > 0 && dateColumns.Contains(source.Headings[column])) { DateTime parsed;
 							if (!DateTime.TryParseExact(RecipeKey(cell.Text), new[] { "yyyy-MM-dd", "d.M.yyyy", "dd.MM.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed) || parsed.Year < 1900) {
 								result.Warn(Path.GetFileName(file) + ", Zeile " + (inputRow + 1) + ": Datum in „" + source.Headings[column] + "“."); accepted = false; break; }
 							cell.Text = parsed.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); cell.Format = "dd.MM.yyyy"; }
@@ -879,17 +880,17 @@ namespace wellavel {
 					}
 					if (!accepted) continue;
 					if (lookupSource != null) {
-						string keyValue = RecipeKey(source.Page.Read(Book.Key(inputRow, sourceKey)).Text);
+						string keyValue = RecipeKey(source.Page.Read(Book.Key(inputRow, sourceKeyColumn)).Text);
 						// A row whose key has no lookup match is counted as rejected, not imported
 						// without the lookup values.
 						int lookupRow; if (!lookups.TryGetValue(keyValue, out lookupRow)) { result.Warn(Path.GetFileName(file) + ", Zeile " + (inputRow + 1) + ": kein Treffer für „" + keyValue + "“."); continue; }
-						for (int heading = 0; heading < lookupSource.Headings.Length; heading++) {
-							if (heading == lookupKey) continue;
-							int destination = RecipeColumn("Nachschlage." + lookupSource.Headings[heading], headings, columns); if (cells.ContainsKey(destination)) throw new InvalidDataException("Der Name „" + headings[destination] + "“ kollidiert mit einer Nachschlagespalte.");
-							var value = lookupSource.Page.Read(Book.Key(lookupRow, heading)); if (!value.Empty) cells.Add(destination, value.Copy()); } }
-					// Row 0 holds the headings, so at most 99,999 data rows fit. The projected
-					// count includes one heading cell per column.
-					if (result.Accepted >= 99999 || result.Sheet.Cells.Count + cells.Count + headings.Count > MaxCells) throw new InvalidDataException("Die zusammengeführten Daten überschreiten das Arbeitsblattlimit.");
+						for (int lookupColumn = 0; lookupColumn < lookupSource.Headings.Length; lookupColumn++) {
+							if (lookupColumn == lookupKeyColumn) continue;
+							int destination = RecipeColumn("Nachschlage." + lookupSource.Headings[lookupColumn], headings, columns); if (cells.ContainsKey(destination)) throw new InvalidDataException("Der Name „" + headings[destination] + "“ kollidiert mit einer Nachschlagespalte.");
+							var value = lookupSource.Page.Read(Book.Key(lookupRow, lookupColumn)); if (!value.Empty) cells.Add(destination, value.Copy()); } }
+					// Row 0 holds the headings, so at most Book.Rows - 1 data rows fit. The
+					// projected count includes one heading cell per column.
+					if (result.Accepted >= Book.Rows - 1 || result.Sheet.Cells.Count + cells.Count + headings.Count > MaxCells) throw new InvalidDataException("Die zusammengeführten Daten überschreiten das Arbeitsblattlimit.");
 					// Accepted rows are packed from row 1 on, so rejected rows leave no gaps.
 					foreach (var pair in cells) result.Sheet.Write(Book.Key(result.Accepted + 1, pair.Key), pair.Value); result.Accepted++;
 				} }
@@ -899,12 +900,12 @@ namespace wellavel {
 			return result;
 		}
 		/// <summary>
-		/// Returns the column of name, adding it at the end when new. A merge may have at most 200
-		/// columns.
+		/// Returns the column of name, adding it at the end when new. A merge may have at most
+		/// Book.Columns columns.
 		/// </summary>
 		static int RecipeColumn(string name, List<string> headings, Dictionary<string, int> columns) {
 			int existing; if (columns.TryGetValue(name, out existing)) return existing;
-			if (headings.Count >= 200) throw new InvalidDataException("Die zusammengeführten Daten enthalten zu viele Spalten.");
+			if (headings.Count >= Book.Columns) throw new InvalidDataException("Die zusammengeführten Daten enthalten zu viele Spalten.");
 			existing = headings.Count; headings.Add(name); columns.Add(name, existing); return existing;
 		}
 		/// <summary>
@@ -912,15 +913,14 @@ namespace wellavel {
 		/// </summary>
 		static string RecipeKey(string value) { return (value.StartsWith("'") ? value.Substring(1) : value).Trim(); }
 		static RecipeSource LoadRecipeSource(string filename) {
-			string file = filename;
 			// .tsv files are read as tab-separated; for other files the separator is detected.
-			var page = ReadDelimited(file, Path.GetExtension(filename).Equals(".tsv", StringComparison.OrdinalIgnoreCase) ? '\t' : (char?)null).Sheets[0];
+			var page = ReadDelimited(filename, Path.GetExtension(filename).Equals(".tsv", StringComparison.OrdinalIgnoreCase) ? '\t' : (char?)null).Sheets[0];
 			// The first populated row is the heading row. Rows without cells do not appear in this
 			// list.
-			var rows = page.Cells.Keys.Select(key => key / 200).Distinct().OrderBy(row => row).ToList();
+			var rows = page.Cells.Keys.Select(key => key / Book.Columns).Distinct().OrderBy(row => row).ToList();
 			if (rows.Count == 0) throw new InvalidDataException(Path.GetFileName(filename) + " enthält keine Überschrift.");
 			// The width comes from the widest row, so every column used anywhere needs a heading.
-			int first = rows[0], width = page.Cells.Keys.Max(key => key % 200) + 1;
+			int first = rows[0], width = page.Cells.Keys.Max(key => key % Book.Columns) + 1;
 			var headings = Enumerable.Range(0, width).Select(col => RecipeKey(page.Read(Book.Key(first, col)).Text)).ToArray();
 			if (headings.Any(name => name.Length == 0 || name.Length > 255) || headings.Distinct(StringComparer.OrdinalIgnoreCase).Count() != headings.Length) throw new InvalidDataException(Path.GetFileName(filename) + " benötigt eindeutige Überschriften in allen belegten Spalten.");
 			return new RecipeSource { Page = page, Headings = headings, Rows = rows.Skip(1).ToList() }; }
@@ -939,12 +939,12 @@ namespace wellavel {
 			using (var reader = new StreamReader(path, encoding, true)) first = reader.ReadLine();
 			// A first line of exactly five characters, such as sep=;, names the separator. An
 			// explicit separator still wins, but the sep= line is skipped either way.
-			bool header = first != null && first.Length == 5 && first.StartsWith("sep=", StringComparison.OrdinalIgnoreCase) && ",;\t|".IndexOf(first[4]) >= 0;
-			char delimiter = separator ?? (header ? first[4] : DetectDelimiter(path, encoding));
+			bool hasSepLine = first != null && first.Length == 5 && first.StartsWith("sep=", StringComparison.OrdinalIgnoreCase) && ",;\t|".IndexOf(first[4]) >= 0;
+			char delimiter = separator ?? (hasSepLine ? first[4] : DetectDelimiter(path, encoding));
 			var book = new Book(); Sheet sheet = book.Sheets[0];
-			using (var reader = new StreamReader(path, encoding, true)) { if (header) reader.ReadLine();
-				// Empty fields add no cells. Rows count from 0, and at most 100,000 are allowed.
-				int rowNumber = 0; foreach (var row in Delimited.Read(reader, delimiter)) { CheckReadCancellation(); if (rowNumber >= 100000) throw new InvalidDataException("The file exceeds the sheet dimensions."); for (int col = 0; col < row.Count; col++) { string raw = row[col]; if (raw.Length == 0) continue; if (sheet.Cells.Count >= MaxCells) throw new InvalidDataException("The file exceeds the populated cell limit."); sheet.Write(Book.Key(rowNumber, col), ParseDelimitedCell(raw, delimiter)); } rowNumber++; }
+			using (var reader = new StreamReader(path, encoding, true)) { if (hasSepLine) reader.ReadLine();
+				// Empty fields add no cells. Rows count from 0, and at most Book.Rows are allowed.
+				int rowNumber = 0; foreach (var row in Delimited.Read(reader, delimiter)) { CheckReadCancellation(); if (rowNumber >= Book.Rows) throw new InvalidDataException("The file exceeds the sheet dimensions."); for (int col = 0; col < row.Count; col++) { string raw = row[col]; if (raw.Length == 0) continue; if (sheet.Cells.Count >= MaxCells) throw new InvalidDataException("The file exceeds the populated cell limit."); sheet.Write(Book.Key(rowNumber, col), ParseDelimitedCell(raw, delimiter)); } rowNumber++; }
 			} Validate(book); return book;
 		}
 		/// <summary>
@@ -1002,15 +1002,15 @@ namespace wellavel {
 				// The product is taken as long so large sheets cannot overflow int before the
 				// 30,000,000 check.
 				if ((long)reader.RowCount * reader.FieldCount > 30000000L) throw new InvalidDataException("This Excel worksheet exceeds the import size limit.");
-				// Null values are skipped before the dimension check, so empty columns beyond 200
-				// do not fail the import.
+				// Null values are skipped before the dimension check, so empty columns beyond
+				// Book.Columns do not fail the import.
 				int row = 0;
-				while (reader.Read()) { CheckReadCancellation(); for (int col = 0; col < reader.FieldCount; col++) { object value = reader.GetValue(col); if (value == null) continue; if (row >= 100000 || col >= 200) throw new InvalidDataException("Excel data exceeds the sheet dimensions.");
+				while (reader.Read()) { CheckReadCancellation(); for (int col = 0; col < reader.FieldCount; col++) { object value = reader.GetValue(col); if (value == null) continue; if (row >= Book.Rows || col >= Book.Columns) throw new InvalidDataException("Excel data exceeds the sheet dimensions.");
 						// Built-in number format ids below 164 map through FormatIds; custom ones by
 						// the format string the reader returns, in any letter case. Unknown ones give
 						// the general format.
-						int formatId = reader.GetNumberFormatIndex(col), formatCode = formatId < 164 ? Array.IndexOf(FormatIds, formatId) : Array.FindIndex(Formats, format => format.Length > 0 && string.Equals(format, reader.GetNumberFormatString(col), StringComparison.OrdinalIgnoreCase));
-						var cell = new Cell { Text = ImportedValue(value), Format = formatCode < 0 ? "" : Formats[formatCode] };
+						int formatId = reader.GetNumberFormatIndex(col), formatIndex = formatId < 164 ? Array.IndexOf(FormatIds, formatId) : Array.FindIndex(Formats, format => format.Length > 0 && string.Equals(format, reader.GetNumberFormatString(col), StringComparison.OrdinalIgnoreCase));
+						var cell = new Cell { Text = ImportedValue(value), Format = formatIndex < 0 ? "" : Formats[formatIndex] };
 						AddImported(sheet, Book.Key(row, col), cell, ref total); } row++; }
 				book.Sheets.Add(sheet);
 				} while (reader.NextResult());
@@ -1040,7 +1040,7 @@ namespace wellavel {
 		// Native import for ODS/FODS, including the most common readable value types.
 		public static Book ReadOpenDocument(string path, bool flat, out string revision) {
 			if (new FileInfo(path).Length > 64000000L) throw new InvalidDataException("This OpenDocument file is too large.");
-			using (var stream = File.OpenRead(path)) { revision = XlsxRevision(stream); stream.Position = 0;
+			using (var stream = File.OpenRead(path)) { revision = FileRevision(stream); stream.Position = 0;
 				// flat means one FODS XML file. Otherwise content.xml and the optional styles.xml
 				// are read from the package.
 				if (flat) return ReadOdfDocument(LoadOdfXml(stream), null);
@@ -1069,7 +1069,7 @@ namespace wellavel {
 						new XElement(M + "file-entry", new XAttribute(M + "full-path", "/"), new XAttribute(M + "media-type", OdfMime), new XAttribute(M + "version", "1.2")),
 						new XElement(M + "file-entry", new XAttribute(M + "full-path", "content.xml"), new XAttribute(M + "media-type", "text/xml"))));
 					package.Complete(); }
-				revision = XlsxRevision(temp);
+				revision = FileRevision(temp);
 			}, expectedRevision: expectedRevision, backup: backup); return revision;
 		}
 		private static XElement LoadOdfXml(Stream stream) { using (var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, MaxCharactersInDocument = 64000000L })) return XElement.Load(reader, LoadOptions.PreserveWhitespace); }
@@ -1096,13 +1096,13 @@ namespace wellavel {
 							if (formula != null || value.Length != 0) {
 								// The bound is checked on long sums before the loop, so a repeat
 								// near int.MaxValue cannot overflow the int casts below.
-								if (row + rowRepeat > 100000 || column + repeat > 200) throw new InvalidDataException("OpenDocument data exceeds the sheet dimensions.");
+								if (row + rowRepeat > Book.Rows || column + repeat > Book.Columns) throw new InvalidDataException("OpenDocument data exceeds the sheet dimensions.");
 								for (int r = 0; r < rowRepeat; r++) for (int c = 0; c < repeat; c++) {
 									// Each copy gets the formula moved by its row and column
 									// offset from the first copy.
-									var value2 = style.Copy(); value2.Text = formula == null ? value : Book.MoveFormula(formula, r, c);
-									AddImported(sheet, Book.Key((int)row + r, (int)column + c), value2, ref total); } }
-							else if (!style.Empty && row < 100000 && column < 200 && rowRepeat == 1 && repeat == 1) AddImported(sheet, Book.Key((int)row, (int)column), style.Copy(), ref total);
+									var imported = style.Copy(); imported.Text = formula == null ? value : Book.MoveFormula(formula, r, c);
+									AddImported(sheet, Book.Key((int)row + r, (int)column + c), imported, ref total); } }
+							else if (!style.Empty && row < Book.Rows && column < Book.Columns && rowRepeat == 1 && repeat == 1) AddImported(sheet, Book.Key((int)row, (int)column), style.Copy(), ref total);
 						}
 						column += repeat;
 					} row += rowRepeat;
@@ -1165,7 +1165,7 @@ namespace wellavel {
 			// styles.xml entries come before content.xml entries, and later entries overwrite. On
 			// a name clash, the content.xml style wins.
 			var all = (externalStyles == null ? document.Descendants() : externalStyles.Descendants().Concat(document.Descendants())).Where(e => e.Attribute(S + "name") != null).ToList();
-			var numbers = new Dictionary<string, string>(StringComparer.Ordinal);
+			var dataStyleFormats = new Dictionary<string, string>(StringComparer.Ordinal);
 			foreach (XElement e in all.Where(e => e.Name.Namespace == N)) { XElement number = e.Element(N + "number");
 				// A date style whose first element is the day and whose separators are all dots
 				// maps to dd.MM.yyyy. Any other date style maps to yyyy-MM-dd.
@@ -1173,7 +1173,7 @@ namespace wellavel {
 				// Numbers map to 0, 0.00 or #,##0.00, and percentages to 0% or 0.00%. Any decimal
 				// count above zero becomes two.
 				if (number != null) { bool decimals = ((int?)number.Attribute(N + "decimal-places") ?? 0) > 0; format = e.Name == N + "percentage-style" ? (decimals ? "0.00%" : "0%") : decimals ? ((string)number.Attribute(N + "grouping") == "true" ? "#,##0.00" : "0.00") : "0"; }
-				numbers[(string)e.Attribute(S + "name")] = format; }
+				dataStyleFormats[(string)e.Attribute(S + "name")] = format; }
 			var result = new Dictionary<string, Cell>(StringComparer.Ordinal);
 			foreach (XElement style in all.Where(e => e.Name == S + "style" && (string)e.Attribute(S + "family") == "table-cell")) {
 				var cell = new Cell(); var text = style.Element(S + "text-properties"); var cellProperties = style.Element(S + "table-cell-properties"); var paragraph = style.Element(S + "paragraph-properties");
@@ -1181,12 +1181,12 @@ namespace wellavel {
 				cell.Vertical = AlignmentCode(cellProperties, S + "vertical-align", "top", "middle", "bottom");
 				string[] sides = { "left", "top", "right", "bottom" }; for (int i = 0; i < sides.Length && cellProperties != null; i++) { string border = (string)cellProperties.Attribute(F + "border-" + sides[i]) ?? (string)cellProperties.Attribute(F + "border"); if (!string.IsNullOrEmpty(border) && border != "none") cell.Borders |= 1 << i; }
 				cell.Wrap = cellProperties != null && (string)cellProperties.Attribute(F + "wrap-option") == "wrap";
-				if (text != null) { cell.Bold = (string)text.Attribute(F + "font-weight") == "bold"; string style2 = (string)text.Attribute(F + "font-style"); cell.Italic = style2 == "italic" || style2 == "oblique"; cell.Underline = OdfTextDecoration(text, "text-underline-style"); cell.Strike = OdfTextDecoration(text, "text-line-through-style"); }
+				if (text != null) { cell.Bold = (string)text.Attribute(F + "font-weight") == "bold"; string fontStyle = (string)text.Attribute(F + "font-style"); cell.Italic = fontStyle == "italic" || fontStyle == "oblique"; cell.Underline = OdfTextDecoration(text, "text-underline-style"); cell.Strike = OdfTextDecoration(text, "text-line-through-style"); }
 				// The colour must parse as hex and lie in 1..16777215. transparent does not parse,
 				// and black gives 0, which means no fill, so both are dropped.
 				int color; if (cellProperties != null && int.TryParse(((string)cellProperties.Attribute(F + "background-color") ?? "").TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out color) && color > 0 && color <= 16777215) cell.Fill = color;
-				string numberName;
-				if (numbers.TryGetValue((string)style.Attribute(S + "data-style-name") ?? "", out numberName)) cell.Format = numberName;
+				string dataStyleFormat;
+				if (dataStyleFormats.TryGetValue((string)style.Attribute(S + "data-style-name") ?? "", out dataStyleFormat)) cell.Format = dataStyleFormat;
 				result[(string)style.Attribute(S + "name")] = cell;
 			} return result; }
 		private static bool OdfTextDecoration(XElement text, string property) { string value = (string)text.Attribute(S + property); return !string.IsNullOrEmpty(value) && value != "none"; }
@@ -1203,13 +1203,13 @@ namespace wellavel {
 			var calculator = new Calculator(book);
 			foreach (Sheet page in book.Sheets) {
 				XElement table = new XElement(T + "table", new XAttribute(T + "name", page.Name)); int previousRow = -1;
-				foreach (var row in page.Cells.Keys.Union(calculator.SpillKeys(page)).OrderBy(key => key).GroupBy(key => key / 200)) {
+				foreach (var row in page.Cells.Keys.Union(calculator.SpillKeys(page)).OrderBy(key => key).GroupBy(key => key / Book.Columns)) {
 					// A gap becomes one row with number-rows-repeated. With rows 0 and 4 used, one
 					// row repeated 3 times goes between them.
 					int empty = row.Key - previousRow - 1; if (empty > 0) table.Add(new XElement(T + "table-row", empty == 1 ? null : new XAttribute(T + "number-rows-repeated", empty), new XElement(T + "table-cell"))); previousRow = row.Key;
 					XElement rowXml = new XElement(T + "table-row"); int previousColumn = -1;
 					// A column gap likewise becomes one empty cell with number-columns-repeated.
-					foreach (int key in row) { int column = key % 200; empty = column - previousColumn - 1; if (empty > 0) rowXml.Add(new XElement(T + "table-cell", empty == 1 ? null : new XAttribute(T + "number-columns-repeated", empty))); previousColumn = column;
+					foreach (int key in row) { int column = key % Book.Columns; empty = column - previousColumn - 1; if (empty > 0) rowXml.Add(new XElement(T + "table-cell", empty == 1 ? null : new XAttribute(T + "number-columns-repeated", empty))); previousColumn = column;
 						Cell cell = page.Read(key); object value = calculator.Value(page, key); XElement xml = new XElement(T + "table-cell"); string style = OdfCellStyle(automatic, styleNames, cell, value); if (style != null) xml.SetAttributeValue(T + "style-name", style);
 						// Spill anchors and formulas that ToOpenFormula cannot convert get no
 						// formula attribute. The calculated value is written in every case.
@@ -1313,7 +1313,7 @@ namespace wellavel {
 					foreach (XElement xmlRow in table.Elements(ns + "Row")) { CheckReadCancellation(); row = XmlIndex(xmlRow, row); long column = 0;
 						foreach (XElement cell in xmlRow.Elements(ns + "Cell")) {
 							column = XmlIndex(cell, column); XElement data = cell.Element(ns + "Data");
-							if (data != null && data.Value.Length > 0) { if (row >= 100000 || column >= 200) throw new InvalidDataException("XML data exceeds the sheet dimensions.");
+							if (data != null && data.Value.Length > 0) { if (row >= Book.Rows || column >= Book.Columns) throw new InvalidDataException("XML data exceeds the sheet dimensions.");
 								string type = (string)data.Attribute(ns + "Type"); string value = data.Value;
 								if (type == "DateTime") { DateTime parsed; value = DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out parsed) ? ImportedValue(parsed) : LiteralText(value); }
 									else if (type == "Boolean") value = value == "1" || value == "true" ? "TRUE" : "FALSE";
@@ -1339,12 +1339,12 @@ namespace wellavel {
 			var calculator = new Calculator(book);
 			foreach (Sheet page in book.Sheets) {
 				XElement table = new XElement(ns + "Table");
-				foreach (var row in page.Cells.Keys.Union(calculator.SpillKeys(page)).OrderBy(key => key).GroupBy(key => key / 200)) {
+				foreach (var row in page.Cells.Keys.Union(calculator.SpillKeys(page)).OrderBy(key => key).GroupBy(key => key / Book.Columns)) {
 					// Row and cell indexes are written explicitly, so empty rows and skipped null
 					// cells need no placeholders.
 					XElement xmlRow = new XElement(ns + "Row", new XAttribute(ns + "Index", row.Key + 1));
 					foreach (int key in row) { object value = calculator.Value(page, key); if (value == null) continue;
-						XElement cell = new XElement(ns + "Cell", new XAttribute(ns + "Index", key % 200 + 1));
+						XElement cell = new XElement(ns + "Cell", new XAttribute(ns + "Index", key % Book.Columns + 1));
 						string type = "String"; string output = Calculator.ScalarText(value);
 						// DateTime values get the Date style so they display as dates.
 						if (value is DateTime) { type = "DateTime"; output = ((DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture); cell.SetAttributeValue(ns + "StyleID", "Date"); }
@@ -1374,15 +1374,15 @@ namespace wellavel {
 			for (int i = 0; i < edited.Sheets.Count; i++) {
 				Sheet original = baseline.Sheets[i], updated = edited.Sheets[i];
 				if (!original.Merges.SequenceEqual(updated.Merges)) return null;
-				var values = new List<int>();
+				var changedKeys = new List<int>();
 				foreach (int key in updated.Cells.Keys.Union(original.Cells.Keys)) {
 					Cell before = original.Read(key), after = updated.Read(key); if (before.Same(after)) continue;
 					// Only text and TextStyle changes can be patched. Any other formatting change
 					// needs a full rewrite. A date without a format reads back as yyyy-MM-dd, the
 					// format WriteXlsx gives it, so that difference is no change.
 					if (before.LayoutStyle != after.LayoutStyle || before.Fill != after.Fill || before.Wrap != after.Wrap || before.Format != after.Format && !(before.Format == "yyyy-MM-dd" && after.Format.Length == 0 && calc.Value(updated, key) is DateTime)) return null;
-					values.Add(key); }
-				values.Sort(); changes.Add(values); }
+					changedKeys.Add(key); }
+				changedKeys.Sort(); changes.Add(changedKeys); }
 			// Nothing changed, so the file is left alone and its revision stays valid.
 			if (changes.All(list => list.Count == 0)) return currentRevision;
 			string result = null;
@@ -1391,7 +1391,7 @@ namespace wellavel {
 			try { Atomic(path, temp => {
 				// The revision is checked again on the copied bytes, because the file may have
 				// changed while the diff was built.
-				File.Copy(path, temp); if (XlsxRevision(temp) != expectedRevision) throw new IOException(
+				File.Copy(path, temp); if (FileRevision(temp) != expectedRevision) throw new IOException(
 					"Die Datei wurde außerhalb von wellavel geändert. Speichere unter einem neuen Namen.");
 				using (ZipArchive zip = ZipFile.Open(temp, ZipArchiveMode.Update)) {
 					// Preserve native signatures by skipping patching entirely and having the caller rewrite.
@@ -1403,7 +1403,7 @@ namespace wellavel {
 				var fonts = new XlsxFontUpdates(zip);
 				// When calcChain exists, changes involving formulas would need it updated, so
 				// PatchWorksheet refuses them.
-				bool fullCalcChain = zip.GetEntry("xl/calcChain.xml") != null;
+				bool hasCalcChain = zip.GetEntry("xl/calcChain.xml") != null;
 				for (int i = 0; i < xmlSheets.Length; i++) {
 					// changes[i] lines up with xmlSheets[i] because sheet names and order matched
 					// the baseline.
@@ -1412,7 +1412,7 @@ namespace wellavel {
 					var resolved = new Uri(new Uri("http://cellwork.invalid/xl/workbook.xml"), target);
 					if (resolved.Host != "cellwork.invalid") throw new UnsupportedXlsxPatch();
 					string partName = Uri.UnescapeDataString(resolved.AbsolutePath.TrimStart('/')); XElement worksheet = Get(zip, partName);
-					PatchWorksheet(worksheet, baseline.Sheets[i], edited.Sheets[i], changes[i], calc, fullCalcChain, fonts);
+					PatchWorksheet(worksheet, baseline.Sheets[i], edited.Sheets[i], changes[i], calc, hasCalcChain, fonts);
 					ReplacePart(zip, partName, worksheet);
 				}
 				// The styles part is shared by all sheets, so it is written once, after every
@@ -1432,7 +1432,7 @@ namespace wellavel {
 				calcPr.SetAttributeValue("fullCalcOnLoad", 1);
 				ReplacePart(zip, "xl/workbook.xml", workbook);
 			}
-			result = XlsxRevision(temp); }, expectedRevision: expectedRevision, backup: backup);
+			result = FileRevision(temp); }, expectedRevision: expectedRevision, backup: backup);
 			} catch (UnsupportedXlsxPatch) { return null; }
 			return result;
 		}
@@ -1454,39 +1454,37 @@ namespace wellavel {
 				if (!rowNumber.HasValue || rows.ContainsKey(rowNumber.Value)) throw new UnsupportedXlsxPatch();
 				rows.Add(rowNumber.Value, row); }
 			string[][] merges = worksheet.Descendants(Main + "mergeCell").Select(node => (string)node.Attribute("ref")).Where(reference => reference != null).Select(reference => reference.Split(':')).ToArray();
-			foreach (var rowGroup in changes.GroupBy(key => key / 200 + 1)) {
+			foreach (var rowGroup in changes.GroupBy(key => key / Book.Columns + 1)) {
 				XElement row; bool existed = rows.TryGetValue(rowGroup.Key, out row);
 				if (!existed) row = new XElement(Main + "row", new XAttribute("r", rowGroup.Key));
 				var cells = row.Elements(Main + "c").ToDictionary(element => (string)element.Attribute("r"), StringComparer.OrdinalIgnoreCase);
 				var ordered = new SortedDictionary<int, XElement>();
 				foreach (var pair in cells) {
-					// Every existing cell must have a valid address in this row. Here column holds
-					// a full cell key, not a column index.
-					int column; if (!Book.TryAddress(pair.Key, out column) || column / 200 + 1 != rowGroup.Key) throw new UnsupportedXlsxPatch();
-					ordered.Add(column, pair.Value); }
+					// Every existing cell must have a valid address in this row.
+					int key; if (!Book.TryAddress(pair.Key, out key) || key / Book.Columns + 1 != rowGroup.Key) throw new UnsupportedXlsxPatch();
+					ordered.Add(key, pair.Value); }
 				// A change inside a merged range, other than at its top-left cell, is refused.
-				foreach (int column in rowGroup) { foreach (string[] merge in merges) { int first, last; if (merge.Length == 2 && Book.TryAddress(merge[0], out first) && Book.TryAddress(merge[1], out last) && column != first && column / 200 >= first / 200 && column / 200 <= last / 200 && column % 200 >= first % 200 && column % 200 <= last % 200) throw new UnsupportedXlsxPatch(); }
-					string after = edited.Read(column).Text, before = baseline.Read(column).Text;
-					XElement cell; if (!ordered.TryGetValue(column, out cell)) { cell = new XElement(Main + "c", new XAttribute("r", Book.Address(column))); ordered.Add(column, cell); }
+				foreach (int key in rowGroup) { foreach (string[] merge in merges) { int first, last; if (merge.Length == 2 && Book.TryAddress(merge[0], out first) && Book.TryAddress(merge[1], out last) && key != first && key / Book.Columns >= first / Book.Columns && key / Book.Columns <= last / Book.Columns && key % Book.Columns >= first % Book.Columns && key % Book.Columns <= last % Book.Columns) throw new UnsupportedXlsxPatch(); }
+					string after = edited.Read(key).Text, before = baseline.Read(key).Text;
+					XElement cell; if (!ordered.TryGetValue(key, out cell)) { cell = new XElement(Main + "c", new XAttribute("r", Book.Address(key))); ordered.Add(key, cell); }
 					// Preserve/merge native styles semantically instead of overlaying editor overrides on existing cell xf records.
-					int branchStyle = baseline.Read(column).TextStyle;
 					// The style is updated before the text comparison, so a change of bold or
 					// italic alone is still written.
-					if (branchStyle != edited.Read(column).TextStyle) fontUpdates.Apply(cell, edited.Read(column).TextStyle);
+					if (baseline.Read(key).TextStyle != edited.Read(key).TextStyle) fontUpdates.Apply(cell, edited.Read(key).TextStyle);
 					if (before == after) continue;
 					var formula = cell.Element(Main + "f"); string formulaType = formula == null ? null : (string)formula.Attribute("t");
 					// Never duplicate or recompute across a CSE/dynamic-array workbook through cell-level patching.
-					if (cell.Attribute("cm") != null || cell.Attribute("vm") != null || ((formulaType != null && formulaType != "normal") || calc.IsSpillChild(edited, column))) throw new UnsupportedXlsxPatch();
+					if (cell.Attribute("cm") != null || cell.Attribute("vm") != null || ((formulaType != null && formulaType != "normal") || calc.IsSpillChild(edited, key))) throw new UnsupportedXlsxPatch();
 					bool isFormula = after.StartsWith("=");
 					// Formula/non-formula changes need calcChain synchronization, which the fast patch intentionally skips.
 					if (hasCalcChain && (isFormula || before.StartsWith("="))) throw new UnsupportedXlsxPatch();
 					string exported = isFormula ? ExportFormula(after.Substring(1)) : "";
-					if (isFormula && (DynamicFunction.IsMatch(exported) || calc.SpillAt(edited, column) != null)) throw new UnsupportedXlsxPatch();
+					if (isFormula && (DynamicFunction.IsMatch(exported) || calc.SpillAt(edited, key) != null)) throw new UnsupportedXlsxPatch();
 					// Cleared text writes no value, leaving only the cell's style.
-					object value = after.Length == 0 ? null : calc.Value(edited, column);
+					object value = after.Length == 0 ? null : calc.Value(edited, key);
 					// A date without a number format is written as its serial number, which needs the
 					// cell's existing style to show yyyy-MM-dd, as WriteXlsx gives it.
-					if (value is DateTime && edited.Read(column).Format.Length == 0 && baseline.Read(column).Format != "yyyy-MM-dd") throw new UnsupportedXlsxPatch();
+					if (value is DateTime && edited.Read(key).Format.Length == 0 && baseline.Read(key).Format != "yyyy-MM-dd") throw new UnsupportedXlsxPatch();
 					XElement replacement = new XElement(Main + "c");
 					if (isFormula) replacement.Add(new XElement(Main + "f", exported));
 					WriteValue(replacement, value, isFormula);
@@ -1511,8 +1509,8 @@ namespace wellavel {
 					// The dimension grows to cover the changed keys: A1:C10 with a change at E12
 					// becomes A1:E12.
 					int[] bounds = changes.Concat(new[] { old, oldEnd }).ToArray();
-					dimension.SetAttributeValue("ref", Book.Address(Book.Key(bounds.Min(key => key / 200), bounds.Min(key => key % 200))) + ":" +
-						Book.Address(Book.Key(bounds.Max(key => key / 200), bounds.Max(key => key % 200)))); } }
+					dimension.SetAttributeValue("ref", Book.Address(Book.Key(bounds.Min(key => key / Book.Columns), bounds.Min(key => key % Book.Columns))) + ":" +
+						Book.Address(Book.Key(bounds.Max(key => key / Book.Columns), bounds.Max(key => key % Book.Columns)))); } }
 		}
 	}
 }

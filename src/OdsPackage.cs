@@ -40,7 +40,7 @@ namespace wellavel{
   /// The central directory follows all entries. Each record points back to its local header offset.
   /// The end record writes the entry count as 16-bit values.
   /// </summary>
-  public void Complete(){var center=Position();foreach(var entry in entries){writer.Write(0x02014b50u);writer.Write((ushort)20);WriteCommon(entry);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write(0u);writer.Write(entry.Offset);writer.Write(entry.Name);}var size=Position()-center;writer.Write(0x06054b50u);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write((ushort)entries.Count);writer.Write((ushort)entries.Count);writer.Write(size);writer.Write(center);writer.Write((ushort)0);}
+  public void Complete(){var directoryOffset=Position();foreach(var entry in entries){writer.Write(0x02014b50u);writer.Write((ushort)20);WriteCommon(entry);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write(0u);writer.Write(entry.Offset);writer.Write(entry.Name);}var size=Position()-directoryOffset;writer.Write(0x06054b50u);writer.Write((ushort)0);writer.Write((ushort)0);writer.Write((ushort)entries.Count);writer.Write((ushort)entries.Count);writer.Write(size);writer.Write(directoryOffset);writer.Write((ushort)0);}
   /// <summary>
   /// Offsets are 32-bit, so passing 4 GiB throws OverflowException.
   /// </summary>

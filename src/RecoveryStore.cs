@@ -14,9 +14,9 @@ namespace wellavel{
  /// </summary>
  sealed class RecoveryStore:IDisposable{
   readonly string root,id;FileStream claim;
-  string Current{get{return Path.Combine(root,id+".cellwork");}}
-  string Previous{get{return Path.Combine(root,id+".previous.cellwork");}}
-  string Title{get{return Path.Combine(root,id+".title");}}
+  string CurrentPath{get{return Path.Combine(root,id+".cellwork");}}
+  string PreviousPath{get{return Path.Combine(root,id+".previous.cellwork");}}
+  string TitlePath{get{return Path.Combine(root,id+".title");}}
   string LockPath{get{return Path.Combine(root,id+".lock");}}
   /// <summary>
   /// CreateNew throws if the lock already exists, so a new id never takes over existing files.
@@ -38,7 +38,7 @@ namespace wellavel{
    lock(held)if(held.Contains(store.LockPath))return null;
    try{store.claim=File.Open(store.LockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);store.Hold();}catch(IOException){if(store.claim!=null)store.claim.Dispose();return null;}
    // With no checkpoint there is nothing to recover. Dispose then removes the lock.
-   if(File.Exists(store.Current)||File.Exists(store.Previous))return store;
+   if(File.Exists(store.CurrentPath)||File.Exists(store.PreviousPath))return store;
    store.Dispose();return null;
   }
   public static List<RecoveryEntry> Find(string root){
@@ -50,9 +50,9 @@ namespace wellavel{
    foreach(var item in ids){
     using(var store=TryClaim(root,item)){
      if(store==null)continue;
-     var path=File.Exists(store.Current)?store.Current:store.Previous;
+     var path=File.Exists(store.CurrentPath)?store.CurrentPath:store.PreviousPath;
      // The default title is kept when the file is missing, blank, over 4096 bytes or unreadable.
-     string title="Arbeitsmappe";try{if(File.Exists(store.Title)&&new FileInfo(store.Title).Length<=4096){var text=File.ReadAllText(store.Title).Trim();if(text.Length>0)title=text;}}catch(IOException){}
+     string title="Arbeitsmappe";try{if(File.Exists(store.TitlePath)&&new FileInfo(store.TitlePath).Length<=4096){var text=File.ReadAllText(store.TitlePath).Trim();if(text.Length>0)title=text;}}catch(IOException){}
      entries.Add(new RecoveryEntry(item,title,File.GetLastWriteTimeUtc(path)));
     }
    }
@@ -68,26 +68,26 @@ namespace wellavel{
    }).ToList()};
   }
   public void Checkpoint(Book snapshot,string title){
-   Files.SaveCheckpoint(Current,snapshot,Previous);
+   Files.SaveCheckpoint(CurrentPath,snapshot,PreviousPath);
    // Title must not be null. It is cut to 200 characters.
    if(title.Length>200)title=title.Substring(0,200);
    // Failures here are ignored. Find then shows the default title.
-   try{File.WriteAllText(Title,title,System.Text.Encoding.UTF8);}catch(IOException){}catch(UnauthorizedAccessException){}
+   try{File.WriteAllText(TitlePath,title,System.Text.Encoding.UTF8);}catch(IOException){}catch(UnauthorizedAccessException){}
   }
   public Book Restore(out bool previous){
    previous=false;
-   try{return Files.Open(Current);}catch(Exception error){
-    // Only these exception types fall back to Previous. Anything else, or a missing Previous, is
-    // rethrown.
-    if(!(error is IOException||error is InvalidDataException||error is ArgumentException||error is InvalidOperationException)||!File.Exists(Previous))throw;
-    previous=true;return Files.Open(Previous);
+   try{return Files.Open(CurrentPath);}catch(Exception error){
+    // Only these exception types fall back to PreviousPath. Anything else, or a missing previous
+    // file, is rethrown.
+    if(!(error is IOException||error is InvalidDataException||error is ArgumentException||error is InvalidOperationException)||!File.Exists(PreviousPath))throw;
+    previous=true;return Files.Open(PreviousPath);
    }
   }
-  public void Clear(){File.Delete(Previous);File.Delete(Current);File.Delete(Title);}
+  public void Clear(){File.Delete(PreviousPath);File.Delete(CurrentPath);File.Delete(TitlePath);}
   /// <summary>
   /// The handle is closed first because the FileShare.None handle blocks deletion. The lock is kept
   /// while a checkpoint remains.
   /// </summary>
-  public void Dispose(){if(claim==null)return;claim.Dispose();claim=null;lock(held)held.Remove(LockPath);if(!File.Exists(Current)&&!File.Exists(Previous)){try{File.Delete(LockPath);}catch(IOException){}catch(UnauthorizedAccessException){}}}
+  public void Dispose(){if(claim==null)return;claim.Dispose();claim=null;lock(held)held.Remove(LockPath);if(!File.Exists(CurrentPath)&&!File.Exists(PreviousPath)){try{File.Delete(LockPath);}catch(IOException){}catch(UnauthorizedAccessException){}}}
  }
 }

@@ -285,7 +285,7 @@ namespace wellavel.Tests
             edited.Sheets[0].Write(0, new Cell { Text = "2", Italic = true });
             Assert.Throws<IOException>(() => Files.TryUpdateXlsx(file, edited, "stale", null));
             string next = Files.TryUpdateXlsx(file, edited, revision, null);
-            Assert.Equal(Files.XlsxRevision(file), next);
+            Assert.Equal(Files.FileRevision(file), next);
             Assert.True(Files.ReadXlsx(file).Sheets[0].Read(0).Same(edited.Sheets[0].Read(0)));
         }
 
