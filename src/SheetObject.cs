@@ -14,9 +14,9 @@ namespace wellavel{
   /// </summary>
   internal SheetObject Copy(){return (SheetObject)MemberwiseClone();}
   /// <summary>
-  /// This is an inclusive rectangle test on row key/200 and column key%200.
+  /// This is an inclusive rectangle test on row key/Book.Columns and column key%Book.Columns.
   /// </summary>
-  internal bool Contains(int key){return key/200>=Start/200&&key/200<=End/200&&key%200>=Start%200&&key%200<=End%200;}
+  internal bool Contains(int key){return key/Book.Columns>=Start/Book.Columns&&key/Book.Columns<=End/Book.Columns&&key%Book.Columns>=Start%Book.Columns&&key%Book.Columns<=End%Book.Columns;}
   internal bool HasFormulaName{get{return Kind==SheetObjectKind.NamedRange||Kind==SheetObjectKind.Table;}}
   internal string[] Choices{get{return Settings.Split('\n');}}
   internal static bool ValidFormulaName(string name){
@@ -26,14 +26,14 @@ namespace wellavel{
   }
   internal bool Valid(){
    // With End below 20000000, there are at most 100000 rows of 200 columns.
-   if(!Enum.IsDefined(typeof(SheetObjectKind),Kind)||string.IsNullOrWhiteSpace(Name)||Name.Length>60||Settings==null||Settings.Length>4096||Start<0||End>=20000000||End<Start||End%200<Start%200)return false;
+   if(!Enum.IsDefined(typeof(SheetObjectKind),Kind)||string.IsNullOrWhiteSpace(Name)||Name.Length>60||Settings==null||Settings.Length>4096||Start<0||End>=Book.Rows*Book.Columns||End<Start||End%Book.Columns<Start%Book.Columns)return false;
    if(HasFormulaName&&!ValidFormulaName(Name))return false;
    if(Kind==SheetObjectKind.Table||Kind==SheetObjectKind.Chart||Kind==SheetObjectKind.Pivot){
     // Tables, charts and pivots need at least two rows. Charts allow 2–9 columns and at most 501
     // rows.
-    if(Start/200==End/200)return false;int columns=End%200-Start%200+1;
-    if(Kind==SheetObjectKind.Chart)return columns>=2&&columns<=9&&End/200-Start/200<=500&&Option>=0&&Option<=2;
-    if(Kind==SheetObjectKind.Pivot)return columns*(long)(End/200-Start/200+1)<=100000&&Option>=0&&Option<5&&PivotFields(columns)!=null;
+    if(Start/Book.Columns==End/Book.Columns)return false;int columns=End%Book.Columns-Start%Book.Columns+1;
+    if(Kind==SheetObjectKind.Chart)return columns>=2&&columns<=9&&End/Book.Columns-Start/Book.Columns<=500&&Option>=0&&Option<=2;
+    if(Kind==SheetObjectKind.Pivot)return columns*(long)(End/Book.Columns-Start/Book.Columns+1)<=100000&&Option>=0&&Option<5&&PivotFields(columns)!=null;
    }
    if(Kind==SheetObjectKind.List){
     var choices=Choices;

@@ -50,18 +50,16 @@ internal sealed partial class Workspace : Form {
         var lines = inputs.Take(50).Select(entry => entry.Item1.Name + "!" + Book.Address(entry.Item2) + " = " + engine.Display(entry.Item1, entry.Item2)).ToList();
         // The table must start on a row above the cell, so a header cell has no owning table. Keys
         // are row * 200 + column, so key 1003 is row 5, column 3.
-        SheetObject owningTable = sheet.Objects.FirstOrDefault(item => item.Kind == SheetObjectKind.Table && item.Contains(key) && item.Start / 200 < key / 200);
+        SheetObject owningTable = sheet.Objects.FirstOrDefault(item => item.Kind == SheetObjectKind.Table && item.Contains(key) && item.Start / Book.Columns < key / Book.Columns);
         if (owningTable != null) {
-            int row = key / 200, col = key % 200;
-            string dominant = null;
+            int row = key / Book.Columns, col = key % Book.Columns;
             // Peer formulas from the other data rows are shifted onto this row so that equal
             // patterns compare as equal text.
-            var dominantGroup = Enumerable.Range(owningTable.Start / 200 + 1, owningTable.End / 200 - owningTable.Start / 200).Where(r => r != row)
+            var dominantGroup = Enumerable.Range(owningTable.Start / Book.Columns + 1, owningTable.End / Book.Columns - owningTable.Start / Book.Columns).Where(r => r != row)
                 .Select(r => new { Row = r, Formula = sheet.Read(Book.Key(r, col)).Text }).Where(peer => peer.Formula.StartsWith("="))
                 .Select(peer => Book.MoveFormula(peer.Formula, row - peer.Row, 0)).GroupBy(text => text).OrderByDescending(group => group.Count()).FirstOrDefault();
-            if (dominantGroup != null) dominant = dominantGroup.Key;
             // A deviation is reported only when the most common pattern occurs at least twice.
-            if (dominantGroup != null && dominantGroup.Count() >= 2 && dominant != formula) lines.Insert(0, "Die Formel weicht vom häufigsten Muster dieser Tabellenspalte ab.");
+            if (dominantGroup != null && dominantGroup.Count() >= 2 && dominantGroup.Key != formula) lines.Insert(0, "Die Formel weicht vom häufigsten Muster dieser Tabellenspalte ab.");
         }
         if (inputs.Count > 50) lines.Add("Weitere Eingabezellen vorhanden.");
         if (steps.Count != 0) { lines.Add("Berechnungsschritte"); lines.AddRange(steps); }
@@ -104,8 +102,8 @@ internal sealed partial class Workspace : Form {
         if (!subtotal.Success) return null; int targetKey = CommandCell(subtotal.Groups["cell"].Value);
         // The row directly below a table, within its columns, is also refused because table growth
         // claims that row.
-        if (sheet.Objects.Any(item => item.Kind == SheetObjectKind.Table && (item.Contains(targetKey) || (targetKey / 200 == item.End / 200 + 1 && targetKey % 200 >= item.Start % 200 && targetKey % 200 <= item.End % 200)))) throw new InvalidOperationException("Wähle für die Teilsumme eine Zelle neben der Tabelle.");
-        bool changed; return WriteCommandCell(targetKey, "=SUBTOTAL(9," + subtotal.Groups["column"].Value + ")", out changed);
+        if (sheet.Objects.Any(item => item.Kind == SheetObjectKind.Table && (item.Contains(targetKey) || (targetKey / Book.Columns == item.End / Book.Columns + 1 && targetKey % Book.Columns >= item.Start % Book.Columns && targetKey % Book.Columns <= item.End % Book.Columns)))) throw new InvalidOperationException("Wähle für die Teilsumme eine Zelle neben der Tabelle.");
+        bool error; return WriteCommandCell(targetKey, "=SUBTOTAL(9," + subtotal.Groups["column"].Value + ")", out error);
     }
     private static double Sum(BusinessRow[] rows, int column) { return rows.Sum(row => row.Values[column]); }
     /// <summary>
@@ -150,10 +148,10 @@ internal sealed partial class Workspace : Form {
         throw new InvalidOperationException("Überschrift fehlt: " + heading);
     }
     private BusinessRow[] ReadBusinessRows(Sheet page, BusinessTemplate template, out int rejected) {
-        rejected = 0; int[] columns = template.Headings.Select(heading => FindHeadingColumn(page, heading)).ToArray(); var active = new HashSet<int>(columns);
+        rejected = 0; int[] columns = template.Headings.Select(heading => FindHeadingColumn(page, heading)).ToArray(); var headingColumns = new HashSet<int>(columns);
         var result = new List<BusinessRow>(); var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Every row below the header with a cell in any heading column is read in ascending order.
-        foreach (int row in page.Cells.Where(entry => active.Contains(entry.Key % 200)).Select(entry => entry.Key / 200).Where(row => row > 0).Distinct().OrderBy(row => row)) {
+        foreach (int row in page.Cells.Where(entry => headingColumns.Contains(entry.Key % Book.Columns)).Select(entry => entry.Key / Book.Columns).Where(row => row > 0).Distinct().OrderBy(row => row)) {
             DateTime date; string group = calculator.Display(page, Book.Key(row, columns[1])).Trim();
             if (!DashboardDate(calculator.Value(page, Book.Key(row, columns[0])), out date) || group.Length == 0 || calculator.Value(page, Book.Key(row, columns[1])) is FormulaError) { rejected++; continue; }
             double[] values = new double[template.Fields.Length]; bool numeric = true;

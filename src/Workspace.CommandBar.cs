@@ -184,10 +184,9 @@ namespace wellavel {
                             return otherIndex != index && Contains(other, area) && (!SameArea(other, area) || otherIndex < index);
                         }).Any();
                     }).ToList();
-                long reportedCount = CountUnion(reported);
                 notes.Add(UiLanguage.Text("Betrifft") + " " + string.Join(", ", reported.Select(
                     delegate(CellArea area) { return area.Count == 1 ? Book.Address(Book.Key(area.Top, area.Left)) : area.ToString(); })) + " · "
-                    + string.Format(UiLanguage.Text("{0} Zellen"), reportedCount.ToString("N0")));
+                    + string.Format(UiLanguage.Text("{0} Zellen"), CountUnion(reported).ToString("N0")));
             }
             if (barSuggestion != null) notes.Add(string.Format(UiLanguage.Text("Tab übernimmt: {0}"), barSuggestion.Prompt));
             // After a command result, an empty input leaves that result in the feedback line. The
@@ -250,20 +249,20 @@ namespace wellavel {
         }
         static void AddPreviewArea(List<CellArea> areas, CellArea area) {
             // At most 8 areas are collected, and repeats of an existing area are ignored.
-            if (areas.Count >= 8 || areas.Any(delegate(CellArea existing) { return SameArea(existing, area); })) return;
+            if (areas.Count >= MaxPreviewAreas || areas.Any(delegate(CellArea existing) { return SameArea(existing, area); })) return;
             areas.Add(area);
         }
         static int ColumnIndex(string letters) {
-            // This file treats keys as row * 200 + column, so the remainder is the column.
+            // Keys are row * 200 + column (Book.Key), so the remainder is the column.
             // Example: key 203 is row 1, column 3.
-            int key; return Book.TryAddress(letters + "1", out key) ? key % 200 : -1;
+            int key; return Book.TryAddress(letters + "1", out key) ? key % Book.Columns : -1;
         }
         bool UsedRows(out int first, out int last) {
             first = last = 0; bool any = false;
             foreach (var item in sheet.Cells) {
                 // Cells with empty text do not count as used rows.
                 if (item.Value.Text.Length == 0) continue;
-                int row = item.Key / 200;
+                int row = item.Key / Book.Columns;
                 if (!any) { first = last = row; any = true; }
                 else { first = Math.Min(first, row); last = Math.Max(last, row); }
             }
@@ -272,7 +271,7 @@ namespace wellavel {
         int HeadingColumn(int row, string name) {
             // Scans all 200 columns. The first non-empty cell whose displayed text matches,
             // trimmed and ignoring case, wins.
-            for (int column = 0; column < 200; column++) {
+            for (int column = 0; column < Book.Columns; column++) {
                 Cell item;
                 if (sheet.Cells.TryGetValue(Book.Key(row, column), out item) && item.Text.Length != 0
                     && string.Equals(calculator.Display(sheet, Book.Key(row, column)).Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase)) return column;
@@ -366,10 +365,10 @@ namespace wellavel {
                 commandContextValid = true;
             }
             string rewrite = CommandUnderstanding.Rewrite(prompt, commandContext);
-            Func<string, string> normal = text => Regex.Replace(text.Trim(), "\\s+", " ").ToLowerInvariant();
+            Func<string, string> normalize = text => Regex.Replace(text.Trim(), "\\s+", " ").ToLowerInvariant();
             // A rewrite that differs only in case or whitespace counts as none. Example: "summe
             // A1" and "Summe a1" match.
-            return rewrite == null || normal(rewrite) == normal(prompt) ? null : rewrite;
+            return rewrite == null || normalize(rewrite) == normalize(prompt) ? null : rewrite;
         }
         ConsoleReply TryConsolePrompt(string prompt) {
             try {

@@ -38,7 +38,7 @@ namespace wellavel {
       if(navigate.Success) {
         FinishEdit();var targetKey=CommandCell(navigate.Groups["cell"].Value);
         // The row of a key is key/200. A row hidden by a filter cannot be selected.
-        if(hiddenRows.Contains(targetKey/200))throw new InvalidOperationException("Die Zielzeile ist ausgeblendet. Gib zuerst „Zeilenfilter löschen“ ein.");
+        if(hiddenRows.Contains(targetKey/Book.Columns))throw new InvalidOperationException("Die Zielzeile ist ausgeblendet. Gib zuerst „Zeilenfilter löschen“ ein.");
         Go(targetKey);return "Zelle "+Book.Address(targetKey)+" markiert.";
       }
       var openSheet=NavigateSheet.Match(prompt);
@@ -74,7 +74,7 @@ namespace wellavel {
       if(!emptyFilter.Success)emptyFilter=Regex.Match(prompt,@"^filter\s+(?<neg>non[- ]|not\s+)?(?:blank|empty)\s+(?:cells|rows)(?:\s+in\s+column\s+(?<column>.+))?$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
       if(emptyFilter.Success) {
         // Without a column, the column of the current cell is used.
-        FinishEdit();var column=emptyFilter.Groups["column"].Success?ResolveFilterColumn(emptyFilter.Groups["column"].Value):CurrentKey%200;var negative=emptyFilter.Groups["neg"].Success;
+        FinishEdit();var column=emptyFilter.Groups["column"].Success?ResolveFilterColumn(emptyFilter.Groups["column"].Value):CurrentKey%Book.Columns;var negative=emptyFilter.Groups["neg"].Success;
         SetFilter(column,new RowFilter{Kind=negative?FilterKind.NotBlank:FilterKind.Blank});return "Spalte "+Book.Column(column)+": "+(negative?"nicht leere":"leere")+" Zellen.";
       }
       var clearGerman=Regex.IsMatch(prompt,@"^(?:(?:alle\s+)?(?:zeilen)?filter(?:\s+dieses\s+blatts)?\s+(?:löschen|aufheben|entfernen)|zeige\s+alle\s+zeilen)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
@@ -92,7 +92,7 @@ namespace wellavel {
       }
       var text=Unquote(matchFilter.Groups["text"].Value);if(text.Length==0){error=true;return "Gib einen Wert oder Text zum Filtern ein.";}
       FinishEdit();
-      var col=matchFilter.Groups["column"].Success?ResolveFilterColumn(matchFilter.Groups["column"].Value):CurrentKey%200;
+      var col=matchFilter.Groups["column"].Success?ResolveFilterColumn(matchFilter.Groups["column"].Value):CurrentKey%Book.Columns;
       SetFilter(col,new RowFilter{Kind=FilterKind.Contains,Text=text});
       return german
         ?"Spalte "+Book.Column(col)+" enthält „"+text+"“. "+hiddenRows.Count.ToString("N0")+" ausgeblendet."
@@ -128,14 +128,14 @@ namespace wellavel {
       var original=name.Trim();name=Unquote(original);
       // A bare letter form such as B or $AB names a column directly. A quoted value skips this
       // step, so a header that looks like a letter can still be matched by name.
-      int newColumn;if(name==original&&Regex.IsMatch(name,@"^\$?[A-Za-z]{1,3}$")&&Book.TryAddress(name+"1",out newColumn))return newColumn%200;
+      int letterKey;if(name==original&&Regex.IsMatch(name,@"^\$?[A-Za-z]{1,3}$")&&Book.TryAddress(name+"1",out letterKey))return letterKey%Book.Columns;
       // Headers come from the topmost row holding any non-empty cell text. If the sheet has none,
       // the result is -1 and the header search is skipped.
-      var first=Enumerable.Min(sheet.Cells.Where(p=>p.Value.Text.Length>0).Select(p=>p.Key/200).DefaultIfEmpty(-1));
+      var first=Enumerable.Min(sheet.Cells.Where(p=>p.Value.Text.Length>0).Select(p=>p.Key/Book.Columns).DefaultIfEmpty(-1));
       if(first>=0){
         // This compares displayed values, trimmed and case-insensitive, across all 200 columns. An
         // ambiguous header is refused rather than picking one.
-        var exact=Enumerable.Range(0,200).Where(column=>string.Equals(calculator.Display(sheet,Book.Key(first,column)).Trim(),name,StringComparison.OrdinalIgnoreCase)).ToList();
+        var exact=Enumerable.Range(0,Book.Columns).Where(column=>string.Equals(calculator.Display(sheet,Book.Key(first,column)).Trim(),name,StringComparison.OrdinalIgnoreCase)).ToList();
         if(exact.Count==1)return exact[0];if(exact.Count>1)throw new InvalidOperationException("Diese Überschrift kommt mehrfach vor. Gib den Spaltenbuchstaben ein.");
       }
       throw new InvalidOperationException("Column “"+name+"” wasn’t found. Use a column letter or a header from the first populated row.");
@@ -150,9 +150,9 @@ namespace wellavel {
     }
     string RunDataCommand(string prompt,out bool preview) {
       preview=false;
-      var number=NumberFilter.Match(prompt);
-      if(number.Success) {
-        var operation=number.Groups["operator"].Value;var number2=Unquote(number.Groups["value"].Value);var rule=new RowFilter{Text=number2};
+      var numberFilter=NumberFilter.Match(prompt);
+      if(numberFilter.Success) {
+        var operation=numberFilter.Groups["operator"].Value;var valueText=Unquote(numberFilter.Groups["value"].Value);var rule=new RowFilter{Text=valueText};
         switch(operation){
           case ">":rule.Kind=FilterKind.Greater;break;
           case ">=":rule.Kind=FilterKind.GreaterEqual;break;
@@ -163,7 +163,7 @@ namespace wellavel {
           default:rule.Kind=FilterKind.NotEqual;break;
         }
         // Number is set only for kinds IsNumberFilter accepts. Text always keeps the raw value.
-        if(IsNumberFilter(rule.Kind))rule.Number=CommandFilterNumber(number2);return ApplyConsoleFilter(number.Groups["column"].Value,rule);
+        if(IsNumberFilter(rule.Kind))rule.Number=CommandFilterNumber(valueText);return ApplyConsoleFilter(numberFilter.Groups["column"].Value,rule);
       }
       // The lookahead keeps "filter rows …" and "filter zeilen …" from reading rows or zeilen as a
       // column name.
@@ -188,23 +188,23 @@ namespace wellavel {
         var matches=Enumerable.Range(area.Left,area.Right-area.Left+1).Where(c=>string.Equals(calculator.Display(sheet,Book.Key(area.Top,c)).Trim(),label,StringComparison.OrdinalIgnoreCase)).ToArray();
         // A matching header wins over a column letter, and a letter is used only when no header in
         // the top row matches. Two equal headers give -1 and fail the check below.
-        int by=matches.Length==1?matches[0]:matches.Length==0&&Regex.IsMatch(label,@"^[A-Za-z]{1,3}$")&&Book.TryAddress(label+"1",out var direct)?direct%200:-1;
-        if(by<area.Left||by>area.Right)throw new InvalidOperationException("Gib eine eindeutige Überschrift oder einen Spaltenbuchstaben innerhalb des Sortierbereichs ein.");
+        int sortColumn=matches.Length==1?matches[0]:matches.Length==0&&Regex.IsMatch(label,@"^[A-Za-z]{1,3}$")&&Book.TryAddress(label+"1",out var direct)?direct%Book.Columns:-1;
+        if(sortColumn<area.Left||sortColumn>area.Right)throw new InvalidOperationException("Gib eine eindeutige Überschrift oder einen Spaltenbuchstaben innerhalb des Sortierbereichs ein.");
         // The area needs at least two rows, because the first row stays in place as the header.
         if(area.Bottom<=area.Top)throw new InvalidOperationException("Der Sortierbereich braucht eine Überschrift und Datenzeilen.");
         var descending=string.Equals(sort.Groups["order"].Value,"absteigend",StringComparison.OrdinalIgnoreCase);
-        SortArea(area,true,by,descending);return area+" nach Spalte "+Book.Column(by)+(descending?" absteigend":" aufsteigend")+" sortiert. Die erste Zeile blieb als Überschrift stehen.";
+        SortArea(area,true,sortColumn,descending);return area+" nach Spalte "+Book.Column(sortColumn)+(descending?" absteigend":" aufsteigend")+" sortiert. Die erste Zeile blieb als Überschrift stehen.";
       }
-      var replaceText=RangeReplace.Match(prompt);
-      if(replaceText.Success) {
+      var replaceMatch=RangeReplace.Match(prompt);
+      if(replaceMatch.Success) {
         // With the preview marker, matches are only counted and nothing is changed.
-        FinishEdit();preview=replaceText.Groups["preview"].Success;
-        var area=ReadConsoleArea(replaceText.Groups["area"].Value);
-        var options=new SearchOptions{Text=Unquote(replaceText.Groups["old"].Value),Replacement=Unquote(replaceText.Groups["new"].Value)};
+        FinishEdit();preview=replaceMatch.Groups["preview"].Success;
+        var area=ReadConsoleArea(replaceMatch.Groups["area"].Value);
+        var options=new SearchOptions{Text=Unquote(replaceMatch.Groups["old"].Value),Replacement=Unquote(replaceMatch.Groups["new"].Value)};
         if(options.Text.Length==0)throw new InvalidOperationException("Der Suchtext darf nicht leer sein.");
         // Keys are row*200+column, so ordering by key visits cells row by row. Only stored cells
         // in visible rows inside the area are touched.
-        var targets=sheet.Cells.Keys.Where(key=>!hiddenRows.Contains(key/200)&&key/200>=area.Top&&key/200<=area.Bottom&&key%200>=area.Left&&key%200<=area.Right).OrderBy(key=>key).Select(key=>Tuple.Create(sheet,key));
+        var targets=sheet.Cells.Keys.Where(key=>!hiddenRows.Contains(key/Book.Columns)&&key/Book.Columns>=area.Top&&key/Book.Columns<=area.Bottom&&key%Book.Columns>=area.Left&&key%Book.Columns<=area.Right).OrderBy(key=>key).Select(key=>Tuple.Create(sheet,key));
         var count=ReplaceSelectedMatches(options,targets,preview);
         return (preview?"Vorschau · ":"")+count.ToString()+(count==1?" Zelle ":" Zellen ")+(preview?"betroffen. Zum Anwenden „ersetze“ ohne ? verwenden.":"geändert.");
       }

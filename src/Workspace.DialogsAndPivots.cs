@@ -110,7 +110,7 @@ internal sealed partial class Workspace : Form {
    // Keys pack row and column as row * 200 + column. The formula is shifted by each target's
    // offset from the active cell: active 405 (row 2, column 5) to target 607 (row 3, column 7)
    // moves references down 1 row and right 2 columns.
-   Cell cell = sheet.Read(key).Copy(); cell.Text = Book.MoveFormula(text, key / 200 - current / 200, key % 200 - current % 200); changes.Add(key, cell);
+   Cell cell = sheet.Read(key).Copy(); cell.Text = Book.MoveFormula(text, key / Book.Columns - current / Book.Columns, key % Book.Columns - current % Book.Columns); changes.Add(key, cell);
   }
   // Tables grow as with Enter (ApplyCells). Validation runs before the editor is cancelled, so a
   // rejected change leaves the typed text in the editor.
@@ -142,7 +142,7 @@ internal sealed partial class Workspace : Form {
     // an absolute row.
     bool nextColumn = !absoluteColumn, nextRow = absoluteColumn == absoluteRow;
     // Rows are shown 1-based, so key 405 becomes row 3.
-    result.Append(nextColumn ? "$" : "").Append(Book.Column(address % 200)).Append(nextRow ? "$" : "").Append((address / 200 + 1).ToString(CultureInfo.InvariantCulture));
+    result.Append(nextColumn ? "$" : "").Append(Book.Column(address % Book.Columns)).Append(nextRow ? "$" : "").Append((address / Book.Columns + 1).ToString(CultureInfo.InvariantCulture));
    } else result.Append(match.Value);
    previous = match.Index + match.Length;
   }
@@ -155,8 +155,8 @@ internal sealed partial class Workspace : Form {
   // least 1.
   int visibleColumns = Math.Max(1, grid.DisplayedColumnCount(false) - 1);
   // Columns are clamped to 0..199.
-  int column = Math.Max(0, Math.Min(199, CurrentKey % 200 + visibleColumns * direction));
-  Go(Book.Key(CurrentKey / 200, column));
+  int column = Math.Max(0, Math.Min(Book.Columns - 1, CurrentKey % Book.Columns + visibleColumns * direction));
+  Go(Book.Key(CurrentKey / Book.Columns, column));
  }
  void InsertDeleteDialog(bool delete) {
   FinishEdit();
@@ -169,7 +169,7 @@ internal sealed partial class Workspace : Form {
    FoxTheme.StyleButton(ok, true); FoxTheme.StyleButton(cancel, false);
    dialog.Controls.AddRange(new Control[] { rows, columns, ok, cancel }); dialog.AcceptButton = ok; dialog.CancelButton = cancel;
    // This passes the current row index for rows or the current column index for columns.
-   if (UiLanguage.Show(dialog, this) == DialogResult.OK) ShiftAxis(rows.Checked, rows.Checked ? CurrentKey / 200 : CurrentKey % 200, delete);
+   if (UiLanguage.Show(dialog, this) == DialogResult.OK) ShiftAxis(rows.Checked, rows.Checked ? CurrentKey / Book.Columns : CurrentKey % Book.Columns, delete);
   }
  }
  void PasteChoice() {
@@ -230,10 +230,10 @@ internal sealed partial class Workspace : Form {
    if (!report.Headers.ContainsKey(header.Item1)) { if (report.Columns.Count >= 48) throw new InvalidOperationException("Die Pivot-Ansicht unterstützt bis zu 48 verschiedene Spaltenwerte."); report.Columns.Add(header.Item1); report.Headers.Add(header.Item1, header.Item2); }
    // Keys from PivotLabel always carry a prefix or are "all", so "" is free to hold the row totals
    // and, under report.Total, the grand total.
-   PivotValue[] c = PivotCell(group, header.Item1, measures.Length), rowTotal = PivotCell(group, "", measures.Length), columnTotal = PivotCell(report.Total, header.Item1, measures.Length), total = PivotCell(report.Total, "", measures.Length);
+   PivotValue[] cell = PivotCell(group, header.Item1, measures.Length), rowTotal = PivotCell(group, "", measures.Length), columnTotal = PivotCell(report.Total, header.Item1, measures.Length), total = PivotCell(report.Total, "", measures.Length);
    for (int i = 0; i < measures.Length; i++) {
     object value = calculator.Value(sheet, Book.Key(row, measures[i]));
-    c[i].Add(row, value); rowTotal[i].Add(row, value); columnTotal[i].Add(row, value); total[i].Add(row, value);
+    cell[i].Add(row, value); rowTotal[i].Add(row, value); columnTotal[i].Add(row, value); total[i].Add(row, value);
    }
   }
   // The +1 terms count the total row and column. The product is computed in long so it cannot

@@ -39,7 +39,7 @@ namespace wellavel {
                     // Go would place the cursor on a row the filter hides, so this is refused.
                     // Keys encode row as key / 200 and column as key % 200; for example, key 405
                     // is row 2, column 5.
-                    if (hiddenRows.Contains(target.Start / 200)) throw new InvalidOperationException("Die erste Zeile des Bereichs ist ausgeblendet.");
+                    if (hiddenRows.Contains(target.Start / Book.Columns)) throw new InvalidOperationException("Die erste Zeile des Bereichs ist ausgeblendet.");
                     Go(target.Start);
                 }
                 return target.Name + " · " + ObjectArea(target);
@@ -180,13 +180,13 @@ namespace wellavel {
             QueueStatus();
         }
         private void RefreshToolbar() {
-            Cell style = sheet.Read(CurrentKey);
-            bold.Checked = style.Bold;
-            italic.Checked = style.Italic;
-            underline.Checked = style.Underline;
-            strike.Checked = style.Strike;
-            wrapText.Checked = style.Wrap;
-            int index = Array.IndexOf(Files.Formats, style.Format);
+            Cell cell = sheet.Read(CurrentKey);
+            bold.Checked = cell.Bold;
+            italic.Checked = cell.Italic;
+            underline.Checked = cell.Underline;
+            strike.Checked = cell.Strike;
+            wrapText.Checked = cell.Wrap;
+            int index = Array.IndexOf(Files.Formats, cell.Format);
             // IndexOf gives -1 for an unknown format and 0 for the first entry, and both show as
             // "Standard".
             format.Text = index <= 0 ? UiLanguage.Text("Standard") : format.DropDownItems[index].Text;
@@ -242,7 +242,7 @@ namespace wellavel {
                 if (!Book.TryAddress(address.Text.Trim(), out int key)) {
                     SystemSounds.Beep.Play(); address.SelectAll(); e.SuppressKeyPress = true; return;
                 }
-                if (hiddenRows.Contains(key / 200)) {
+                if (hiddenRows.Contains(key / Book.Columns)) {
                     status.Text = "Diese Zeile ist durch den Filter ausgeblendet.";
                     address.SelectAll(); e.SuppressKeyPress = true; return;
                 }
@@ -252,11 +252,11 @@ namespace wellavel {
         }
         private void FocusAddress() { FinishEdit(); address.Focus(); address.SelectAll(); }
         private void Go(int key) {
-            ClearFullColumn(); grid.ClearSelection();
+            ClearManagedSelection(); grid.ClearSelection();
             // The DataGridView indexer takes the column first, then the row.
-            grid.CurrentCell = grid[key % 200, key / 200];
+            grid.CurrentCell = grid[key % Book.Columns, key / Book.Columns];
             // Mono can stop a long scroll short of the cell; a second move brings it on screen.
-            if (!grid.CurrentCell.Displayed) grid.CurrentCell = grid[key % 200, key / 200];
+            if (!grid.CurrentCell.Displayed) grid.CurrentCell = grid[key % Book.Columns, key / Book.Columns];
             grid.CurrentCell.Selected = true; UpdateEditor();
         }
         private void ChangeText(int key, string text) {
@@ -288,7 +288,7 @@ namespace wellavel {
                 if (stored && pair.Value.Empty) populated--;
                 if (!stored && !pair.Value.Empty) populated++;
             }
-            if (populated > SortLimit) throw new InvalidOperationException("The workbook is limited to 250,000 populated cells.");
+            if (populated > CellLimit) throw new InvalidOperationException("The workbook is limited to 250,000 populated cells.");
         }
         private void ApplyCells(Dictionary<int, Cell> changes) {
             // Growing a Table is part of the same Undo entry as its cell edit.
@@ -384,8 +384,8 @@ namespace wellavel {
             HashSet<int> keys = new HashSet<int>(Selection());
             // Copying covers the selection's bounding box. Unselected cells inside it become empty
             // fields.
-            int firstRow = keys.Min(k => k / 200), lastRow = keys.Max(k => k / 200);
-            int firstCol = keys.Min(k => k % 200), lastCol = keys.Max(k => k % 200);
+            int firstRow = keys.Min(k => k / Book.Columns), lastRow = keys.Max(k => k / Book.Columns);
+            int firstCol = keys.Min(k => k % Book.Columns), lastCol = keys.Max(k => k % Book.Columns);
             // The box can exceed the limit even when few cells are selected. For example, two
             // cells at rows 0 and 999 and columns 0 and 100 span 1000 × 101 = 101,000 cells.
             if ((lastRow - firstRow + 1) * (lastCol - firstCol + 1) > OperationLimit)
@@ -406,10 +406,10 @@ namespace wellavel {
                     string rawText = "";
                     if (selected) {
                         Cell cell = sheet.Read(key); rawText = cell.Text; internalFormatting.Append(EncodeCellFormat(cell));
-                        int copiedSpill = calculator.SpillOwner(sheet, key);
+                        int spillOwner = calculator.SpillOwner(sheet, key);
                         // A spill cell copied without its owner is pasted as a constant. Strings
                         // and errors get a leading apostrophe so they stay text.
-                        if (copiedSpill >= 0 && !keys.Contains(copiedSpill)) {
+                        if (spillOwner >= 0 && !keys.Contains(spillOwner)) {
                             object value = calculator.Value(sheet, key);
                             rawText = value is string ? "'" + (string)value
                                 : value is FormulaError ? "'" + Calculator.ScalarText(value) : Calculator.ScalarText(value);
@@ -428,7 +428,7 @@ namespace wellavel {
             data.SetData(DataFormats.UnicodeText, string.Join("\r\n", rows));
             data.SetData("Cellwork.RawText.v1", false, string.Join("\r\n", rawRows));
             data.SetData("Cellwork.Values.v1", false, string.Join("\r\n", valueRows));
-            data.SetData(ClipboardFormats, false, internalFormatting.ToString());
+            data.SetData(FormattingClipboardFormat, false, internalFormatting.ToString());
             copied = keys.Count;
             // The source address is left out for a cut, so pasting a cut moves formulas by zero
             // rows and columns.
@@ -454,7 +454,7 @@ namespace wellavel {
             if (string.IsNullOrEmpty(text)) return;
             if (text.Length > 16000000) throw new InvalidOperationException("The clipboard content exceeds 16 million characters.");
             Dictionary<int, Cell> changes = new Dictionary<int, Cell>();
-            int row = CurrentKey / 200, left = CurrentKey % 200, target = row;
+            int row = CurrentKey / Book.Columns, left = CurrentKey % Book.Columns, target = row;
             int source = 0;
             // References are shifted only for raw text carrying a source address. For example,
             // copying from B2 and pasting at D5 gives rowDelta 3 and colDelta 2.
@@ -462,8 +462,8 @@ namespace wellavel {
                 && Book.TryAddress(data.GetData("Cellwork.SourceCell.v1", false) as string, out source);
             int rowDelta = 0, colDelta = 0;
             if (internalCopy) {
-                rowDelta = row - source / 200;
-                colDelta = left - source % 200;
+                rowDelta = row - source / Book.Columns;
+                colDelta = left - source % Book.Columns;
             }
             using (var reader = Delimited.Read(new StringReader(text), '\t').GetEnumerator()) {
                 if (!reader.MoveNext()) return;
@@ -473,10 +473,10 @@ namespace wellavel {
                 // shift computed per target. Format token 0 is reused for every cell.
                 if (firstRow.Count == 1 && !more && SelectedCellCount() > 1) {
                     foreach (int key in Selection()) {
-                        int targetRow = key / 200, targetCol = key % 200;
+                        int targetRow = key / Book.Columns, targetCol = key % Book.Columns;
                         changes.Add(key, PasteCell(key, firstRow[0], raw != null,
-                            internalCopy ? targetRow - source / 200 : 0,
-                            internalCopy ? targetCol - source % 200 : 0, format, 0));
+                            internalCopy ? targetRow - source / Book.Columns : 0,
+                            internalCopy ? targetCol - source % Book.Columns : 0, format, 0));
                     }
                 } else {
                     // Rows go downward from the current cell, one per clipboard line.
@@ -495,7 +495,7 @@ namespace wellavel {
             Dictionary<int, Cell> changes, string formatting) {
             // Any throw here comes before ApplyCells, so a rejected paste changes nothing. The
             // grid has 200 columns.
-            if (row >= OperationLimit || left + values.Count > 200 || changes.Count + values.Count > OperationLimit) {
+            if (row >= OperationLimit || left + values.Count > Book.Columns || changes.Count + values.Count > OperationLimit) {
                 throw new InvalidOperationException("The paste area exceeds the grid or the 100,000 cell operation limit.");
             }
             if (hiddenRows.Contains(row))

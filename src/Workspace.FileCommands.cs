@@ -236,17 +236,17 @@ internal sealed partial class Workspace : Form {
     }
 
     static OpenedWorkbook ReadWorkbook(string filename) {
-        string @extension = FileExtension(filename);
+        string extension = FileExtension(filename);
         string revision = null;
         bool editable = true, valuesOnly = false;
         Book opened;
-        switch (@extension) {
+        switch (extension) {
             case ".foxysheet": case ".cellwork":
                 opened = Files.Open(filename); break;
             case ".ods": case ".ots": case ".fods":
                 // .ots templates are read but never saved in place.
-                editable = @extension != ".ots";
-                opened = Files.ReadOpenDocument(filename, @extension == ".fods",
+                editable = extension != ".ots";
+                opened = Files.ReadOpenDocument(filename, extension == ".fods",
                     out revision);
                 break;
             case ".xlsx": case ".xltx": case ".xlsm": case ".xltm":

@@ -176,8 +176,8 @@ namespace wellavel {
             List<int> selected = Selection(limit);
             // Keys are split as key / 200 for the row and key % 200 for the column, so key 405 is
             // row 2, column 5.
-            int top = selected.Min(key => key / 200), bottom = selected.Max(key => key / 200);
-            int left = selected.Min(key => key % 200), right = selected.Max(key => key % 200);
+            int top = selected.Min(key => key / Book.Columns), bottom = selected.Max(key => key / Book.Columns);
+            int left = selected.Min(key => key % Book.Columns), right = selected.Max(key => key % Book.Columns);
             CellArea declared = new CellArea(Book.Key(top, left), Book.Key(bottom, right));
             // The bounding rectangle must hold exactly the selected cells. A gap, such as a row
             // hidden by a filter, makes the counts differ.
@@ -192,8 +192,8 @@ namespace wellavel {
                 .Select(pair => pair.Key).ToList();
             if (nonEmpty.Count == 0) { return declared; }
             return new CellArea(Book.Key(
-                nonEmpty.Min(key => key / 200), nonEmpty.Min(key => key % 200)),
-                Book.Key(nonEmpty.Max(key => key / 200), nonEmpty.Max(key => key % 200)));
+                nonEmpty.Min(key => key / Book.Columns), nonEmpty.Min(key => key % Book.Columns)),
+                Book.Key(nonEmpty.Max(key => key / Book.Columns), nonEmpty.Max(key => key % Book.Columns)));
         }
         /// <summary>
         /// Rejects areas over the limit, with hidden rows, with merged cells other than a lone
@@ -222,13 +222,13 @@ namespace wellavel {
         }
         private void FillSelection(bool right) {
             FinishEdit();
-            CellArea a = SelectedArea(false, OperationLimit);
+            CellArea area = SelectedArea(false, OperationLimit);
             // Filling right needs a source column plus at least one target column, and filling
             // down likewise needs two rows.
-            if (right ? a.Left == a.Right : a.Top == a.Bottom) {
+            if (right ? area.Left == area.Right : area.Top == area.Bottom) {
                 throw new InvalidOperationException(right ? "Wähle mindestens zwei Spalten zum Ausfüllen." : "Wähle mindestens zwei Zeilen zum Ausfüllen.");
             }
-            FillArea(a, right);
+            FillArea(area, right);
             status.Text = right ? "Bereich nach rechts ausgefüllt." : "Bereich nach unten ausgefüllt.";
         }
         /// <summary>
@@ -252,8 +252,8 @@ namespace wellavel {
         }
         private void EditSort() {
             FinishEdit();
-            CellArea area = SelectedArea(true, SortLimit);
-            CheckArea(area, SortLimit);
+            CellArea area = SelectedArea(true, CellLimit);
+            CheckArea(area, CellLimit);
             // Checked after widening, since a single cell may have grown into a larger area.
             if (area.Bottom <= area.Top) {
                 throw new InvalidOperationException("Zum Sortieren werden mindestens zwei Zeilen benötigt.");
@@ -269,7 +269,7 @@ namespace wellavel {
                 ComboBox secondary = SortColumnBox(area, 150, true);
                 // The current cell's column is preselected, clamped to the area's first or last
                 // column when the cursor lies outside it.
-                primary.SelectedIndex = Math.Max(0, Math.Min(area.Right - area.Left, CurrentKey % 200 - area.Left));
+                primary.SelectedIndex = Math.Max(0, Math.Min(area.Right - area.Left, CurrentKey % Book.Columns - area.Left));
                 secondary.SelectedIndex = 0;
                 ComboBox order = SortOrderBox(87); ComboBox secondOrder = SortOrderBox(150);
                 secondOrder.Enabled = false;
@@ -311,7 +311,7 @@ namespace wellavel {
         }
         private void SortArea(CellArea area, bool header, int column, bool descending, int secondary = -1, bool secondaryDescending = false) {
             // Checked again because SortArea may be called without the dialog.
-            CheckArea(area, SortLimit);
+            CheckArea(area, CellLimit);
             int start = area.Top + (header ? 1 : 0);
             // Fewer than two data rows below the header leaves nothing to reorder.
             if (start >= area.Bottom) { return; }

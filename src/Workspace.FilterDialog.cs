@@ -36,10 +36,10 @@ namespace wellavel
                 var modeLabel = LabelAt("Bedingung", 219, 16, 238);
                 column.Name = "FilterColumn"; mode.Name = "FilterMode"; column.AccessibleName = "Filterspalte"; mode.AccessibleName = "Filterbedingung";
                 column.SetBounds(16, 40, 188, 28); mode.SetBounds(219, 40, 245, 28); column.DropDownStyle = mode.DropDownStyle = ComboBoxStyle.DropDownList; column.DropDownWidth = 340;
-                column.Items.AddRange(Enumerable.Range(0, 200).Select(ColumnTitle).ToArray()); mode.Items.AddRange(labels);
+                column.Items.AddRange(Enumerable.Range(0, Book.Columns).Select(ColumnTitle).ToArray()); mode.Items.AddRange(labels);
                 header.Text = "Erste belegte Zeile als Überschrift anzeigen"; header.SetBounds(16, 81, 448, 25);
                 // Without a saved filter for this sheet, the header option starts checked.
-                header.Checked = !owner.filters.TryGetValue(owner.sheet, out SheetFilter existingSheet) || existingSheet.KeepHeader;
+                header.Checked = !owner.filters.TryGetValue(owner.sheet, out SheetFilter existingFilter) || existingFilter.KeepHeader;
                 valueLabel.Text = "Text oder Wert"; valueLabel.SetBounds(16, 123, 214, 24);
                 endLabel.Text = "Bis"; endLabel.SetBounds(248, 123, 216, 24);
                 text.Name = "FilterText"; end.Name = "FilterEnd"; text.AccessibleName = "Filterwert"; end.AccessibleName = "Oberer Filterwert";
@@ -104,7 +104,7 @@ namespace wellavel
                     Close();
                 };
                 // Cell keys are row * 200 + column, so the remainder is the current column.
-                column.SelectedIndex = owner.CurrentKey % 200; RefreshMode();
+                column.SelectedIndex = owner.CurrentKey % Book.Columns; RefreshMode();
                 ActiveControl = Kind == FilterKind.Values ? search : (Kind == FilterKind.Blank || Kind == FilterKind.NotBlank ? (Control)mode : text);
                 // The text is selected so that typing replaces the saved value.
                 Shown += delegate { if (text.Visible) text.SelectAll(); };
@@ -354,11 +354,11 @@ namespace wellavel
 
             internal void Add(int row, object value)
             {
-                // Every row is kept for the count mode, but only values that pass ChartNumber feed
+                // Every row is kept for the count mode, but only values that pass TryNumericValue feed
                 // the sum, average, min and max. With 2, 4 and one value that fails, mode 1 shows
                 // 3, the sum is 6 and the average is 3.
                 Rows.Add(row);
-                if (!ChartNumber(value, out double number))
+                if (!TryNumericValue(value, out double number))
                 {
                     return;
                 }
@@ -429,8 +429,8 @@ namespace wellavel
             /// </summary>
             public CellArea(int a, int b)
             {
-                Top = Math.Min(a / 200, b / 200); Bottom = Math.Max(a / 200, b / 200);
-                Left = Math.Min(a % 200, b % 200); Right = Math.Max(a % 200, b % 200);
+                Top = Math.Min(a / Book.Columns, b / Book.Columns); Bottom = Math.Max(a / Book.Columns, b / Book.Columns);
+                Left = Math.Min(a % Book.Columns, b % Book.Columns); Right = Math.Max(a % Book.Columns, b % Book.Columns);
             }
             /// <summary>
             /// Bounds are inclusive, so a single cell counts as 1.

@@ -130,7 +130,7 @@ namespace wellavel {
     }
     void QuickFilter(FilterKind kind) {
       FinishEdit();
-      SetFilter(CurrentKey % 200, new RowFilter { Kind = kind });
+      SetFilter(CurrentKey % Book.Columns, new RowFilter { Kind = kind });
       grid.Focus();
     }
     void QueueFilter() {
@@ -151,20 +151,20 @@ namespace wellavel {
       // runs zero times.
       foreach (var pair in page.Cells) {
         if (pair.Value.Text.Length == 0) continue;
-        int row = pair.Key / 200;
+        int row = pair.Key / Book.Columns;
         first = Math.Min(first, row);
         last = Math.Max(last, row);
       }
       // Spilled values can extend the range downward but never move the first row, which is the
       // header row when KeepHeader is set.
-      foreach (int key in calculator.SpillKeys(page)) last = Math.Max(last, key / 200);
+      foreach (int key in calculator.SpillKeys(page)) last = Math.Max(last, key / Book.Columns);
     }
     void RefreshFilterMenu() {
       SheetFilter sheetFilter;
       if (!filters.TryGetValue(sheet, out sheetFilter)) sheetFilter = null;
       filterMenu.Text = UiLanguage.Text("Filter") + (sheetFilter == null ? "" : " · " + sheetFilter.Conditions.Count);
       clearFilter.Enabled = sheetFilter != null;
-      clearColumnFilter.Enabled = sheetFilter != null && sheetFilter.Conditions.ContainsKey(CurrentKey % 200);
+      clearColumnFilter.Enabled = sheetFilter != null && sheetFilter.Conditions.ContainsKey(CurrentKey % Book.Columns);
       clearWorkbookFilter.Enabled = filters.Count > 0;
     }
     void ApplyFilter() {
@@ -233,7 +233,7 @@ namespace wellavel {
       if (hiddenRows.SetEquals(next)) return;
       // The current cell moves when it is null or its row becomes hidden. The search goes down to
       // the next visible row first, then up. If every row is hidden, only the editor is refreshed.
-      int current = CurrentKey, oldRow = current / 200;
+      int current = CurrentKey, oldRow = current / Book.Columns;
       bool moveCurrent = grid.CurrentCell == null || next.Contains(oldRow);
       // The previous updating state is restored rather than cleared, so this can run inside
       // another update.
@@ -252,7 +252,7 @@ namespace wellavel {
           int row = oldRow + 1;
           while (row < OperationLimit && next.Contains(row)) ++row;
           if (row == OperationLimit) { row = oldRow - 1; while (row >= 0 && next.Contains(row)) --row; }
-          if (row >= 0) Go(Book.Key(row, current % 200)); else UpdateEditor();
+          if (row >= 0) Go(Book.Key(row, current % Book.Columns)); else UpdateEditor();
         }
       } finally {
         grid.ResumeLayout();
@@ -348,7 +348,7 @@ namespace wellavel {
         // Ordering by key gives row-by-row reading order within a sheet, which FindMatch relies on
         // to pick the next hit.
         foreach (int key in keys.OrderBy(value => value)) {
-          if (sheetFilter != null && SearchRowHidden(page, key / 200, sheetFilter, filterFirst, filterLast)) continue;
+          if (sheetFilter != null && SearchRowHidden(page, key / Book.Columns, sheetFilter, filterFirst, filterLast)) continue;
           string text = options.Formulas || replace ? SearchInput(page.Read(key).Text, options.Formulas) : calculator.Display(page, key);
           if (text != null && options.Matches(text)) hits.Add(Tuple.Create(page, key));
         }
@@ -386,7 +386,7 @@ namespace wellavel {
     int ReplaceMatches(SearchOptions options, bool all) {
       // Replacing a single match targets the current cell and refuses to act when its row is
       // hidden by a filter.
-      if (options.Text.Length == 0 || (hiddenRows.Contains(CurrentKey / 200) && !all)) return 0;
+      if (options.Text.Length == 0 || (hiddenRows.Contains(CurrentKey / Book.Columns) && !all)) return 0;
       List<Tuple<Sheet, int>> selection = all ? SearchCells(options, true) :
         new List<Tuple<Sheet, int>> { Tuple.Create(sheet, CurrentKey) };
       return ReplaceSelectedMatches(options, selection, false);
@@ -470,7 +470,7 @@ namespace wellavel {
         .ToString("X8", CultureInfo.InvariantCulture) + cell.LayoutStyle.ToString("X2", CultureInfo.InvariantCulture);
     }
     static string ReadClipboardFormat(IDataObject data) {
-      string payload = data.GetData(ClipboardFormats, false) as string;
+      string payload = data.GetData(FormattingClipboardFormat, false) as string;
       if (payload != null) return payload;
       string oldPayload = data.GetData("Cellwork.Formatting.v1", false) as string;
       // Older payloads use 8 digits per cell. Each token gets "00" appended as its layout, so

@@ -34,8 +34,8 @@ namespace wellavel {
                 Font = cellFont, ForeColor = Ink, BackColor = FoxTheme.Surface,
                 SelectionForeColor = FoxTheme.SelectionInk, SelectionBackColor = Mint,
                 Padding = new Padding(5,0,5,0) };
-            DataGridViewColumn[] cols = new DataGridViewColumn[200];
-            for (int c=0;c<200;c++) cols[c] = new DataGridViewTextBoxColumn {
+            DataGridViewColumn[] cols = new DataGridViewColumn[Book.Columns];
+            for (int c=0;c<Book.Columns;c++) cols[c] = new DataGridViewTextBoxColumn {
                 CellTemplate = new SpreadsheetCell(), HeaderText = Book.Column(c),
                 Width = 108, SortMode = DataGridViewColumnSortMode.NotSortable,
                 MaxInputLength = 32767 };
@@ -51,7 +51,7 @@ namespace wellavel {
                 int key = Book.Key(e.RowIndex, e.ColumnIndex), anchor = MergeAnchor(key);
                 // A key divided by 200, the column count, is the row checked against hiddenRows,
                 // so a click on a covered cell never jumps to an anchor in a hidden row.
-                if (key != anchor && !hiddenRows.Contains(anchor / 200)) Go(anchor);
+                if (key != anchor && !hiddenRows.Contains(anchor / Book.Columns)) Go(anchor);
             };
             grid.RowHeaderMouseClick += (sender,e) => {
                 if (e.Button == MouseButtons.Left) Guard(() => SelectHeader(e.RowIndex, -1));
@@ -84,7 +84,7 @@ namespace wellavel {
             // text.
             grid.CellValuePushed += (sender,e) => { if (!suppressGridPush) ChangeText(Book.Key(e.RowIndex,e.ColumnIndex), Convert.ToString(e.Value)); };
             // While updating is set, cursor changes skip the commit and editor refresh.
-            grid.CurrentCellChanged += (sender,e) => { if (updating) return; ClearFullColumn(); CommitFormula(); UpdateEditor(); };
+            grid.CurrentCellChanged += (sender,e) => { if (updating) return; ClearManagedSelection(); CommitFormula(); UpdateEditor(); };
             grid.SelectionChanged += (sender,e) => { if (!updating) QueueStatus(); };
             grid.CellMouseUp += (sender,e) => {
                 // The format painter applies its captured formats on mouse release, and
@@ -125,7 +125,7 @@ namespace wellavel {
                     // A plain press starts a new selection, which Shift+arrows and dragging extend;
                     // a press with a modifier starts no drag.
                     if (Control.ModifierKeys == Keys.None) { keyAnchor = -1; dragStart = dragEnd = Book.Key(e.RowIndex, e.ColumnIndex); }
-                    ClearFullColumn(); QueueStatus(); return;
+                    ClearManagedSelection(); QueueStatus(); return;
                 }
                 if (e.Button != MouseButtons.Right || IsManagedSelection(e.RowIndex, e.ColumnIndex)) return;
                 // Right-clicking inside the selection keeps it for the menu; any other cell

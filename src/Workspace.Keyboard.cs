@@ -22,9 +22,9 @@ namespace wellavel {
    if(normal==(Keys.Control|Keys.Up)||normal==(Keys.Control|Keys.Down)||normal==(Keys.Control|Keys.Left)||normal==(Keys.Control|Keys.Right)){Guard(()=>MoveByKeys(DataEdge(CurrentKey,normal&Keys.KeyCode),extend));return true;}
    // Mono adds each cell passed to a Shift+arrow selection; here it is the rectangle from the anchor.
    if(extend&&(normal==Keys.Up||normal==Keys.Down||normal==Keys.Left||normal==Keys.Right)){int next=Step(CurrentKey,normal);if(next>=0)Guard(()=>MoveByKeys(next,true));return true;}
-   if(extend&&(normal==Keys.PageUp||normal==Keys.PageDown)){int direction=normal==Keys.PageDown?1:-1,row=Math.Max(0,Math.Min(OperationLimit-1,CurrentKey/200+direction*grid.DisplayedRowCount(false)));
-    Guard(()=>MoveByKeys(Book.Key(NearestVisibleRow(row,direction),CurrentKey%200),true));return true;}
-   if(normal==Keys.Home||normal==(Keys.Control|Keys.Home)||normal==(Keys.Control|Keys.End)){Guard(()=>{if(normal==(Keys.Control|Keys.End)){MoveByKeys(UsedEnd(),extend);return;}MoveByKeys(normal==Keys.Home?Book.Key(CurrentKey/200,0):Book.Key(NearestVisibleRow(0,1),0),extend);});return true;}
+   if(extend&&(normal==Keys.PageUp||normal==Keys.PageDown)){int direction=normal==Keys.PageDown?1:-1,row=Math.Max(0,Math.Min(OperationLimit-1,CurrentKey/Book.Columns+direction*grid.DisplayedRowCount(false)));
+    Guard(()=>MoveByKeys(Book.Key(NearestVisibleRow(row,direction),CurrentKey%Book.Columns),true));return true;}
+   if(normal==Keys.Home||normal==(Keys.Control|Keys.Home)||normal==(Keys.Control|Keys.End)){Guard(()=>{if(normal==(Keys.Control|Keys.End)){MoveByKeys(UsedEnd(),extend);return;}MoveByKeys(normal==Keys.Home?Book.Key(CurrentKey/Book.Columns,0):Book.Key(NearestVisibleRow(0,1),0),extend);});return true;}
    // Any other shortcut drops the anchor, so the next extending jump starts from the current cell.
    // Shift, Ctrl or Alt pressed alone, as it begins the next extending key, keeps it.
    Keys code=key&Keys.KeyCode;if(code!=Keys.ShiftKey&&code!=Keys.ControlKey&&code!=Keys.Menu)keyAnchor=-1;
@@ -41,8 +41,8 @@ namespace wellavel {
     case Keys.Oemtilde|Keys.Shift|Keys.Control:Guard(()=>FormatCells(c=>c.Format=""));return true;
     case Keys.PageUp|Keys.Space|Keys.Control:Guard(()=>SwitchSheetByKeys(-1));return true;
     case Keys.PageDown|Keys.Space|Keys.Control:Guard(()=>SwitchSheetByKeys(1));return true;
-    case Keys.Space|Keys.Shift:Guard(()=>SelectKeyboardArea(new CellArea(Book.Key(CurrentKey/200,0),Book.Key(CurrentKey/200,199))));return true;
-    case Keys.Space|Keys.Control:Guard(()=>SelectFullColumn(CurrentKey%200));return true;
+    case Keys.Space|Keys.Shift:Guard(()=>SelectKeyboardArea(new CellArea(Book.Key(CurrentKey/Book.Columns,0),Book.Key(CurrentKey/Book.Columns,Book.Columns-1))));return true;
+    case Keys.Space|Keys.Control:Guard(()=>SelectFullColumn(CurrentKey%Book.Columns));return true;
     case Keys.A|Keys.Control:Guard(SelectUsedByKeys);return true;
     case Keys.Oemplus|Keys.Alt:case Keys.D0|Keys.Shift|Keys.Alt:
      Guard(AutoSumByKeys);return true;
@@ -80,9 +80,9 @@ namespace wellavel {
   /// Left and right never skip hidden columns. Up and down skip hidden rows. -1 means the move
   /// would leave the sheet.
   /// </summary>
-  int Step(int key,Keys direction){int row=key/200,column=key%200;
+  int Step(int key,Keys direction){int row=key/Book.Columns,column=key%Book.Columns;
    if(direction==Keys.Left) return column==0?-1:key-1;
-   if(direction==Keys.Right) return column==199?-1:key+1;
+   if(direction==Keys.Right) return column==Book.Columns-1?-1:key+1;
    int delta=direction==Keys.Down?1:-1;row+=delta;
    while(row>=0 && row<OperationLimit) if(!hiddenRows.Contains(row)) return Book.Key(row,column);else row+=delta;
    return -1;}
@@ -104,9 +104,9 @@ namespace wellavel {
    // The anchor survives a chain of extending moves. The size check runs before Go, so an
    // oversized extension leaves the cursor where it was.
    int anchor=keyAnchor<0?CurrentKey:keyAnchor;CellArea selection=new CellArea(anchor,destination);
-   if(selection.Count>SortLimit) throw new InvalidOperationException("Die Auswahl darf höchstens 250.000 Zellen umfassen.");
+   if(selection.Count>CellLimit) throw new InvalidOperationException("Die Auswahl darf höchstens 250.000 Zellen umfassen.");
    Go(destination);SelectKeyboardArea(selection);keyAnchor=anchor;}
-  void SelectKeyboardArea(CellArea area){ClearFullColumn();if(area.Count>SortLimit) throw new InvalidOperationException("Die Auswahl darf höchstens 250.000 Zellen umfassen.");
+  void SelectKeyboardArea(CellArea area){ClearManagedSelection();if(area.Count>CellLimit) throw new InvalidOperationException("Die Auswahl darf höchstens 250.000 Zellen umfassen.");
    // Areas above OperationLimit cells are not selected in the grid; they are kept in
    // largeSelection and only repainted.
    if(area.Count>OperationLimit){grid.ClearSelection();largeSelection=area;grid.Invalidate();QueueStatus();return;}
@@ -118,16 +118,16 @@ namespace wellavel {
   /// Union drops keys that are both stored and spilled. Unlike ContainsData, stored cells with
   /// empty text count here.
   /// </summary>
-  IEnumerable<int> UsedKeyboardCells(){return sheet.Cells.Keys.Union(calculator.SpillKeys(sheet)).Where(key=>!hiddenRows.Contains(key/200));}
+  IEnumerable<int> UsedKeyboardCells(){return sheet.Cells.Keys.Union(calculator.SpillKeys(sheet)).Where(key=>!hiddenRows.Contains(key/Book.Columns));}
   /// <summary>
   /// Row and column maxima are taken separately, so the result can be an empty cell. Cells at row 2
   /// col 7 and row 9 col 1 give row 9 col 7.
   /// </summary>
-  int UsedEnd(){var keys=UsedKeyboardCells().ToList();return keys.Count==0?Book.Key(NearestVisibleRow(0,1),0):Book.Key(keys.Max(key=>key/200),keys.Max(key=>key%200));}
+  int UsedEnd(){var keys=UsedKeyboardCells().ToList();return keys.Count==0?Book.Key(NearestVisibleRow(0,1),0):Book.Key(keys.Max(key=>key/Book.Columns),keys.Max(key=>key%Book.Columns));}
   /// <summary>
   /// On an empty sheet this just moves to the current cell again.
   /// </summary>
-  void SelectUsedByKeys(){var keys=UsedKeyboardCells().ToList();if(keys.Count==0){Go(CurrentKey);return;}CellArea area=new CellArea(Book.Key(keys.Min(key=>key/200),keys.Min(key=>key%200)),Book.Key(keys.Max(key=>key/200),keys.Max(key=>key%200)));SelectKeyboardArea(area);}
+  void SelectUsedByKeys(){var keys=UsedKeyboardCells().ToList();if(keys.Count==0){Go(CurrentKey);return;}SelectKeyboardArea(new CellArea(Book.Key(keys.Min(key=>key/Book.Columns),keys.Min(key=>key%Book.Columns)),Book.Key(keys.Max(key=>key/Book.Columns),keys.Max(key=>key%Book.Columns))));}
   /// <summary>
   /// No wrap-around at the first or last sheet.
   /// </summary>
@@ -142,17 +142,17 @@ namespace wellavel {
    // sheet edge. With numbers in rows 2 to 4 above an active cell in row 5, this writes a SUM over
    // rows 2 to 4.
    foreach(Keys direction in new[]{Keys.Up,Keys.Left}){int target=PhysicalPrevious(current,direction);double value;
-    if(target>=0 && !hiddenRows.Contains(target/200) && ChartNumber(calculator.Value(sheet,target),out value)){int first=target;
-     for(int predecessor=PhysicalPrevious(target,direction);predecessor>=0 && !hiddenRows.Contains(predecessor/200) && ChartNumber(calculator.Value(sheet,predecessor),out value);predecessor=PhysicalPrevious(predecessor,direction))first=predecessor;
-     bool clearedSpill;
-     WriteCommandCell(current,"=SUM("+Book.Address(first)+":"+Book.Address(target)+")",out clearedSpill);
+    if(target>=0 && !hiddenRows.Contains(target/Book.Columns) && TryNumericValue(calculator.Value(sheet,target),out value)){int first=target;
+     for(int predecessor=PhysicalPrevious(target,direction);predecessor>=0 && !hiddenRows.Contains(predecessor/Book.Columns) && TryNumericValue(calculator.Value(sheet,predecessor),out value);predecessor=PhysicalPrevious(predecessor,direction))first=predecessor;
+     bool error;
+     WriteCommandCell(current,"=SUM("+Book.Address(first)+":"+Book.Address(target)+")",out error);
      return;}}
    throw new InvalidOperationException("AutoSumme benötigt direkt oberhalb oder links der aktiven Zelle Zahlen.");}
   /// <summary>
   /// key&gt;=200 means the row is above 0. This never skips hidden rows, so a hidden row ends the
   /// AutoSum run.
   /// </summary>
-  static int PhysicalPrevious(int key,Keys direction){if(direction==Keys.Up)return key>=200?key-200:-1;return key%200>0?key-1:-1;}
+  static int PhysicalPrevious(int key,Keys direction){if(direction==Keys.Up)return key>=Book.Columns?key-Book.Columns:-1;return key%Book.Columns>0?key-1:-1;}
   void ShowShortcuts(){using(Form dialog=new Form{Text="Tastenkürzel",ClientSize=new Size(620,480),MinimumSize=new Size(480,350),StartPosition=FormStartPosition.CenterParent,ShowInTaskbar=false,Font=cellFont,Icon=Icon}){TextBox help=new TextBox{ReadOnly=true,Multiline=true,Dock=DockStyle.Fill,ScrollBars=ScrollBars.Vertical,BackColor=FoxTheme.Surface,ForeColor=Ink,AccessibleName="Liste der Tastenkürzel",Text=string.Join(Environment.NewLine,new[]{
    "NAVIGATION UND AUSWAHL",
    "Pfeile · Tab · Eingabe — zwischen Zellen wechseln",
@@ -195,7 +195,7 @@ namespace wellavel {
   /// Language items must stay at indices 0 to Names.Length-1, since UpdateLanguagePicker casts
   /// those entries to menu items.
   /// </summary>
-  ToolStrip BuildLanguagePicker(){ToolStrip picker=new ToolStrip{Dock=DockStyle.Fill,GripStyle=ToolStripGripStyle.Hidden,BackColor=Paper,ForeColor=Ink,Font=cellFont,Margin=Padding.Empty,Padding=new Padding(0,0,FormatTokenLength,0),ImageScalingSize=new Size(25,16),CanOverflow=false};languageMenu=new ToolStripDropDownButton{Name="LanguageMenu",Alignment=ToolStripItemAlignment.Right,DisplayStyle=ToolStripItemDisplayStyle.ImageAndText,Overflow=ToolStripItemOverflow.Never};for(int index=0;index<UiLanguage.Names.Length;index++){int language=index;ToolStripMenuItem option=new ToolStripMenuItem(UiLanguage.Names[index],LanguageFlags.Get(index)){Name="Language_"+UiLanguage.Codes[index]};option.Click+=(sender,e)=>Guard(()=>ChangeInterfaceLanguage(language));languageMenu.DropDownItems.Add(option);}languageMenu.DropDownItems.Add(new ToolStripSeparator());AddMenuItem(languageMenu,"Einstellungen","",ShowLanguageSettings).Name="OpenSettings";picker.Items.Add(languageMenu);UpdateLanguagePicker();return picker;}
+  ToolStrip BuildLanguagePicker(){ToolStrip picker=new ToolStrip{Dock=DockStyle.Fill,GripStyle=ToolStripGripStyle.Hidden,BackColor=Paper,ForeColor=Ink,Font=cellFont,Margin=Padding.Empty,Padding=new Padding(0,0,10,0),ImageScalingSize=new Size(25,16),CanOverflow=false};languageMenu=new ToolStripDropDownButton{Name="LanguageMenu",Alignment=ToolStripItemAlignment.Right,DisplayStyle=ToolStripItemDisplayStyle.ImageAndText,Overflow=ToolStripItemOverflow.Never};for(int index=0;index<UiLanguage.Names.Length;index++){int language=index;ToolStripMenuItem option=new ToolStripMenuItem(UiLanguage.Names[index],LanguageFlags.Get(index)){Name="Language_"+UiLanguage.Codes[index]};option.Click+=(sender,e)=>Guard(()=>ChangeInterfaceLanguage(language));languageMenu.DropDownItems.Add(option);}languageMenu.DropDownItems.Add(new ToolStripSeparator());AddMenuItem(languageMenu,"Einstellungen","",ShowLanguageSettings).Name="OpenSettings";picker.Items.Add(languageMenu);UpdateLanguagePicker();return picker;}
   void UpdateLanguagePicker(){int language=UiLanguage.Current;languageMenu.Text=UiLanguage.Names[language];languageMenu.Image=LanguageFlags.Get(language);languageMenu.AccessibleName=UiLanguage.Text("Sprachauswahl");languageMenu.ToolTipText=UiLanguage.Text("Sprachauswahl")+" (Ctrl+Alt+L)";for(int index=0;index<UiLanguage.Names.Length;index++)((ToolStripMenuItem)languageMenu.DropDownItems[index]).Checked=index==language;}
   /// <summary>
   /// A pending edit is finished before the interface changes, and the choice is saved before it is

@@ -182,8 +182,8 @@ namespace wellavel
             bar.Items.Add(new ToolStripSeparator());
             // The undo and redo buttons are kept in fields so they can be reached after
             // construction.
-            undo = Command(bar, "↶  Rückgängig", "Ctrl+Z", () => RunHistory(false));
-            redo = Command(bar, "↷  Wiederholen", "Ctrl+Y", () => RunHistory(true));
+            undo = AddToolbarButton(bar, "↶  Rückgängig", "Ctrl+Z", () => RunHistory(false));
+            redo = AddToolbarButton(bar, "↷  Wiederholen", "Ctrl+Y", () => RunHistory(true));
             bar.Items.Add(new ToolStripSeparator());
             var edit = new ToolStripDropDownButton("Bearbeiten");
             AddMenuItem(edit, "Ausschneiden", "Ctrl+X", () => Copy(true));
@@ -296,7 +296,7 @@ namespace wellavel
             // These filter items are kept in fields so they can be reached after the menu is
             // built.
             clearColumnFilter = AddMenuItem(filterMenu, "Filter der aktiven Spalte aufheben",
-                "", () => ClearFilterColumn(CurrentKey % 200));
+                "", () => ClearFilterColumn(CurrentKey % Book.Columns));
             clearFilter = AddMenuItem(filterMenu, "Alle Filter dieses Blatts aufheben",
                 "", ClearFilter);
             clearWorkbookFilter = AddMenuItem(filterMenu,
@@ -311,8 +311,8 @@ namespace wellavel
             bar.Items.Add(pro);
             // Runs only after the Pro menu is built and assigned to proMenu.
             RefreshEdition();
-            Command(bar, "Hilfe", "F1", ShowHelp).Name = "OpenHelp";
-            var commands = Command(bar, "Befehle", "Ctrl+Shift+K", ShowCommandWindow);
+            AddToolbarButton(bar, "Hilfe", "F1", ShowHelp).Name = "OpenHelp";
+            var commands = AddToolbarButton(bar, "Befehle", "Ctrl+Shift+K", ShowCommandWindow);
             commands.Name = "OpenCommands"; commands.Alignment = ToolStripItemAlignment.Right;
             // Never moving Commands into the overflow menu keeps it visible on narrow windows.
             commands.Overflow = ToolStripItemOverflow.Never;
@@ -325,7 +325,7 @@ namespace wellavel
         /// Adds a top-level toolbar button and returns it, so callers can keep it or adjust its
         /// look.
         /// </summary>
-        private ToolStripButton Command(ToolStrip parent, string label, string tip, Action run)
+        private ToolStripButton AddToolbarButton(ToolStrip parent, string label, string tip, Action run)
         {   var item = new ToolStripButton(label) { ToolTipText =
                 tip.Length == 0 ? label : label + " (" + tip + ")", Padding = new Padding(5, 0, 5, 0) };
             // Every toolbar and menu action runs through Guard instead of running directly from

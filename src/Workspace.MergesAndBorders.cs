@@ -10,16 +10,16 @@ namespace wellavel
 		private Form BuildBusinessView(BusinessTemplate template, BusinessRow[] records, int rejected)
 		{
 			var f = new Form { Text = template.Title + " · wellavel Pro", ClientSize = new Size(1080, 700), MinimumSize = new Size(850, 575), Font = cellFont, ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent, BackColor = Paper, ForeColor = Ink, AutoScaleMode = AutoScaleMode.Dpi };
-			var heading = new Font(cellFont.FontFamily, 21f, FontStyle.Bold);
-			var number = new Font(cellFont.FontFamily, 18f, FontStyle.Bold);
+			var headingFont = new Font(cellFont.FontFamily, 21f, FontStyle.Bold);
+			var numberFont = new Font(cellFont.FontFamily, 18f, FontStyle.Bold);
 			// Both fonts belong to this form and are freed with it.
-			f.Disposed += (s, e) => { heading.Dispose(); number.Dispose(); };
+			f.Disposed += (s, e) => { headingFont.Dispose(); numberFont.Dispose(); };
 			var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(18), ColumnCount = 4, RowCount = 5 };
 			for (int i = 0; i < 4; i++) root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f));
 			foreach (int h in new[] { 80, 79, 79 }) root.RowStyles.Add(new RowStyle(SizeType.Absolute, h));
 			root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 			root.RowStyles.Add(new RowStyle(SizeType.Absolute, 29f));
-			var title = new Label { Text = template.Title, Font = heading, Dock = DockStyle.Top, Height = 50 };
+			var title = new Label { Text = template.Title, Font = headingFont, Dock = DockStyle.Top, Height = 50 };
 			root.Controls.Add(title, 0, 0);
 			root.SetColumnSpan(title, 2);
 			var period = new ComboBox { Name = "BusinessPeriod", Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Zeitraum" };
@@ -36,7 +36,7 @@ namespace wellavel
 			for (int i = 0; i < numbers.Length; i++)
 			{
 				var box = new Panel { Dock = DockStyle.Fill, BackColor = FoxTheme.Surface, Padding = new Padding(12, 6, 8, 4) };
-				numbers[i] = new Label { Name = "BusinessKpi" + i.ToString(), Font = number, ForeColor = Accent, Dock = DockStyle.Fill, AutoEllipsis = true };
+				numbers[i] = new Label { Name = "BusinessKpi" + i.ToString(), Font = numberFont, ForeColor = Accent, Dock = DockStyle.Fill, AutoEllipsis = true };
 				box.Controls.Add(numbers[i]);
 				box.Controls.Add(new Label { Text = template.Kpis[i].Name, ForeColor = Muted, Dock = DockStyle.Top, Height = 23, AutoEllipsis = true });
 				// Rows 1 and 2 hold the KPI boxes, four to a row.
@@ -100,7 +100,7 @@ namespace wellavel
 				if (System.Linq.Enumerable.Any(values, n => n != null))
 					RenderChart(chart, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(months, m => m.Key.ToString("MM/yy"))), new List<Tuple<string, double?[]>> { Tuple.Create(kpi.Name, values) }, months.Length > 1 ? 1 : 0);
 				chart.ChartAreas[0].AxisY.LabelStyle.Format = kpi.Format;
-				foreach (var serie in chart.Series) serie.ToolTip = "#AXISLABEL: #VALY{" + kpi.Format + "}";
+				foreach (var series in chart.Series) series.ToolTip = "#AXISLABEL: #VALY{" + kpi.Format + "}";
 				footer.Text = (filtered.Length == 0 ? "Keine gültigen Datensätze im gewählten Zeitraum." : filtered.Length.ToString() + " Datensätze bis " + latest.ToString("MM/yyyy")) + (rejected == 0 ? "" : " · " + rejected.ToString() + " ungültige oder doppelte Zeilen ausgeschlossen");
 			};
 			period.SelectedIndexChanged += (s, e) => render();
@@ -152,7 +152,7 @@ namespace wellavel
 			centered.Horizontal = 2;
 			// This is checked before history.Apply, so a failure leaves the sheet and the undo
 			// stack unchanged.
-			if (original.Empty && System.Linq.Enumerable.Sum(book.Sheets, page => page.Cells.Count) >= SortLimit)
+			if (original.Empty && System.Linq.Enumerable.Sum(book.Sheets, page => page.Cells.Count) >= CellLimit)
 				throw new InvalidOperationException("Die Arbeitsmappe hat das Limit belegter Zellen erreicht.");
 			// Locals pin undo and redo to this sheet and merge list, even if the active sheet
 			// changes later.
@@ -184,12 +184,11 @@ namespace wellavel
 
 		private static DataGridViewContentAlignment CellAlignment(Cell cell, object value)
 		{
-			int aligned = cell == null ? 0 : cell.Horizontal;
+			int horizontal = cell == null ? 0 : cell.Horizontal;
 			int vertical = cell == null ? 0 : cell.Vertical;
 			// Horizontal 3 means right, 1 left and 2 center. Unset (0) puts numbers and dates on
 			// the right and everything else on the left.
-			int left = aligned == 3 ? 2 : aligned == 1 ? 0 : aligned == 0 && (value is double || value is DateTime) ? 2 : 0;
-			int column = aligned == 2 ? 1 : left;
+			int column = horizontal == 2 ? 1 : horizontal == 3 ? 2 : horizontal == 1 ? 0 : horizontal == 0 && (value is double || value is DateTime) ? 2 : 0;
 			int row = vertical == 3 ? 8 : vertical == 1 ? 0 : 4;
 			// The alignment enum is a bit flag: row offset 0, 4 or 8 selects top, middle or
 			// bottom, and column 0 to 2 selects left, center or right. For example, centered
@@ -206,7 +205,7 @@ namespace wellavel
 			// Cells outside any merge return false so the caller paints them normally.
 			if (!mergeEnds.TryGetValue(start, out end)) return false;
 			// Keys split as row = key / 200 and column = key % 200; key 1203 is row 6, column 3.
-			int top = start / 200, left = start % 200, bottom = end / 200, right = end % 200;
+			int top = start / Book.Columns, left = start % Book.Columns, bottom = end / Book.Columns, right = end % Book.Columns;
 			Rectangle r = e.CellBounds;
 			// This widens the painted cell to the whole merged rectangle. Hidden rows are skipped
 			// because they take no height on screen.
@@ -272,7 +271,7 @@ namespace wellavel
 			var values = new Dictionary<int, Cell>();
 			foreach (int key in keys)
 			{
-				int row = key / 200, column = key % 200;
+				int row = key / Book.Columns, column = key % Book.Columns;
 				Cell cell = sheet.Read(key).Copy();
 				// OR keeps existing sides; only cells on the selection edge gain new ones.
 				cell.Borders |= (column == area.Left ? 1 : 0) | (row == area.Top ? 2 : 0) |
@@ -287,8 +286,8 @@ namespace wellavel
 		private void QuickSort(bool descending)
 		{
 			FinishEdit();
-			var area = SelectedArea(true, SortLimit);
-			int sortColumn = CurrentKey % 200;
+			var area = SelectedArea(true, CellLimit);
+			int sortColumn = CurrentKey % Book.Columns;
 			var occupied = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
 				System.Linq.Enumerable.Where(sheet.Cells, pair => pair.Value.Text.Length > 0), pair => pair.Key));
 			// A one-column selection is widened to the occupied block: its rows are clipped to the
@@ -296,11 +295,11 @@ namespace wellavel
 			// column C over rows 1–100 with data in A3:E20 becomes A3:E20.
 			if (area.Left == area.Right && occupied.Count != 0)
 			{
-				int top = Math.Max(area.Top, System.Linq.Enumerable.Min(occupied, key => key / 200));
-				int bottom = Math.Min(area.Bottom, System.Linq.Enumerable.Max(occupied, key => key / 200));
+				int top = Math.Max(area.Top, System.Linq.Enumerable.Min(occupied, key => key / Book.Columns));
+				int bottom = Math.Min(area.Bottom, System.Linq.Enumerable.Max(occupied, key => key / Book.Columns));
 				if (top < bottom)
-					area = new CellArea(Book.Key(top, Math.Min(area.Left, System.Linq.Enumerable.Min(occupied, key => key % 200))),
-						Book.Key(bottom, Math.Max(area.Right, System.Linq.Enumerable.Max(occupied, key => key % 200))));
+					area = new CellArea(Book.Key(top, Math.Min(area.Left, System.Linq.Enumerable.Min(occupied, key => key % Book.Columns))),
+						Book.Key(bottom, Math.Max(area.Right, System.Linq.Enumerable.Max(occupied, key => key % Book.Columns))));
 			}
 			// If the current cell lies outside the area, the sort falls back to the left column.
 			if (sortColumn < area.Left || sortColumn > area.Right) sortColumn = area.Left;

@@ -54,8 +54,8 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
                         }
                     }
                 };
-                // Handlers are attached only after the initial selections at 25 and 27. This way
-                // the dialog renders once, at 65, and not once per assignment.
+                // Handlers are attached only after the initial selections above. This way the
+                // dialog renders once, at the final render() call, and not once per assignment.
                 foreach (ComboBox box in new[] { group, cross, value, second, aggregate, aggregate2 }) box.SelectedIndexChanged += (sender, e) => Guard(render);
                 month.CheckedChanged += (sender, e) => Guard(render);
                 results.CellDoubleClick += (sender, e) => Guard(() => {
@@ -68,7 +68,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
                 save.Click += (sender, e) => Guard(() => {
                     SheetObject updated = item.Copy();
                     updated.Option = aggregate.SelectedIndex;
-                    // The order here is the order PivotFields hands back at 25: group+1, value+1,
+                    // The order here is the order PivotFields hands back: group+1, value+1,
                     // cross, second, aggregate2, month flag. The first aggregate is kept in Option
                     // instead.
                     updated.Settings = string.Join(",", new[] { group.SelectedIndex + 1, value.SelectedIndex + 1, cross.SelectedIndex, second.SelectedIndex, aggregate2.SelectedIndex, month.Checked ? 1 : 0 });
@@ -107,8 +107,8 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
                 layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 245)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
                 layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 46));
                 ListBox list = new ListBox { Name = "DashboardTemplateList", Dock = DockStyle.Fill, IntegralHeight = false, AccessibleName = "Dashboard-Vorlagen", BorderStyle = BorderStyle.FixedSingle };
-                // Dashboard templates come first and business templates after. The index split at
-                // 101 and 111 depends on this order.
+                // Dashboard templates come first and business templates after. The index split in
+                // the selection handler and after the dialog closes depends on this order.
                 list.Items.AddRange(DashboardTemplates.Select(item => item.Title).Concat(BusinessTemplates.Select(item => item.Title)).ToArray());
                 Label detail = new Label { Dock = DockStyle.Fill, Padding = new Padding(18, 12, 12, 12), BackColor = FoxTheme.Surface, ForeColor = Ink };
                 FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
@@ -150,7 +150,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
                 // 193.
                 int first = (template.Money ? 12000 : 160) + month * (template.Money ? 430 : 7) + (month % 3) * (template.Money ? 650 : 5);
                 // For count templates, first divided by 9–12 stays whole and ≤ first, so sample
-                // rows pass the check at 143. For example, month 4 gives 193/9 = 21.
+                // rows pass the check in ReadDashboard. For example, month 4 gives 193/9 = 21.
                 int second = template.Id == "sales" ? 14000 + month * 120 : (template.Money ? first * 71 / 100 : Math.Max(1, first / (9 + month % 4)));
                 // 1 + month/2 gives two rows per month, so the twelve rows cover six months. The
                 // yyyy-MM-dd text is one of the formats DashboardDate accepts.
@@ -172,7 +172,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
             // Keys are taken as row*200+column, so only columns 0–3 count. The heading row is
             // skipped. A row is read once if any of its four cells has text, in ascending order.
             // Fully blank rows are not counted as invalid.
-            foreach (int row in page.Cells.Where(pair => pair.Key % 200 < 4 && pair.Value.Text.Length > 0).Select(pair => pair.Key / 200).Where(row => row > 0).Distinct().OrderBy(row => row)) {
+            foreach (int row in page.Cells.Where(pair => pair.Key % Book.Columns < 4 && pair.Value.Text.Length > 0).Select(pair => pair.Key / Book.Columns).Where(row => row > 0).Distinct().OrderBy(row => row)) {
                 object rawDate = calculator.Value(page, Book.Key(row, 0));
                 DateTime date;
                 string group = calculator.Display(page, Book.Key(row, 1)).Trim();
@@ -180,7 +180,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
                 // A row is skipped and counted if it has a bad date, an empty group, non-numbers,
                 // or negatives. For non-money templates, both values must also be whole numbers
                 // with second ≤ first.
-                if (!DashboardDate(rawDate, out date) || group.Length == 0 || !ChartNumber(calculator.Value(page, Book.Key(row, 2)), out first) || !ChartNumber(calculator.Value(page, Book.Key(row, 3)), out second) || first < 0 || second < 0 || (!template.Money && (first != Math.Truncate(first) || second != Math.Truncate(second) || second > first))) { invalid++; continue; }
+                if (!DashboardDate(rawDate, out date) || group.Length == 0 || !TryNumericValue(calculator.Value(page, Book.Key(row, 2)), out first) || !TryNumericValue(calculator.Value(page, Book.Key(row, 3)), out second) || first < 0 || second < 0 || (!template.Money && (first != Math.Truncate(first) || second != Math.Truncate(second) || second > first))) { invalid++; continue; }
                 // Rows are grouped by month, so the day is dropped.
                 rows.Add(new DashboardRow { Month = new DateTime(date.Year, date.Month, 1), Group = group, First = first, Second = second });
             }
@@ -230,8 +230,7 @@ private void ShowSavedPivot(SheetObject item, CellArea area, IWin32Window owner)
             BusinessTemplate business = BusinessTemplates.FirstOrDefault(item => item.Id == source.DashboardId);
             // A business template wins over a dashboard template with the same id.
             if (business != null) {
-                int invalid; BusinessRow[] rows = ReadBusinessRows(source, business, out invalid);
-                BuildBusinessView(business, rows, invalid).Show(this); return;
+                int invalid; BuildBusinessView(business, ReadBusinessRows(source, business, out invalid), invalid).Show(this); return;
             }
             DashboardTemplate template = DashboardTemplates.FirstOrDefault(item => item.Id == source.DashboardId);
             if (template == null) throw new InvalidOperationException("Wähle ein Dashboard-Datenblatt oder erstelle eine Vorlage in der Pro-Galerie.");

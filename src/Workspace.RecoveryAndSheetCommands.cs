@@ -285,14 +285,14 @@ internal sealed partial class Workspace : Form {
         if (stats.Success) {
             FinishEdit();
             CellArea target = ReadConsoleArea(stats.Groups["area"].Value);
-            if (target.Count > SortLimit) throw new InvalidOperationException("Statistik unterstützt bis zu 250.000 Zellen.");
+            if (target.Count > CellLimit) throw new InvalidOperationException("Statistik unterstützt bis zu 250.000 Zellen.");
             var values = new List<double>(); int count = 0, errors = 0;
             // Hidden rows are skipped. Empty cells are skipped below, and errors count as occupied
             // but are not numbers.
             for (int r = target.Top; r <= target.Bottom; r++) if (!hiddenRows.Contains(r)) for (int c = target.Left; c <= target.Right; c++) {
                 object content = calculator.Value(sheet, Book.Key(r, c));
                 if (content == null || "".Equals(content)) continue;
-                count++; if (content is FormulaError) errors++; double number; if (ChartNumber(content, out number)) values.Add(number);
+                count++; if (content is FormulaError) errors++; double number; if (TryNumericValue(content, out number)) values.Add(number);
             }
             return target + " · Belegt: " + count + " · Zahlen: " + values.Count + " · Fehler: " + errors + (values.Count == 0 ? "" : Environment.NewLine +
                 "Summe: " + Calculator.ScalarText(values.Sum()) + " · Mittelwert: " + Calculator.ScalarText(values.Average()) + " · Minimum: " + Calculator.ScalarText(values.Min()) + " · Maximum: " + Calculator.ScalarText(values.Max()));
@@ -301,7 +301,7 @@ internal sealed partial class Workspace : Form {
         if (!summary.Success) return null;
         FinishEdit();
         CellArea area = ReadConsoleArea(summary.Groups["area"].Value);
-        if (area.Count > SortLimit || area.Bottom <= area.Top) throw new InvalidOperationException("Wähle einen Bereich mit Überschriften und Datenzeilen bis 250.000 Zellen.");
+        if (area.Count > CellLimit || area.Bottom <= area.Top) throw new InvalidOperationException("Wähle einen Bereich mit Überschriften und Datenzeilen bis 250.000 Zellen.");
         string mode = summary.Groups["mode"].Value;
         // The index matches the order of SummaryKind and SummaryTypes, so these names must stay in
         // that order.
@@ -326,7 +326,7 @@ internal sealed partial class Workspace : Form {
         if (named.Length == 1) return named[0]; int address;
         // Keys are row * 200 + column, so key % 200 gives the column. For example, "C" becomes C1,
         // which gives column 2.
-        if (named.Length == 0 && Book.TryAddress(label + "1", out address) && address % 200 >= area.Left && address % 200 <= area.Right) return address % 200;
+        if (named.Length == 0 && Book.TryAddress(label + "1", out address) && address % Book.Columns >= area.Left && address % Book.Columns <= area.Right) return address % Book.Columns;
         throw new InvalidOperationException("Gib eine eindeutige Überschrift oder einen Spaltenbuchstaben im Bereich an: " + label);
     }
 
@@ -340,10 +340,10 @@ internal sealed partial class Workspace : Form {
             for (int row = area.Top; row <= area.Bottom; row++) if (!hiddenRows.Contains(row)) for (int column = area.Left; column <= area.Right; column++) keys.Add(Book.Key(row, column));
             target = area.ToString(); input = range.Groups["value"].Value;
         } else {
-            int column = CommandCell(fill.Groups["column"].Value + "1") % 200;
+            int column = CommandCell(fill.Groups["column"].Value + "1") % Book.Columns;
             // Every row that has text or a spilled value counts. The first such row is taken as
             // the header and skipped below.
-            int[] rows = sheet.Cells.Where(pair => pair.Value.Text.Length > 0).Select(pair => pair.Key / 200).Concat(calculator.SpillKeys(sheet).Select(key => key / 200)).Distinct().OrderBy(row => row).ToArray();
+            int[] rows = sheet.Cells.Where(pair => pair.Value.Text.Length > 0).Select(pair => pair.Key / Book.Columns).Concat(calculator.SpillKeys(sheet).Select(key => key / Book.Columns)).Distinct().OrderBy(row => row).ToArray();
             keys.AddRange(rows.Skip(1).Where(row => !hiddenRows.Contains(row)).Select(row => Book.Key(row, column))); target = "Spalte " + Book.Column(column); input = fill.Groups["value"].Value;
         }
         if (keys.Count == 0) throw new InvalidOperationException("Keine sichtbaren Zielzellen. Gib bei Bedarf einen Bereich an, zum Beispiel: Fülle Y2:Y20 mit \"G.A.\".");
@@ -419,10 +419,10 @@ internal sealed partial class Workspace : Form {
 
     static void CopyCommandValues(Sheet destination, int start, object value) {
         var array = value as FormulaArray; int rows = array == null ? 1 : array.Rows, columns = array == null ? 1 : array.Columns;
-        int row = start / 200, column = start % 200;
+        int row = start / Book.Columns, column = start % Book.Columns;
         // The result has to fit within OperationLimit rows and 200 columns, counted from the
         // target cell.
-        if (row + rows > OperationLimit || column + columns > 200) throw new InvalidOperationException("Das Ergebnis passt ab der Zielzelle nicht auf das neue Blatt.");
+        if (row + rows > OperationLimit || column + columns > Book.Columns) throw new InvalidOperationException("Das Ergebnis passt ab der Zielzelle nicht auf das neue Blatt.");
         for (int r = 0; r < rows; r++) for (int c = 0; c < columns; c++) { object item = array == null ? value : array[r, c]; if (item is FormulaError) throw new InvalidOperationException("Die Quelle enthält einen Formelfehler: " + ((FormulaError)item).Message);
             // Strings get an apostrophe so they stay text rather than being parsed again as
             // numbers or formulas. Doubles use round-trip invariant text so no digits are lost.

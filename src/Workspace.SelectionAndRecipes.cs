@@ -19,13 +19,13 @@ namespace wellavel
             List<int> keys = Selection(OperationLimit);
             // Keys encode row * 200 + column, so the top-left is the smallest row and the smallest
             // column taken separately. Min throws if the selection is empty.
-            int firstRow = keys.Min(key => key / 200), firstColumn = keys.Min(key => key % 200);
+            int firstRow = keys.Min(key => key / Book.Columns), firstColumn = keys.Min(key => key % Book.Columns);
             int sourceRows = formats.GetLength(0), sourceColumns = formats.GetLength(1);
             if (keys.Count == 1 && (sourceRows > 1 || sourceColumns > 1)) // A single target cell receives the whole copied block
             {
                 // Checked before expanding so that a block hanging past the last operable row or
                 // column 199 fails as a whole instead of being clipped.
-                if (firstRow + sourceRows > OperationLimit || firstColumn + sourceColumns > 200) throw new InvalidOperationException("Der Formatbereich passt nicht an diese Stelle.");
+                if (firstRow + sourceRows > OperationLimit || firstColumn + sourceColumns > Book.Columns) throw new InvalidOperationException("Der Formatbereich passt nicht an diese Stelle.");
                 // Hidden rows are skipped, so the rows of the block that land on them are not
                 // painted. The later rows keep their source offset.
                 keys = Enumerable.Range(firstRow, sourceRows).Where(row => !hiddenRows.Contains(row))
@@ -34,12 +34,12 @@ namespace wellavel
             Dictionary<int, Cell> changed = new Dictionary<int, Cell>(); // The source block repeats to fill a selected block
             foreach (int key in keys)
             {
-                Cell repaired = sheet.Read(key).Copy();
+                Cell painted = sheet.Read(key).Copy();
                 // The modulo tiles the source block across the target. With a 2×3 source and a
                 // selection starting at row 5, column 1, the cell at row 8, column 4 takes source
                 // (3 % 2, 3 % 3) = (1, 0).
-                repaired.CopyFormatFrom(formats[(key / 200 - firstRow) % sourceRows, (key % 200 - firstColumn) % sourceColumns]);
-                changed.Add(key, repaired);
+                painted.CopyFormatFrom(formats[(key / Book.Columns - firstRow) % sourceRows, (key % Book.Columns - firstColumn) % sourceColumns]);
+                changed.Add(key, painted);
             }
             ApplyCells(changed);
             CancelFormatPainter();
@@ -92,12 +92,12 @@ namespace wellavel
 
         void SelectFullColumn(int column)
         {
-            Go(Book.Key(CurrentKey / 200, column));
+            Go(Book.Key(CurrentKey / Book.Columns, column));
             fullColumn = column;
             grid.Invalidate();
             QueueStatus();
         }
-        void ClearFullColumn()
+        void ClearManagedSelection()
         {
             // Returns early so that no repaint is forced when nothing is selected.
             if (fullColumn < 0 && !largeSelection.HasValue) return;
@@ -110,9 +110,9 @@ namespace wellavel
             {
                 // A hidden row's header selects nothing.
                 if (hiddenRows.Contains(row)) return;
-                Go(Book.Key(row, CurrentKey % 200));
+                Go(Book.Key(row, CurrentKey % Book.Columns));
                 // Columns 0 to 199 cover the whole row.
-                SelectKeyboardArea(new CellArea(Book.Key(row, 0), Book.Key(row, 199)));
+                SelectKeyboardArea(new CellArea(Book.Key(row, 0), Book.Key(row, Book.Columns - 1)));
             }
             else SelectFullColumn(column); // Column header: select visible cells in this column
             grid.Focus();
@@ -130,7 +130,7 @@ namespace wellavel
             // Only wrapped cells with text can need extra height. They are grouped by row for
             // MeasureWrappedRow.
             wrappedCells = sheet.Cells.Where(pair => pair.Value.Wrap && pair.Value.Text.Length > 0)
-                .ToLookup(pair => pair.Key / 200, pair => pair.Key);
+                .ToLookup(pair => pair.Key / Book.Columns, pair => pair.Key);
             QueueWrappedRowLayout();
         }
         void QueueWrappedRowLayout()
@@ -177,17 +177,17 @@ namespace wellavel
             // falls back to the default height.
             foreach (int key in wrappedCells[row])
             {
-                int column = key % 200;
+                int column = key % Book.Columns;
                 string display = calculator.Display(sheet, key);
                 if (display.Length == 0) continue;
                 Font font = CellFont(sheet.Read(key).TextStyle);
                 // The width stays at least 1 so MeasureText never gets a zero or negative width
                 // when a column is narrower than the padding.
                 int width = Math.Max(1, grid.Columns[column].Width - 14);
-                Size text = TextRenderer.MeasureText(display, font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl);
+                Size measured = TextRenderer.MeasureText(display, font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl);
                 // For example, text measured at 40 px gives a 49 px row, and anything over 351 px
                 // is capped at 360.
-                height = Math.Max(height, Math.Min(360, text.Height + 9)); // Remain one row for ordinary text and stay bounded for extreme text
+                height = Math.Max(height, Math.Min(360, measured.Height + 9)); // Remain one row for ordinary text and stay bounded for extreme text
             }
             SetWrappedRowHeight(row, height);
         }
@@ -299,7 +299,7 @@ namespace wellavel
             if (data.Accepted == 0 && data.Rejected > 0) return RecipeResultText(data) + "\nVorherige Daten bleiben erhalten.";
             // Counts the other sheets plus the new data. The target's old cells are left out
             // because they are replaced.
-            if (book.Sheets.Where(page => page != target).Sum(page => page.Cells.Count) + data.Sheet.Cells.Count > SortLimit) throw new InvalidOperationException("Die aktualisierte Arbeitsmappe überschreitet das Zelllimit.");
+            if (book.Sheets.Where(page => page != target).Sum(page => page.Cells.Count) + data.Sheet.Cells.Count > CellLimit) throw new InvalidOperationException("Die aktualisierte Arbeitsmappe überschreitet das Zelllimit.");
             var before = target.Cells;
             // The first delegate restores the captured cells and the second installs the new ones,
             // so a refresh can be undone.

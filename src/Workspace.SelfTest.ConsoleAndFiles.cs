@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using Reflect = System.Reflection.BindingFlags;
+using BindingFlags = System.Reflection.BindingFlags;
 using Timer = System.Windows.Forms.Timer;
 
 namespace wellavel {
@@ -54,7 +54,7 @@ namespace wellavel {
             input.Text="nicht erkannt";run.PerformClick();Require(input.Text=="nicht erkannt"&&transcript.Text.Contains("Befehl nicht erkannt"),"Unknown prompt remains editable");
             // OnKeyDown is protected, so reflection is used to simulate the key press. The unsent
             // draft is kept for the Down key.
-            input.Text="mein Entwurf";var keyDown=typeof(Control).GetMethod("OnKeyDown",Reflect.Instance|Reflect.NonPublic);keyDown.Invoke(input,new object[]{new KeyEventArgs(Keys.Up)});Require(input.Text=="nicht erkannt", "Up recalls the last command");
+            input.Text="mein Entwurf";var keyDown=typeof(Control).GetMethod("OnKeyDown",BindingFlags.Instance|BindingFlags.NonPublic);keyDown.Invoke(input,new object[]{new KeyEventArgs(Keys.Up)});Require(input.Text=="nicht erkannt", "Up recalls the last command");
             keyDown.Invoke(input,new object[]{new KeyEventArgs(Keys.Down)});Require(input.Text=="mein Entwurf","Down restores the draft");
             Require(ExecutePrompt("Filtere Zeilen in Spalte B nach today").Contains("1 ausgeblendet") && !grid.Rows[1].Visible && grid.Rows[2].Visible,"German filter prompt");
             Require(ExecutePrompt("Zeilenfilter löschen").Contains("Alle Zeilen")&&grid.Rows[1].Visible,"German clear-filter prompt");
@@ -109,13 +109,13 @@ namespace wellavel {
             // Erledigt, Wartet, Offen.
             Require(!RunConsolePrompt("sortiere A1:B4 nach Betrag absteigend").Error&&sheet.Read(0).Text=="Status"&&sheet.Read(Book.Key(1,1)).Text=="300"&&sheet.Read(Book.Key(3,1)).Text=="75","Sort in place from command");
             Require(!RunConsolePrompt("dropdown A2:A4 als Statuswahl mit Offen; Wartet; Erledigt").Error,"Create validation from command");
-            var deT=RunConsolePrompt("alle?: Status=Unzulässig");var enT=RunConsolePrompt("alle: Status=Unzulässig");
+            var previewReply=RunConsolePrompt("alle?: Status=Unzulässig");var applyReply=RunConsolePrompt("alle: Status=Unzulässig");
             // The preview ("alle?:") and the applying form must reject the value with the same
             // text and leave A3 unchanged.
-            Require(deT.Error&&enT.Error&&deT.Text==enT.Text&&sheet.Read(Book.Key(2,0)).Text=="Wartet","Workbook preview enforces identical list validation");
-            var dirtyBefore=history.Dirty;var revisionBefore=history.Revision;var prompt=RunConsolePrompt("ersetze? \"Wartet\" durch \"Offen\" in A2:A4");
+            Require(previewReply.Error&&applyReply.Error&&previewReply.Text==applyReply.Text&&sheet.Read(Book.Key(2,0)).Text=="Wartet","Workbook preview enforces identical list validation");
+            var dirtyBefore=history.Dirty;var revisionBefore=history.Revision;var replacePreview=RunConsolePrompt("ersetze? \"Wartet\" durch \"Offen\" in A2:A4");
             // A preview must change neither the revision nor the dirty flag.
-            Require(prompt.Preview&&!prompt.Error&&history.Revision==revisionBefore&&history.Dirty==dirtyBefore&&sheet.Read(Book.Key(2,0)).Text=="Wartet","Replace preview leaves range intact");
+            Require(replacePreview.Preview&&!replacePreview.Error&&history.Revision==revisionBefore&&history.Dirty==dirtyBefore&&sheet.Read(Book.Key(2,0)).Text=="Wartet","Replace preview leaves range intact");
             Require(RunConsolePrompt("ersetze? \"Wartet\" durch \"Ungültig\" in A2:A4").Error,"Replace preview enforces list");
             Require(!RunConsolePrompt("ersetze \"Wartet\" durch \"Offen\" in A2:A4").Error&&sheet.Read(Book.Key(2,0)).Text=="Offen","Apply range replacement");
             // After the replacement, A3 and A4 both hold "Offen", so the duplicate in A4 is

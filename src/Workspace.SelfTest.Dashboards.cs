@@ -11,24 +11,24 @@ internal sealed partial class Workspace : Form {
   // Rows follow the order of BusinessTemplates and columns follow each template's Kpis. Values are
   // KPIs of rows[0] alone, compared within 1e-6, so fractions like 145000.0/3000 = 48.333… pass.
   double[][] expected={new[]{180.0,130,35,6,.9},new[]{12000.0,540,95,.007916666666666667,28000,2.5428571428571427},new[]{28000.0,31000,-0.10714285714285714,145000,145000.0/3000,-2000,1500},new[]{102000.0,45900,28,12,.7,40500}};
-  for(int t=0;t<BusinessTemplates.Length;t++){var d=BusinessTemplates[t];
-   CreateBusinessSource(d,false);int incomplete;
-   Require(d.Headings.Select((h,c)=>sheet.Read(c).Text==h).All(equal=>equal)&&ReadBusinessRows(sheet,d,out incomplete).Length==0&&incomplete==0,"Business template headers");
-   CreateBusinessSource(d,true);var rows=ReadBusinessRows(sheet,d,out incomplete);Require(rows.Length==12&&incomplete==0,"Business sample data");
-   for(int i=0;i<d.Kpis.Length;i++)Require(Math.Abs(d.Kpis[i].Calculate(new[]{rows[0]})-expected[t][i])<0.000001,d.Id+" · "+d.Kpis[i].Name);
+  for(int t=0;t<BusinessTemplates.Length;t++){var business=BusinessTemplates[t];
+   CreateBusinessSource(business,false);int incomplete;
+   Require(business.Headings.Select((h,c)=>sheet.Read(c).Text==h).All(equal=>equal)&&ReadBusinessRows(sheet,business,out incomplete).Length==0&&incomplete==0,"Business template headers");
+   CreateBusinessSource(business,true);var rows=ReadBusinessRows(sheet,business,out incomplete);Require(rows.Length==12&&incomplete==0,"Business sample data");
+   for(int i=0;i<business.Kpis.Length;i++)Require(Math.Abs(business.Kpis[i].Calculate(new[]{rows[0]})-expected[t][i])<0.000001,business.Id+" · "+business.Kpis[i].Name);
    // Snapshot templates compare KPI 3 for "budget" and KPI 0 otherwise. All rows must give the
    // same result as Latest(rows).
-   if(d.Snapshots)Require(d.Kpis[d.Id=="budget"?3:0].Calculate(rows)==d.Kpis[d.Id=="budget"?3:0].Calculate(Latest(rows)),"Snapshot metrics use only the last month");
+   if(business.Snapshots)Require(business.Kpis[business.Id=="budget"?3:0].Calculate(rows)==business.Kpis[business.Id=="budget"?3:0].Calculate(Latest(rows)),"Snapshot metrics use only the last month");
    // Copies the first data row into row 13 as a duplicate. Non-snapshot templates also get -1 in
    // column 2. Either way the row count must stay 12, with exactly one incomplete row.
-   for(int i=0;i<d.Headings.Length;i++)sheet.Write(Book.Key(13,i),sheet.Read(Book.Key(1,i)).Copy());
+   for(int i=0;i<business.Headings.Length;i++)sheet.Write(Book.Key(13,i),sheet.Read(Book.Key(1,i)).Copy());
    // Reset runs for every template, after the direct sheet writes.
-   if(!d.Snapshots)sheet.Write(Book.Key(13,2),new Cell{Text="-1"});calculator.Reset();
-   Require(ReadBusinessRows(sheet,d,out incomplete).Length==12&&incomplete==1,"Invalid or duplicate row excluded");
-   using(Form view=BuildBusinessView(d,rows,incomplete)){view.Show(this);var tabs=view.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<TabControl>().Single();
+   if(!business.Snapshots)sheet.Write(Book.Key(13,2),new Cell{Text="-1"});calculator.Reset();
+   Require(ReadBusinessRows(sheet,business,out incomplete).Length==12&&incomplete==1,"Invalid or duplicate row excluded");
+   using(Form view=BuildBusinessView(business,rows,incomplete)){view.Show(this);var tabs=view.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<TabControl>().Single();
     var trend=tabs.TabPages[0].Controls.OfType<System.Windows.Forms.DataVisualization.Charting.Chart>().Single();
     var comparison=tabs.TabPages[1].Controls.OfType<DataGridView>().Single();
-    Require(((System.Windows.Forms.DataVisualization.Charting.Series)trend.Series.Single()).Points.Count==6&&comparison.Rows.Count==2,"Business trend and group comparison");
+    Require(trend.Series.Single().Points.Count==6&&comparison.Rows.Count==2,"Business trend and group comparison");
     // A PNG signature alone is 8 bytes, so a longer stream means the chart wrote image data.
     using(MemoryStream png=new MemoryStream()){trend.SaveImage(png,System.Windows.Forms.DataVisualization.Charting.ChartImageFormat.Png);Require(png.Length>8,"Business trend renders");}
     view.Close();}
@@ -168,7 +168,7 @@ internal sealed partial class Workspace : Form {
    var button=new MouseEventArgs(MouseButtons.Left,1,0,0,0);
    rowHeader.Invoke(grid,new object[]{new DataGridViewCellMouseEventArgs(-1,5,0,0,button)});
    // DataGridView indexes [column,row]. The row header selects all 200 columns of row 5.
-   Require(grid.GetCellCount(DataGridViewElementStates.Selected)==200&&grid[0,5].Selected&&grid[199,5].Selected&&!grid[0,4].Selected,"Row header selects all cells in the row");
+   Require(grid.GetCellCount(DataGridViewElementStates.Selected)==Book.Columns&&grid[0,5].Selected&&grid[199,5].Selected&&!grid[0,4].Selected,"Row header selects all cells in the row");
    columnHeader.Invoke(grid,new object[]{new DataGridViewCellMouseEventArgs(4,-1,0,0,button)});
    // A full column spans OperationLimit rows, ending at row 99999.
    Require(SelectedCellCount()==OperationLimit&&Selection(OperationLimit).First()==Book.Key(0,4)&&Selection(OperationLimit).Last()==Book.Key(99999,4)&&fullColumn==4,"Column header selects all visible rows in the column");

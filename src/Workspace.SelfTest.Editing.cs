@@ -208,7 +208,7 @@ namespace wellavel
             // Ctrl+End jumps across empty gaps to the farthest used cell, D7.
             Require(GridShortcut(Keys.Control | Keys.End) && CurrentKey == Book.Key(6, 3), "Ctrl+End reaches the used bottom-right");
             Require(GridShortcut(Keys.Control | Keys.Home) && CurrentKey == 0, "Ctrl+Home reaches the beginning");
-            Require(GridShortcut(Keys.Shift | Keys.Space) && Selection(OperationLimit).Count == 200, "Shift+Space selects the row");
+            Require(GridShortcut(Keys.Shift | Keys.Space) && Selection(OperationLimit).Count == Book.Columns, "Shift+Space selects the row");
             // A whole column is counted only up to OperationLimit, and the check expects it to
             // reach that cap.
             Require(GridShortcut(Keys.Control | Keys.Space) && Selection(OperationLimit).Count == OperationLimit, "Ctrl+Space selects the column");

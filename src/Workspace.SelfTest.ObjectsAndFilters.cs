@@ -79,7 +79,7 @@ internal sealed partial class Workspace : Form {
         Require(calculator.Display(sheet,0)=="74","Cross-sheet named and structured references");
         // This inserts one row above row 0, so the table start moves from 0 to 200.
         SelectSheet(book.Sheets[0]); ShiftAxis(true,0,false);
-        Require(sheet.Objects.First(item=>item.Kind==SheetObjectKind.Table).Start==200,"Row insertion moves the table definition");
+        Require(sheet.Objects.First(item=>item.Kind==SheetObjectKind.Table).Start==Book.Columns,"Row insertion moves the table definition");
         RunHistory(false);
         Require(sheet.Objects.First(item=>item.Kind==SheetObjectKind.Table).Start==0,"Undo restores object location");
         Require(SaveWorkbook(objects,false),"Save all workbook objects as .foxysheet");
@@ -116,7 +116,7 @@ internal sealed partial class Workspace : Form {
             }
             Require(cancelled && book==original && history.Dirty && sheet.Read(0).Text=="Ungespeichert","Closing the progress window cancels a real import and preserves unsaved cells");
             total.Start();
-            OpenWorkbook(source); Require(sheet.Cells.Count==SortLimit && sheet.Read(Book.Key(99999,1)).Text=="123.5","Max-size CSV import");
+            OpenWorkbook(source); Require(sheet.Cells.Count==CellLimit && sheet.Read(Book.Key(99999,1)).Text=="123.5","Max-size CSV import");
             Require(!RunConsolePrompt("B100000 = 246+1").Error && calculator.Display(sheet,Book.Key(99999,1))=="247","Console writes formula at the last row");
             Require(calculator.Evaluate(sheet,"=COUNTA(A1:B100000,C1:C50000)").Equals(250000.0),"COUNTA supports 250,000 cells");
             // C1:C50001 asks for one cell more than the 250,000 accepted above, so the aggregate
@@ -130,9 +130,9 @@ internal sealed partial class Workspace : Form {
             filterTime.Stop();
             // One row spans 200 keys, as the table moving from 0 to 200 after one row insertion
             // also shows. Dividing by 200 gives the row.
-            Require(CurrentKey/200==99999 && grid.CurrentCell.Displayed,"Filtering moves a hidden active cell to a visible row");
+            Require(CurrentKey/Book.Columns==99999 && grid.CurrentCell.Displayed,"Filtering moves a hidden active cell to a visible row");
             Stopwatch filteredSave=Stopwatch.StartNew(); Require(SaveWorkbook(filtered,false),"Save while large filter remains active"); filteredSave.Stop();
-            Require(Files.ReadXlsx(filtered).Sheets[0].Cells.Count==SortLimit,"Saving a filtered workbook retains all data");
+            Require(Files.ReadXlsx(filtered).Sheets[0].Cells.Count==CellLimit,"Saving a filtered workbook retains all data");
             // filterTime restarts rather than resets, so clearSeconds covers applying and clearing
             // the filter but not the save.
             filterTime.Start(); ClearFilter(); double clearSeconds=filterTime.Elapsed.TotalSeconds;
@@ -149,8 +149,8 @@ internal sealed partial class Workspace : Form {
             ChangeText(0,"=B1*2");
             Require(SaveWorkbook(xlsx,false),"Max-size XLSX save");
             // B1 holds 123.5, so =B1*2 shows 247.
-            OpenWorkbook(xlsx); Require(sheet.Cells.Count==SortLimit && sheet.Read(0).Text=="=B1*2" && calculator.Display(sheet,0)=="247","Max-size XLSX reopen preserves formula and cells");
-            ExportWorkbook(tsv,".tsv",'\t'); Require(Files.ReadDelimited(tsv,'\t').Sheets[0].Cells.Count==SortLimit,"Max-size TSV export");
+            OpenWorkbook(xlsx); Require(sheet.Cells.Count==CellLimit && sheet.Read(0).Text=="=B1*2" && calculator.Display(sheet,0)=="247","Max-size XLSX reopen preserves formula and cells");
+            ExportWorkbook(tsv,".tsv",'\t'); Require(Files.ReadDelimited(tsv,'\t').Sheets[0].Cells.Count==CellLimit,"Max-size TSV export");
             // Using <= writes OperationLimit + 1 rows, one past the accepted maximum.
             using(StreamWriter writer=File.CreateText(source)) for(int r=0;r<=OperationLimit;r++) writer.WriteLine("123.5,123.5");
             Book current=book; bool rejected=false; try { OpenWorkbook(source); }

@@ -93,7 +93,7 @@ namespace wellavel
             var calc = new Calculator(source);
             // Names are compared case-insensitively, so a formula that writes a name in another
             // case is still frozen.
-            var listNames = new HashSet<string>(source.Sheets.SelectMany(page => page.Objects).Where(item => item.HasFormulaName).Select(item => item.Name), StringComparer.OrdinalIgnoreCase);
+            var formulaNames = new HashSet<string>(source.Sheets.SelectMany(page => page.Objects).Where(item => item.HasFormulaName).Select(item => item.Name), StringComparer.OrdinalIgnoreCase);
             for (int p = 0; p < source.Sheets.Count; p++)
             {
                 var page = source.Sheets[p];
@@ -105,7 +105,7 @@ namespace wellavel
                 // The snapshot drops all sheet objects, so formulas that refer to a workbook name
                 // would no longer resolve there; only those formulas are replaced by their
                 // calculated values.
-                var converted = new HashSet<int>(page.Cells.Where(pair => pair.Value.Text.StartsWith("=") && Calculator.UsesWorkbookName(pair.Value.Text, listNames)).Select(pair => pair.Key));
+                var converted = new HashSet<int>(page.Cells.Where(pair => pair.Value.Text.StartsWith("=") && Calculator.UsesWorkbookName(pair.Value.Text, formulaNames)).Select(pair => pair.Key));
                 // Cells whose spill owner was frozen are frozen too, so a spilled result keeps
                 // every value and not only its top-left cell.
                 foreach (var key in converted.Concat(calc.SpillKeys(page).Where(key => converted.Contains(calc.SpillOwner(page, key)))))
@@ -280,7 +280,7 @@ namespace wellavel
                     // threshold is stored in invariant culture by the dialog. A highlight wins
                     // over table colouring.
                     if (item.Option == 0 ? value != null && Calculator.ScalarText(value).IndexOf(item.Settings, StringComparison.OrdinalIgnoreCase) >= 0
-                        : ChartNumber(value, out number) && number > double.Parse(item.Settings, CultureInfo.InvariantCulture)) return 16769190;
+                        : TryNumericValue(value, out number) && number > double.Parse(item.Settings, CultureInfo.InvariantCulture)) return 16769190;
                 }
             var table = sheet.Objects.FirstOrDefault(item => item.Kind == SheetObjectKind.Table && item.Contains(key));
             if (table != null)

@@ -40,7 +40,7 @@ namespace wellavel {
         private void ShiftSelectedAxis(bool rows, bool delete) {
             FinishEdit();
             // CurrentKey is split with the same 200-wide layout as AxisPosition.
-            var index = rows ? CurrentKey / 200 : CurrentKey % 200;
+            var index = rows ? CurrentKey / Book.Columns : CurrentKey % Book.Columns;
             // Only deletion asks for confirmation; insertion goes straight through.
             if (delete && MessageBox.Show(this, (rows ? "Zeile " + (index + 1) : "Spalte " + Book.Column(index)) + " löschen?", "Löschen", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             ShiftAxis(rows, index, delete);
@@ -49,7 +49,7 @@ namespace wellavel {
             var target = sheet;
             if (target.Merges.Count > 0) throw new InvalidOperationException("Hebe die Zellverbindungen auf diesem Blatt vor Strukturänderungen auf.");
             if (filters.ContainsKey(target)) throw new InvalidOperationException("Hebe die Filter dieses Blatts auf, bevor du Zeilen oder Spalten einfügst oder löschst.");
-            var axisLimit = rows ? OperationLimit : 200;
+            var axisLimit = rows ? OperationLimit : Book.Columns;
             if (index < 0 || index >= axisLimit) throw new InvalidOperationException("Die Position liegt außerhalb des Tabellenblatts.");
             // Inserting needs the last line free of values and spilled results, otherwise they
             // would fall off the grid.
@@ -74,7 +74,7 @@ namespace wellavel {
                 var value = pair.Value; if (formula != value.Text) { value = value.Copy(); value.Text = formula; }
                 // Keys are row * 200 + column, so a row moves by 200 and a column by 1. Deleted
                 // cells were skipped above, so only later lines move.
-                if (same) { int next = pair.Key; if (p >= index) next += (delete ? -1 : 1) * (rows ? 200 : 1); after.Add(next, value); }
+                if (same) { int next = pair.Key; if (p >= index) next += (delete ? -1 : 1) * (rows ? Book.Columns : 1); after.Add(next, value); }
                 else if (!ReferenceEquals(value, pair.Value)) updates.Add(Tuple.Create(s, pair.Key, pair.Value, value));
             }
             CloseChartPanel();
@@ -97,7 +97,7 @@ namespace wellavel {
                 // pivot, would break its source definition, so the user must adjust it first.
                 if (index >= start && ((rows && delete && index == start && (old.Kind == SheetObjectKind.Table || old.Kind == SheetObjectKind.Chart
                     || old.Kind == SheetObjectKind.Pivot)) || (!rows && old.Kind == SheetObjectKind.Pivot && (delete || index > start)))) throw new InvalidOperationException("Passe zuerst die Quelldefinition von „" + old.Name + "“ an.");
-                var next = old.Copy(); int step = rows ? 200 : 1;
+                var next = old.Copy(); int step = rows ? Book.Columns : 1;
                 // Start moves only when the change lies before it (delete) or at or before it
                 // (insert), while End always moves because the index is inside or before the
                 // object. Example: inserting at row index 3 turns rows 3..6 into 4..7, and
@@ -119,7 +119,7 @@ namespace wellavel {
         /// <summary>
         /// Example: key 1005 is row 5, column 5.
         /// </summary>
-        private static int AxisPosition(int key, bool rows) { return rows ? key / 200 : key % 200; }
+        private static int AxisPosition(int key, bool rows) { return rows ? key / Book.Columns : key % Book.Columns; }
         private static string ShiftFormula(string formula, string source, string target,
             bool rows, int at, bool delete) {
             if (!formula.StartsWith("=")) return formula;
@@ -127,11 +127,11 @@ namespace wellavel {
                 // References inside string literals are left untouched.
                 if (hit.Groups["text"].Success) return hit.Value;
                 var qualifier = hit.Groups["sheet"].Value;
-                var quoted = qualifier.StartsWith("'") ? qualifier.Substring(1, qualifier.Length - 2).Replace("''", "'") : qualifier;
+                var unquoted = qualifier.StartsWith("'") ? qualifier.Substring(1, qualifier.Length - 2).Replace("''", "'") : qualifier;
                 // An unqualified reference belongs to the sheet holding the formula. A quoted name
                 // has its quotes and doubled apostrophes removed before the case-insensitive
                 // match.
-                if (!string.Equals(qualifier.Length == 0 ? source : quoted, target, StringComparison.OrdinalIgnoreCase)) return hit.Value;
+                if (!string.Equals(qualifier.Length == 0 ? source : unquoted, target, StringComparison.OrdinalIgnoreCase)) return hit.Value;
                 var firstText = hit.Groups["a"].Value; var secondText = hit.Groups["b"].Value;
                 int first, last = -1;
                 if (!Book.TryAddress(firstText, out first) || (secondText.Length > 0 && !Book.TryAddress(secondText, out last))) return hit.Value;
@@ -146,7 +146,7 @@ namespace wellavel {
                 // widen the range.
                 if (delete) { if (low > at) low--; if (high >= at) high--; }
                 else { if (low >= at) low++; if (high >= at) high++; }
-                int maximum = rows ? OperationLimit : 200;
+                int maximum = rows ? OperationLimit : Book.Columns;
                 // A reference pushed past the last row or column also becomes #REF!.
                 if (high >= maximum) return "#REF!";
                 // Keeps a reversed range such as B5:B2 in its written order.
@@ -162,8 +162,8 @@ namespace wellavel {
             // Only the shifted axis takes the new position; the other axis is read from the parsed
             // key. A leading $ marks an absolute column, and a later $ marks an absolute row.
             // Example: "$B$3" shifted one row gives "$B$4".
-            return (original.StartsWith("$") ? "$" : "") + Book.Column(rows ? key % 200 : replacement)
-                + (original.IndexOf('$', 1) >= 0 ? "$" : "") + ((rows ? replacement : key / 200) + 1)
+            return (original.StartsWith("$") ? "$" : "") + Book.Column(rows ? key % Book.Columns : replacement)
+                + (original.IndexOf('$', 1) >= 0 ? "$" : "") + ((rows ? replacement : key / Book.Columns) + 1)
                     .ToString(CultureInfo.InvariantCulture);
         }
 
@@ -248,17 +248,17 @@ namespace wellavel {
             // The compact form is tried first. Preview (?), empty-only and sheet scope exist only
             // in that form. Null means the prompt is not a fill command.
             var compact = ShortWorkbookFill.Match(prompt);
-            var workbook = compact.Success ? compact : WorkbookFillPrefix.Match(prompt);
-            if (!workbook.Success) workbook = WorkbookFillSuffix.Match(prompt);
-            if (!workbook.Success) return null;
+            var fill = compact.Success ? compact : WorkbookFillPrefix.Match(prompt);
+            if (!fill.Success) fill = WorkbookFillSuffix.Match(prompt);
+            if (!fill.Success) return null;
             bool preview = compact.Success && compact.Groups["preview"].Success;
             bool requireEmpty = compact.Success && compact.Groups["empty"].Success;
-            var assignments = ReadHeadingAssignments(workbook.Groups["clauses"].Value.Trim(), compact.Success);
+            var assignments = ReadHeadingAssignments(fill.Groups["clauses"].Value.Trim(), compact.Success);
             FinishEdit();
             var changes = new List<Tuple<Sheet, int, Cell, Cell>>(); int changedSheets = 0; int cellBalance = 0;
             var previewSheets = new List<string>(); var skipped = new List<string>();
             IEnumerable<Sheet> target = compact.Success && string.Equals(compact.Groups["scope"].Value, "blatt", StringComparison.OrdinalIgnoreCase)
-                ? Enumerable.Repeat(sheet, 1) : (IEnumerable<Sheet>)book.Sheets;
+                ? Enumerable.Repeat(sheet, 1) : book.Sheets;
             foreach (var page in target) {
                 int first, last; FilterBounds(page, out first, out last);
                 if (first > last) { skipped.Add(page.Name + ": keine Überschrift"); continue; }
@@ -267,7 +267,7 @@ namespace wellavel {
                     // A heading must match exactly one of the 200 columns in the heading row, by
                     // trimmed displayed value and ignoring case. Zero or several matches skip it
                     // for that sheet.
-                    var matches = Enumerable.Range(0, 200).Where(col =>
+                    var matches = Enumerable.Range(0, Book.Columns).Where(col =>
                         string.Equals(assignment.Heading, calculator.Display(page, Book.Key(first, col)).Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
                     if (matches.Count == 1) columns.Add(matches[0], assignment);
                     else skipped.Add(page.Name + ": " + assignment.Heading + (matches.Count == 0 ? " fehlt" : " ist mehrdeutig"));
@@ -277,8 +277,8 @@ namespace wellavel {
                 filters.TryGetValue(page, out filter);
                 // Rows come from non-empty cells and spill results, de-duplicated and in ascending
                 // order. Rows at or above the heading and rows hidden by a filter are skipped.
-                var rows = page.Cells.Where(pair => pair.Value.Text.Length > 0).Select(pair => pair.Key / 200)
-                    .Concat(calculator.SpillKeys(page).Select(key => key / 200)).Distinct().OrderBy(row => row);
+                var rows = page.Cells.Where(pair => pair.Value.Text.Length > 0).Select(pair => pair.Key / Book.Columns)
+                    .Concat(calculator.SpillKeys(page).Select(key => key / Book.Columns)).Distinct().OrderBy(row => row);
                 int before = changes.Count;
                 foreach (var row in rows) {
                     if (row <= first || (filter != null && SearchRowHidden(page, row, filter, first, last))) continue;
@@ -302,7 +302,7 @@ namespace wellavel {
                 }
                 if (changes.Count > before) { changedSheets++; if (preview && previewSheets.Count < 8) previewSheets.Add(page.Name + ": " + (changes.Count - before) + " Zellen"); }
             }
-            if (book.Sheets.Sum(page => page.Cells.Count) + cellBalance > SortLimit) throw new InvalidOperationException("Die Arbeitsmappe kann höchstens 250.000 belegte Zellen enthalten.");
+            if (book.Sheets.Sum(page => page.Cells.Count) + cellBalance > CellLimit) throw new InvalidOperationException("Die Arbeitsmappe kann höchstens 250.000 belegte Zellen enthalten.");
             // Preview only validates the changes and writes nothing.
             if (preview) ValidateWorkbookCellChanges(changes); else ApplyWorkbookCellChanges(changes);
             var result = (preview ? "Vorschau · " : "") + changes.Count.ToString("N0") + " Zellen auf " + changedSheets.ToString("N0") + (changedSheets == 1 ? " Blatt" : " Blättern") + (preview ? " würden geändert." : " geändert.");
@@ -374,8 +374,8 @@ namespace wellavel {
             var add = TabButton("+", false); add.AccessibleName = UiLanguage.Text("Tabellenblatt hinzufügen");
             add.Click += (sender, e) => Guard(AddSheet); tabs.Controls.Add(add);
             Button active = null;
-            foreach (var s in book.Sheets) {
-                var tab = s; var button = TabButton(tab.Name, ReferenceEquals(tab, sheet));
+            foreach (var tab in book.Sheets) {
+                var button = TabButton(tab.Name, ReferenceEquals(tab, sheet));
                 if (ReferenceEquals(tab, sheet)) active = button;
                 button.Click += (sender, e) => Guard(() => { SelectSheet(tab); grid.Focus(); });
                 var menu = new ContextMenuStrip();
@@ -405,7 +405,7 @@ namespace wellavel {
         }
         private void InsertSheet(Sheet added) {
             CheckDemoSheet();
-            if (book.Sheets.Sum(s => s.Cells.Count) + added.Cells.Count > SortLimit)
+            if (book.Sheets.Sum(s => s.Cells.Count) + added.Cells.Count > CellLimit)
                 throw new InvalidOperationException("The workbook is limited to 250,000 populated cells.");
             // Adding goes through history so it can be undone, and the calculator is reset after
             // the sheet list changes.

@@ -285,13 +285,13 @@ namespace wellavel
             var stopwatch = Stopwatch.StartNew(); bool timeOut = false;
             try
             {
-                using (var delay = new FileProgress("Arbeitsmappe öffnen", "haengt.xlsb", true))
+                using (var progress = new FileProgress("Arbeitsmappe öffnen", "haengt.xlsb", true))
                 {
                     // A shortened limit stands in for the real one.
-                    delay.Limit = TimeSpan.FromSeconds(1);
+                    progress.Limit = TimeSpan.FromSeconds(1);
                     // The worker sleeps 8 s against a 1 s limit. The 5 s bound below proves the
                     // call gave up without waiting for the worker.
-                    delay.Run(this, token => { Thread.Sleep(8000); return 0; });
+                    progress.Run(this, token => { Thread.Sleep(8000); return 0; });
                 }
             }
             catch (TimeoutException) { timeOut = true; }

@@ -103,7 +103,7 @@ namespace wellavel
         private Form finder;
 
         private ToolStripMenuItem formatPainter;
-        private const string ClipboardFormats = "Cellwork.Formatting.v2", FormatPainterHint = "Format übertragen: Zielzellen markieren oder anklicken · Esc bricht ab.";
+        private const string FormattingClipboardFormat = "Cellwork.Formatting.v2", FormatPainterHint = "Format übertragen: Zielzellen markieren oder anklicken · Esc bricht ab.";
         private const int FormatTokenLength = 10;
         private Cell[,] capturedFormats;
 
@@ -134,7 +134,7 @@ namespace wellavel
         };
         private ToolStripDropDownButton proMenu;
 
-        private const int SortLimit = 250000;
+        private const int CellLimit = 250000;
 
         private string recoveryDirectory;
         private RecoveryStore recovery;
@@ -166,7 +166,7 @@ namespace wellavel
         private static readonly Regex ShortWorkbookFill = new Regex(@"^(?<scope>alle|blatt)(?:\s+(?<empty>leer))?\s*(?<preview>\?)?\s*:\s*(?<clauses>.*)$", CommandOptions);
         private static readonly Regex ShortHeadingAssignment = new Regex(@"\G\s*(?<heading>" + QuotedArgument + @"|[^=;]+?)\s*=\s*(?<value>" + QuotedArgument + @"(?=\s*(?:;|$))|[^;]*)(?:(?<and>;)\s*|$)", CommandOptions);
 
-        private static bool ChartNumber(object value, out double result)
+        private static bool TryNumericValue(object value, out double result)
         {
             if (value is double)
             {
@@ -241,7 +241,7 @@ namespace wellavel
                 // finds a group by key.
                 SummaryGroup group; if (!byKey.TryGetValue(key, out group)) { byKey.Add(key, group = new SummaryGroup { Label = kindOrder == 4 ? "(Leer)" : value }); groups.Add(group); }
                 group.Rows++; double number;
-                if (kind != SummaryKind.CountRows && ChartNumber(calculator.Value(sheet, Book.Key(row, dataColumn)), out number))
+                if (kind != SummaryKind.CountRows && TryNumericValue(calculator.Value(sheet, Book.Key(row, dataColumn)), out number))
                 { group.Numbers++; group.Sum += number; group.Min = Math.Min(group.Min, number); group.Max = Math.Max(group.Max, number); }
             }
             if (groups.Count == 0) throw new InvalidOperationException("Es gibt keine sichtbaren Datenzeilen für die Auswertung.");
@@ -303,7 +303,7 @@ namespace wellavel
             labels = rows.Select(row => firstIsValues ? "Zeile " + (row + 1) : ShortLabel(calculator.Display(sheet, Book.Key(row, area.Left)), 50)).ToArray(); measures = new List<Tuple<string, double?[]>>();
             for (int col = first; col <= area.Right; col++)
             {
-                string title = calculator.Display(sheet, Book.Key(area.Top, col)); double?[] values = rows.Select(row => { double number; return ChartNumber(calculator.Value(sheet, Book.Key(row, col)), out number) ? (double?)number : null; }).ToArray();
+                string title = calculator.Display(sheet, Book.Key(area.Top, col)); double?[] values = rows.Select(row => { double number; return TryNumericValue(calculator.Value(sheet, Book.Key(row, col)), out number) ? (double?)number : null; }).ToArray();
                 // Columns without a single number are skipped. A column without a heading is named
                 // by its column letter.
                 if (values.Any(value => value != null)) measures.Add(Tuple.Create(title.Length == 0 ? Book.Column(col) : ShortLabel(title, 70), values));
@@ -380,14 +380,14 @@ namespace wellavel
                 // Keys hold the row and column as key / 200 and key % 200. A row only counts if it
                 // is inside the table's columns and gets non-empty text that differs from what the
                 // cell holds now. Clearing a cell or retyping the same text never grows a table.
-                HashSet<int> touched = new HashSet<int>(changes.Where(pair => pair.Value.Text.Length > 0 && !sheet.Read(pair.Key).Text.Equals(pair.Value.Text, StringComparison.Ordinal) && pair.Key % 200 >= area.Left && pair.Key % 200 <= area.Right).Select(pair => pair.Key / 200));
+                HashSet<int> touched = new HashSet<int>(changes.Where(pair => pair.Value.Text.Length > 0 && !sheet.Read(pair.Key).Text.Equals(pair.Value.Text, StringComparison.Ordinal) && pair.Key % Book.Columns >= area.Left && pair.Key % Book.Columns <= area.Right).Select(pair => pair.Key / Book.Columns));
                 // Growth only runs through an unbroken run of touched rows starting right under
                 // the bottom row. With the bottom at row 9 and edits in rows 10, 11 and 13, end
                 // becomes 11 and row 13 is left out.
                 int end = area.Bottom; while (touched.Contains(end + 1)) end++; if (end == area.Bottom) continue;
                 // The product is taken in long so a wide and tall growth cannot overflow int
                 // before it is compared with 100,000.
-                if ((long)(area.Right - area.Left + 1) * (end - area.Bottom) > 100000) throw new InvalidOperationException("Zu viele neue Tabellenzellen in einem Schritt.");
+                if ((long)(area.Right - area.Left + 1) * (end - area.Bottom) > OperationLimit) throw new InvalidOperationException("Zu viele neue Tabellenzellen in einem Schritt.");
                 if (objects.Any(item => item != table && item.Kind == SheetObjectKind.Table && IntersectsTableExpansion(area, end, ObjectArea(item)))) throw new InvalidOperationException("Die Tabelle würde eine andere strukturierte Tabelle überlappen.");
                 // This runs only after both checks pass, so changes is left as it was when either
                 // one throws.
