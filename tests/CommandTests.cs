@@ -178,12 +178,12 @@ namespace wellavel.Tests
             fixture.Run(w =>
             {
                 var formula = WindowFixture.Field<TextBox>(w, "formula");
-                var key = typeof(Workspace).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(Keys) }, null);
+                var processCmdKey = typeof(Workspace).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(Keys) }, null);
                 formula.Focus();
                 formula.Text = "=\"B2\"&'Q1 2'!C3+$D$4"; formula.Select(14, 0);
-                Assert.True((bool)key.Invoke(w, new object[] { Keys.F4 }));
+                Assert.True((bool)processCmdKey.Invoke(w, new object[] { Keys.F4 }));
                 Assert.Equal("=\"B2\"&'Q1 2'!$C$3+$D$4", formula.Text);
-                formula.Select(formula.TextLength, 0); key.Invoke(w, new object[] { Keys.F4 });
+                formula.Select(formula.TextLength, 0); processCmdKey.Invoke(w, new object[] { Keys.F4 });
                 Assert.Equal("=\"B2\"&'Q1 2'!$C$3+D$4", formula.Text);
                 WindowFixture.Call(w, "UpdateEditor");
                 // The cell editor hands F4 to the same shortcut handler.

@@ -9,7 +9,7 @@ using static wellavel.Tests.WindowFixture;
 
 namespace wellavel.Tests;
 
-/// <summary>Issue 10, jobs 11, 12, 14, 16 and 17: sort, filters, summaries, sheet objects and pivot reports.</summary>
+/// <summary>Sort, filters, summaries, sheet objects and pivot reports.</summary>
 [Collection("Window")]
 public sealed class DataTests
 {
@@ -63,7 +63,7 @@ public sealed class DataTests
         Named<Button>(dialog, "ApplyRowFilter").PerformClick();
     }
 
-    // Job 11: sort dialog, quick sort, remove duplicates, fill down and right.
+    // Sort dialog, quick sort, remove duplicates, fill down and right.
 
     [Fact]
     public void SortDialogOrdersRowsByTwoColumnsBelowTheHeader() => fixture.Run(w =>
@@ -145,7 +145,7 @@ public sealed class DataTests
         Assert.Equal("Wähle mindestens zwei Spalten zum Ausfüllen.", Refused(() => Call(w, "FillSelection", true)));
     });
 
-    // Job 12: filters.
+    // Filters.
 
     [Fact]
     public void FilterDialogCombinesAConditionWithAValueList() => fixture.Run(w =>
@@ -227,7 +227,7 @@ public sealed class DataTests
         Assert.Equal(new[] { 0, 1, 3 }, Hidden(w));
     });
 
-    // Job 14: grouped summaries and statistics.
+    // Grouped summaries and statistics.
 
     [Fact]
     public void SummaryDialogWritesAveragesToANewSheet() => fixture.Run(w =>
@@ -273,7 +273,7 @@ public sealed class DataTests
         Assert.Equal("B2:B7 · Belegt: 5 · Zahlen: 3 · Fehler: 1" + Environment.NewLine + "Summe: 21 · Mittelwert: 7 · Minimum: -2 · Maximum: 15", Call(w, "RunReportCommand", "statistik B2:B7"));
     });
 
-    // Job 16: sheet objects and their manage dialog.
+    // Sheet objects and their manage dialog.
 
     [Fact]
     public void ManageDialogAddsShowsAndRemovesANamedRange() => fixture.Run(w =>
@@ -372,7 +372,7 @@ public sealed class DataTests
         Assert.Equal(new[] { 13362655, 0, 16769190, 15792117, 16769190 }, new[] { "A1", "B2", "B3", "A3", "A2" }.Select(a => (int)Call(w, "ObjectFill", Key(a), calculator.Value(Page(w), Key(a)))));
     });
 
-    // Job 17: pivot reports with drill-down.
+    // Pivot reports with drill-down.
 
     [Fact]
     public void PivotDialogAggregatesAndDrillsDownToSourceRows() => fixture.Run(w =>

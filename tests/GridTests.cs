@@ -33,7 +33,7 @@ namespace wellavel.Tests
             return (bool)typeof(Workspace).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(Keys) }, null).Invoke(w, new object[] { key });
         }
         static bool Grid(Workspace w, Keys key) { return (bool)Call(w, "GridShortcut", key); }
-        static DataObject CopyData(Workspace w, bool cut) { object[] args = { cut, 0 }; return (DataObject)typeof(Workspace).GetMethod("CreateCopyData", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w, args); }
+        static DataObject CopyData(Workspace w, bool cut) { return (DataObject)typeof(Workspace).GetMethod("CreateCopyData", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w, new object[] { cut, 0 }); }
         static string Refused(Action action) { return Assert.Throws<InvalidOperationException>(action).Message; }
         static ToolStripMenuItem MenuItem(Workspace w, Func<ToolStripMenuItem, bool> match)
         {

@@ -103,7 +103,7 @@ namespace wellavel.Tests
                 WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "A3"), true);
                 WindowFixture.SendMouse(grid, 0x200, WindowFixture.Middle(grid, "B6"), true);
                 WindowFixture.SendMouse(grid, 0x202, WindowFixture.Middle(grid, "B6"), false);
-                Assert.Equal(rectangle, selection().OrderBy(key => key % 200).ThenBy(key => key / 200));
+                Assert.Equal(rectangle, selection().OrderBy(key => key % Book.Columns).ThenBy(key => key / Book.Columns));
                 WindowFixture.Call(window, "UpdateStatus");
                 Assert.Contains("12 Zellen ausgewählt", status.Text);
                 Assert.Contains("Summe 6", status.Text);
@@ -120,7 +120,7 @@ namespace wellavel.Tests
                 {
                     WindowFixture.SendKey(grid, Keys.ShiftKey | Keys.Shift); WindowFixture.SendKey(grid, Keys.Shift | key);
                 }
-                Assert.Equal(rectangle, selection().OrderBy(key => key % 200).ThenBy(key => key / 200));
+                Assert.Equal(rectangle, selection().OrderBy(key => key % Book.Columns).ThenBy(key => key / Book.Columns));
                 Assert.Equal(WindowFixture.Key("B6"), (int)WindowFixture.Call(window, "get_CurrentKey"));
                 // A plain click starts anew.
                 WindowFixture.SendMouse(grid, 0x201, WindowFixture.Middle(grid, "C7"), true);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace wellavel.Tests
 {
-    /// <summary>Issue 8: values read under another name, and slips that gave wrong results.</summary>
+    /// <summary>Values read under another name, and slips that gave wrong results.</summary>
     [Collection("Window")]
     public sealed class SlipTests
     {

@@ -80,7 +80,7 @@ namespace wellavel.Tests
         /// <summary>The middle of a cell on screen.</summary>
         internal static System.Drawing.Point Middle(Grid grid, string address)
         {
-            int key = Key(address); var bounds = grid.GetCellDisplayRectangle(key % 200, key / 200, false);
+            int key = Key(address); var bounds = grid.GetCellDisplayRectangle(key % Book.Columns, key / Book.Columns, false);
             return new System.Drawing.Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
         }
 
