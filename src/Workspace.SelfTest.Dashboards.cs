@@ -168,7 +168,7 @@ internal sealed partial class Workspace : Form {
    var button=new MouseEventArgs(MouseButtons.Left,1,0,0,0);
    rowHeader.Invoke(grid,new object[]{new DataGridViewCellMouseEventArgs(-1,5,0,0,button)});
    // DataGridView indexes [column,row]. The row header selects all 200 columns of row 5.
-   Require(grid.GetCellCount(DataGridViewElementStates.Selected)==Book.Columns&&grid[0,5].Selected&&grid[199,5].Selected&&!grid[0,4].Selected,"Row header selects all cells in the row");
+   Require(grid.GetCellCount(DataGridViewElementStates.Selected)==Book.Columns&&grid[0,5].Selected&&grid[Book.Columns-1,5].Selected&&!grid[0,4].Selected,"Row header selects all cells in the row");
    columnHeader.Invoke(grid,new object[]{new DataGridViewCellMouseEventArgs(4,-1,0,0,button)});
    // A full column spans OperationLimit rows, ending at row 99999.
    Require(SelectedCellCount()==OperationLimit&&Selection(OperationLimit).First()==Book.Key(0,4)&&Selection(OperationLimit).Last()==Book.Key(99999,4)&&fullColumn==4,"Column header selects all visible rows in the column");
